@@ -1,4 +1,3 @@
-using NorvoRo.Model;
 using Newtonsoft.Json;
 using System;
 using System.Data;

@@ -305,7 +305,7 @@ namespace NorvoRo.Controllers
         // ==== 重算物料需求（读 Production_Schedule 排程）====
         private void RecalcScheduleRequirement(int scheduleId, string productCode, string bomVersion, RecalcProgress p = null)
         {
-            void mf(string t, int v) { if (p != null) { p.Text = t; p.Pct = v; } }
+            void mf(string t, int v) { if (p != null) { p.Message = t; p.Percent = v; } }
             db.ExecuteNonQuery($"DELETE FROM Material_Requirement WHERE ScheduleId={scheduleId}");
             mf("正在读取BOM明细...", 58);
             DataTable bomDt = db.ExecuteTable($@"

@@ -150,7 +150,7 @@ namespace NorvoRo.Controllers
         {
             try
             {
-                int id = Extensions.ToInt(obj["Id"].ToStringEx());
+                int id = NorvoRo.Common.Extensions.ToInt(obj["Id"].ToStringEx());
                 // 先取 DeliveryId
                 DataTable dtPlan = db.ExecuteTable($"SELECT DeliveryId FROM Arrival_Plan WHERE Id={id}");
                 int deliveryId = dtPlan.Rows.Count > 0 ? Int(dtPlan.Rows[0]["DeliveryId"]) : 0;

@@ -1,5 +1,4 @@
 using NorvoRo.Common;
-using NorvoRo.Models;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -1,4 +1,5 @@
 using NorvoRo.Common;
+using Kingdee.BOS.WebApi.Client;
 using log4net;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;

@@ -504,14 +504,5 @@ namespace NorvoRo.Controllers
                 return Ok(new { success = false, Message = ex.Message });
             }
         }
-
-        /// <summary>
-        /// 转义 MySQL 字符串字面量中的反斜杠与单引号
-        /// </summary>
-        private static string EscapeMySqlLiteral(string value)
-        {
-            if (value == null) return "";
-            return value.Replace("\\", "\\\\").Replace("'", "''");
-        }
     }
 }

@@ -7,7 +7,6 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Web.Http;
 using NorvoRo.Common;
-using NorvoRo.Model;
 using log4net;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;

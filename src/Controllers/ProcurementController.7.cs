@@ -1,5 +1,4 @@
 using NorvoRo.Common;
-using NorvoRo.Models;
 using Kingdee.BOS.WebApi.Client;
 using log4net;
 using MySql.Data.MySqlClient;

@@ -20,10 +20,8 @@ namespace NorvoRo.Controllers
     /// <summary>
     /// 研发采购物料管理接口控制器
     /// </summary>
-    public class ProcurementController : ApiController
+    public partial class ProcurementController : ApiController
     {
-        private static readonly ILog Logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
-
         /// <summary>
         /// 获取金蝶K3Cloud客户端
         /// </summary>

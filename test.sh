@@ -1,0 +1,8 @@
+#!/usr/bin/env bash
+# Builds everything, starts the program with its services (./start.sh) and runs the tests over HTTP.
+set -euo pipefail
+cd "$(dirname "$0")"
+./start.sh
+export K3CLOUD_DATA=${K3CLOUD_DATA:-$(pwd)/run/k3cloud.json}
+export CRM_DATA=${CRM_DATA:-$(pwd)/run/crm.json}
+dotnet test tests/NorvoRo.Tests -nologo -v q --logger "console;verbosity=normal"
