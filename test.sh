@@ -5,4 +5,8 @@ cd "$(dirname "$0")"
 ./start.sh
 export K3CLOUD_DATA=${K3CLOUD_DATA:-$(pwd)/run/k3cloud.json}
 export CRM_DATA=${CRM_DATA:-$(pwd)/run/crm.json}
-dotnet test tests/NorvoRo.Tests -nologo -v q --logger "console;verbosity=normal"
+set +e
+dotnet test tests/NorvoRo.Tests -nologo -v q --logger "console;verbosity=normal" | tee run/test.log
+rc=${PIPESTATUS[0]}
+sed -n 's/.*Failed: *\([0-9]*\), Passed: *\([0-9]*\).*/tests: \2 passed, \1 failed/p' run/test.log | tail -1
+exit $rc
