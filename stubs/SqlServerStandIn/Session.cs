@@ -252,7 +252,7 @@ sealed class Session
                 try { Exec("ROLLBACK TO SAVEPOINT tds_request"); Exec("RELEASE SAVEPOINT tds_request"); }
                 catch (Exception e2) { Console.Error.WriteLine("rollback to savepoint: " + e2.Message); }
             }
-            if (e is PostgresException pe && pe.SqlState == "57014" && _attention) return;
+            if (_attention) return;
             WriteError(e);
         }
     }
@@ -272,7 +272,7 @@ sealed class Session
             if (number == 1222) message = "Lock request time out period exceeded. (" + pe.MessageText + ")";
         }
         else if (e is TranslateException) number = 102;
-        Console.Error.WriteLine($"error {number}: {message}" + (e is PostgresException p2 && p2.InternalQuery == null ? "" : ""));
+        Console.Error.WriteLine($"error {number}: {message}");
         _w.Error(number, message);
         _pendingDone = (DoneError, 0, 0, _inProc ? TokDoneInProc : TokDone);
     }
@@ -380,12 +380,11 @@ sealed class Session
         {
             foreach (var t in tempTables)
             {
-                try { if (!_pgAborted()) Exec("DROP TABLE IF EXISTS " + t); } catch { }
+                try { Exec("DROP TABLE IF EXISTS " + t); } catch { }
             }
         }
     }
 
-    bool _pgAborted() => false;
     bool _pendingDoneFromThis;
 
     void LoadTvp(string table, string typeName, TypeInfo ti, List<object?[]> rows)
@@ -451,11 +450,21 @@ sealed class Session
                 using var cmd = new NpgsqlCommand(s.IfSql, _pg);
                 cond = Convert.ToInt32(cmd.ExecuteScalar()) == 1;
             }
-            if (cond && s.Inner != null) RunStatement(s.Inner, inProc);
+            if (cond && s.Inner != null) foreach (var x in s.Inner) RunStatement(x, inProc);
             return;
         }
         if (s.Sql == null) return;
         if (s.UsesTemp) _usedTemp = true;
+        if (s.Discard)
+        {
+            using var dc = new NpgsqlCommand(s.Sql, _pg);
+            dc.CommandTimeout = 0;
+            _current = dc;
+            try { dc.ExecuteNonQuery(); } finally { _current = null; }
+            FlushPendingDone();
+            _pendingDone = ((ushort)0, (ushort)0, 0L, inProc ? TokDoneInProc : TokDone);
+            return;
+        }
         using (var cmd = new NpgsqlCommand(s.Sql, _pg))
         {
             cmd.CommandTimeout = 0;
@@ -668,9 +677,9 @@ sealed class Session
                         return;
                     }
                     if (s == null) { _w.I64(-1); return; }
-                    var b = Encoding.Unicode.GetBytes(s);
-                    _w.I64(b.Length);
-                    if (b.Length > 0) { _w.U32((uint)b.Length); _w.Bytes(b); }
+                    var bytes = Encoding.Unicode.GetBytes(s);
+                    _w.I64(bytes.Length);
+                    if (bytes.Length > 0) { _w.U32((uint)bytes.Length); _w.Bytes(bytes); }
                     _w.U32(0);
                     return;
                 }
