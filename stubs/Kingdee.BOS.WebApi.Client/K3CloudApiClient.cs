@@ -42,7 +42,7 @@ namespace Kingdee.BOS.WebApi.Client
         /// <summary>
         /// Reads FormId, FieldKeys, FilterString, OrderString, TopRowCount, StartRow and Limit and
         /// returns the selected fields of the matching rows. A field key the form's rows do not have,
-        /// or a filter that cannot be read, gives the one-cell error row.
+        /// or a filter that cannot be read, gives the one-cell error row; a form with no rows gives no rows.
         /// </summary>
         public List<List<object>> ExecuteBillQuery(string json)
         {
@@ -85,12 +85,14 @@ namespace Kingdee.BOS.WebApi.Client
                 return ErrorRow(ex.Message);
             }
 
+            // A form without rows in the file has no known keys: it answers with no rows, as an ERP
+            // form without bills does, instead of refusing every field key.
             IEnumerable<string> usedKeys = fields
                 .Concat(conditions.Select(c => c.Key))
                 .Concat(order.Select(o => o.Key));
             foreach (string key in usedKeys)
             {
-                if (!knownKeys.Contains(key))
+                if (rows.Count > 0 && !knownKeys.Contains(key))
                     return ErrorRow("Field key '" + key + "' does not exist on form '" + formId + "'.");
             }
 

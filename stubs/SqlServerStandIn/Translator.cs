@@ -785,6 +785,8 @@ static class Translator
                 r.Add(Raw(v is TableRef tr ? tr.Name : Literal(v)));
                 continue;
             }
+            // SQL Server's usual collation (CI) makes LIKE case-insensitive
+            if (x.Is("LIKE")) { r.Add(Raw("ILIKE")); continue; }
             if (x.Is("CROSS") && i + 1 < t.Count && t[i + 1].Is("APPLY")) { r.Add(Raw("CROSS JOIN LATERAL")); i++; continue; }
             if (x.Is("OUTER") && i + 1 < t.Count && t[i + 1].Is("APPLY"))
             {
