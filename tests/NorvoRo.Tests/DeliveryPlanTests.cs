@@ -1,0 +1,321 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace NorvoRo.Tests
+{
+    /// <summary>J8-J14: BOM expansion, material picker, schedules, schedule import, requirement and delivery recalcs.
+    /// Own rows: codes 'T4A-*', ERP ids 4100000-4100999.</summary>
+    public class DeliveryPlanTests
+    {
+        static string Day(int n) => DateTime.Today.AddDays(n).ToString("yyyy-MM-dd");
+        static readonly int Year = DateTime.Today.Year;
+
+        // ERP: P's BOM = A x2 + virtual V (own BOM: C x3/2, A x1); Q's BOM = X x2, X's BOM = Q x3 (cycle) + Y x4.
+        // Stock of C: 10/20/30 in the three warehouses (+1000 elsewhere), receipt 20 - in-stock 5 - return 2,
+        // requisition 100, order 60 (supplier/buyer), line side 7.
+        static void Setup()
+        {
+            var erp = "T_BD_MATERIAL,T_BD_MATERIAL_CATEGORY,T_BD_BOM,T_BD_BOMENTRY,T_BD_STOCK,T_BD_SUPPLIER,T_BAS_BILLTYPE,"
+                + "P_PUR_Requisition,P_PUR_RequisitionENTRY,T_PUR_POORDER,T_PUR_POORDERENTRY,T_PUR_RECEIVE,T_PUR_RECEIVEENTRY";
+            TestData.Sql(@"
+DELETE FROM Arrival_Plan WHERE DeliveryId IN (SELECT Id FROM Material_Delivery WHERE ChildMaterialId LIKE 'T4A-%');
+DELETE FROM Material_Delivery WHERE ChildMaterialId LIKE 'T4A-%' OR ProductCode LIKE 'T4A-%';
+DELETE FROM Material_Requirement WHERE ChildMaterialId LIKE 'T4A-%';
+DELETE FROM Production_Schedule_Detail WHERE ProductCode LIKE 'T4A-%';
+DELETE FROM Production_Schedule WHERE ProductCode LIKE 'T4A-%';
+DELETE FROM Product_BOM_Detail WHERE ProductCode LIKE 'T4A-%';
+DELETE FROM Product_BOM_Master WHERE ProductCode LIKE 'T4A-%';
+DELETE FROM Production_Delivery WHERE MaterialCode LIKE 'T4A-%';
+DELETE FROM T_BD_OPERATORENTRY WHERE FDETAILID BETWEEN 4100000 AND 4100999;
+DELETE FROM T_STK_INVENTORY WHERE FMATERIALID BETWEEN 4100000 AND 4100999;
+DELETE FROM T_STK_INSTOCKENTRY WHERE FMATERIALID BETWEEN 4100000 AND 4100999;
+DELETE FROM T_PUR_MRBENTRY WHERE FMATERIALID BETWEEN 4100000 AND 4100999;
+" + string.Concat(erp.Split(',').Select(t => $"DELETE FROM {t} WHERE FINTERID BETWEEN 4100000 AND 4100999;\n")) + $@"
+INSERT INTO T_BD_MATERIAL (FINTERID,FNUMBER,FNAME,FSPECIFICATION,FERPCLSID,FCATEGORYID,FCOMPANYID,FDELETED) VALUES
+ (4100001,'T4A-P',N'产品P','SP',2,4100090,986610,0),(4100002,'T4A-A',N'物料A','SA',1,4100091,986610,0),
+ (4100003,'T4A-V',N'虚拟V','',5,4100091,986610,0),(4100004,'T4A-C',N'物料C','SC',1,4100091,986610,0),
+ (4100005,'T4A-Q',N'产品Q','',2,4100090,986610,0),(4100006,'T4A-X',N'物料X','',1,4100091,986610,0),
+ (4100007,'T4A-Y',N'物料Y','',1,4100091,986610,0);
+INSERT INTO T_BD_MATERIAL_CATEGORY (FINTERID,FNAME) VALUES (4100090,N'T4A成品'),(4100091,N'T4A原料');
+INSERT INTO T_BD_BOM (FINTERID,FBILLNO,FMATERIALID,FCOMPANYID,FSTATUS,FCHECKDATE,FDELETED) VALUES
+ (4100011,'T4A-BOM-P',4100001,986610,40,'2026-01-01',0),(4100012,'T4A-BOM-V',4100003,986610,40,'2026-01-01',0),
+ (4100013,'T4A-BOM-Q',4100005,986610,40,'2026-01-01',0),(4100014,'T4A-BOM-X',4100006,986610,40,'2026-01-01',0);
+INSERT INTO T_BD_BOMENTRY (FINTERID,FMATERIALID,FNUMERATOR,FDENOMINATOR,FISFEED,FBOMID,FDELETED) VALUES
+ (4100011,4100002,2,1,0,NULL,0),(4100011,4100003,1,1,0,4100012,0),(4100012,4100004,3,2,0,NULL,0),
+ (4100012,4100002,1,1,0,NULL,0),(4100013,4100006,2,1,0,4100014,0),(4100014,4100005,3,1,0,4100013,0),
+ (4100014,4100007,4,1,0,NULL,0);
+INSERT INTO T_BD_STOCK (FINTERID,FNUMBER) VALUES (4100021,'CK059'),(4100022,'CK005'),(4100023,'CK032'),(4100024,'CK999');
+INSERT INTO T_STK_INVENTORY (FMATERIALID,FSTOCKID,FQTY) VALUES (4100004,4100021,10),(4100004,4100022,20),(4100004,4100023,30),(4100004,4100024,1000);
+INSERT INTO T_BAS_BILLTYPE (FINTERID,FNUMBER) VALUES (4100031,'CGSQD01_SYS'),(4100032,'CGDD01_SYS');
+INSERT INTO T_BD_SUPPLIER (FINTERID,FNAME) VALUES (4100071,N'T4A供应商');
+INSERT INTO T_BD_OPERATORENTRY (FDETAILID,FNAME) VALUES (4100081,N'T4A采购员');
+INSERT INTO P_PUR_Requisition (FINTERID,FBILLTYPEID,FSTATUS,FDATE,FDELETED) VALUES (4100051,4100031,40,'{Day(0)}',0);
+INSERT INTO P_PUR_RequisitionENTRY (FINTERID,FMATERIALID,FQTY) VALUES (4100051,4100004,100);
+INSERT INTO T_PUR_POORDER (FINTERID,FBILLNO,FDATE,FBILLTYPEID,FSUPPLYID,FPURCHASERID,FSTATUS,FDELETED) VALUES (4100061,'T4A-PO1','{Day(0)}',4100032,4100071,4100081,40,0);
+INSERT INTO T_PUR_POORDERENTRY (FENTRYID,FINTERID,FMATERIALID,FQTY,FDELETED) VALUES (1,4100061,4100004,60,0);
+INSERT INTO T_PUR_RECEIVE (FINTERID,FBILLNO,FDATE,FSTATUS,FDELETED) VALUES (4100041,'T4A-RN1','{Day(0)}',40,0);
+INSERT INTO T_PUR_RECEIVEENTRY (FENTRYID,FINTERID,FMATERIALID,FORDERBILLNO,FACTRECEIVEQTY,FDELETED) VALUES (1,4100041,4100004,'T4A-PO1',20,0);
+INSERT INTO T_STK_INSTOCKENTRY (FSRCBILLNO,FMATERIALID,FREALQTY) VALUES ('T4A-RN1',4100004,5);
+INSERT INTO T_PUR_MRBENTRY (FSRCBILLNO,FMATERIALID,FRMREALQTY) VALUES ('T4A-RN1',4100004,2);
+INSERT INTO Production_Delivery (MaterialCode,LineSideStock) VALUES ('T4A-C',7);");
+        }
+
+        static int SaveSchedule(string product, params (string Date, int Qty)[] daily) =>
+            (int)Api.Post("Deliver/SaveSchedule", new
+            {
+                ProductCode = product, BOMVersion = "T4A-BOM-" + product.Substring(4), ProductType = "T4A型",
+                PlanStartDate = daily.First().Date, PlanEndDate = daily.Last().Date,
+                daily = daily.Select(d => new { PlanDate = d.Date, DailyOutput = d.Qty })
+            })["data"]["id"];
+
+        static JToken Until(string path)
+        {
+            for (int i = 0; i < 600; i++)
+            {
+                var p = Api.Get(path);
+                if ((string)p["status"] != "running") return p;
+                Thread.Sleep(500);
+            }
+            throw new TimeoutException(path);
+        }
+
+        /// <summary>ChildMaterialId → "BOMUsageQty:req1,req2.." of one schedule, ordered by day.</summary>
+        static string Requirement(int scheduleId) => string.Join(" ", TestData.Sql(
+            $"SELECT ChildMaterialId, BOMUsageQty, DailyRequirement FROM Material_Requirement WHERE ScheduleId={scheduleId} ORDER BY ChildMaterialId, PlanDate")
+            .AsEnumerable().GroupBy(r => (string)r[0])
+            .Select(g => $"{g.Key}={decimal.Parse(g.First()[1].ToString()):0.##}:" + string.Join(",", g.Select(r => $"{decimal.Parse(r[2].ToString()):0.##}"))));
+
+        static JToken Import(string fileName, byte[] bytes) =>
+            Api.Post("Deliver/ImportScheduleExcel", new { FileName = fileName, FileContent = Convert.ToBase64String(bytes) });
+
+        static byte[] ExcelXml(params string[][] rows) => Encoding.UTF8.GetBytes(
+            "<?xml version=\"1.0\"?><Workbook xmlns=\"urn:schemas-microsoft-com:office:spreadsheet\" xmlns:ss=\"urn:schemas-microsoft-com:office:spreadsheet\"><Worksheet ss:Name=\"S\"><Table>"
+            + string.Concat(rows.Select(r => "<Row>" + string.Concat(r.Select(c => $"<Cell><Data ss:Type=\"String\">{c}</Data></Cell>")) + "</Row>"))
+            + "</Table></Worksheet></Workbook>");
+
+        /// <summary>A minimal .xlsx: texts in the shared strings, numbers as values.</summary>
+        static byte[] Xlsx(params string[][] rows)
+        {
+            var texts = rows.SelectMany(r => r).Where(c => !decimal.TryParse(c, out _)).Distinct().ToList();
+            string Cell(string c, int col, int row) => decimal.TryParse(c, out _)
+                ? $"<c r=\"{(char)('A' + col)}{row}\"><v>{c}</v></c>"
+                : $"<c r=\"{(char)('A' + col)}{row}\" t=\"s\"><v>{texts.IndexOf(c)}</v></c>";
+            const string ns = "xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"";
+            var ms = new MemoryStream();
+            using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
+            {
+                void Add(string name, string xml) { using var w = new StreamWriter(zip.CreateEntry(name).Open()); w.Write(xml); }
+                Add("xl/sharedStrings.xml", $"<sst {ns}>" + string.Concat(texts.Select(t => $"<si><t>{t}</t></si>")) + "</sst>");
+                Add("xl/worksheets/sheet1.xml", $"<worksheet {ns}><sheetData>" + string.Concat(rows.Select((r, i) =>
+                    $"<row r=\"{i + 1}\">" + string.Concat(r.Select((c, j) => c == "" ? "" : Cell(c, j, i + 1))) + "</row>")) + "</sheetData></worksheet>");
+            }
+            return ms.ToArray();
+        }
+
+        /// <summary>Daily output of the imported T4A-P schedule that starts on that day, as "date=qty,..".</summary>
+        static string ImportedDaily(string start)
+        {
+            var id = TestData.Sql($"SELECT Id FROM Production_Schedule WHERE ProductCode='T4A-P' AND PlanStartDate='{start}'").Rows[0][0];
+            var daily = Api.Get($"Deliver/GetScheduleDetail?id={id}")["data"]["daily"];
+            return string.Join(",", daily.Select(d => $"{d["PlanDate"]}={d["DailyOutput"]}"));
+        }
+
+        [Fact]
+        public void J08_ExpandBomViewAndRegister()
+        {
+            Setup();
+            var expanded = Api.Post("Deliver/ExpandBom", new { ProductCode = "T4A-P", BOMVersion = "" });
+            Assert.Equal(4, (int)expanded["count"]);
+            var virt = TestData.Sql("SELECT ParentMaterialId, Level FROM Product_BOM_Detail WHERE ProductCode='T4A-P' AND IsVirtual=1");
+            Assert.Equal("T4A-P 1", $"{virt.Rows[0][0]} {virt.Rows[0][1]}");
+
+            var detail = Api.Get("Deliver/GetBomDetail?productCode=T4A-P&bomVersion=T4A-BOM-P")["data"];
+            Assert.Equal(new[] { "1 T4A-P>T4A-A 2 物料A", "2 T4A-V>T4A-A 1 物料A", "2 T4A-V>T4A-C 1.5 物料C" },
+                detail.Select(d => $"{d["Level"]} {d["ParentMaterialId"]}>{d["ChildMaterialId"]} {d["UsageQty"]} {d["MaterialName"]}"));
+
+            var registered = Api.Post("Deliver/AutoRegisterProduct", new { ProductCode = "T4A-Q" });
+            Assert.True((bool)registered["Success"], (string)registered["Message"]);
+            Assert.Equal("T4A-BOM-Q 产品Q 3", $"{registered["BOMVersion"]} {registered["ProductName"]} {registered["FlatRows"]}");
+
+            var unknown = Api.Post("Deliver/ExpandBom", new { ProductCode = "T4A-NONE" });
+            Assert.False((bool)unknown["success"]);
+            Assert.Contains("未在物料主数据[T_BD_MATERIAL]中找到产品编码[T4A-NONE]", (string)unknown["msg"]);
+        }
+
+        [Fact]
+        public void J09_MaterialPickerAndOptions()
+        {
+            Setup();
+            var page = Api.Get("Deliver/GetKingdeeMaterials?codeOp=开始于&codeVal=T4A-&nameOp=不包含&nameVal=虚拟&page=2&pageSize=2");
+            Assert.Equal(6, (int)page["total"]);
+            Assert.Equal(new[] { "T4A-P T4A-BOM-P True", "T4A-Q T4A-BOM-Q True" },
+                page["data"].Select(m => $"{m["code"]} {m["bomVersion"]} {m["hasBom"]}"));
+            var products = Api.Get("Deliver/GetKingdeeMaterials?codeVal=T4A-&category=T4A成品")["data"];
+            Assert.Equal(new[] { "T4A-P", "T4A-Q" }, products.Select(m => (string)m["code"]));
+
+            TestData.Sql(@"INSERT INTO Product_BOM_Master (ProductCode,BOMVersion,ProductName,Status) VALUES ('T4A-OPT','T4A-OPTV',N'选项',1);
+INSERT INTO Material_Delivery (ScheduleId,ChildMaterialId,Supplier,Purchaser) VALUES (-4100,'T4A-OPT',N'T4A供应商甲',N'T4A采购员甲');
+INSERT INTO Production_Schedule (ProductCode,BOMVersion,ProductType) VALUES ('T4A-OPT','T4A-OPTV',N'T4A型号');");
+            var options = Api.Get("Deliver/GetOptions")["data"];
+            Assert.Contains("T4A-OPT", options["productCodes"].Values<string>());
+            Assert.Contains("T4A-OPTV", options["bomVersions"].Values<string>());
+            Assert.Contains("T4A供应商甲", options["suppliers"].Values<string>());
+            Assert.Contains("T4A采购员甲", options["purchasers"].Values<string>());
+            Assert.Contains("T4A型号", options["productTypes"].Values<string>());
+        }
+
+        [Fact]
+        public void J10_ScheduleSaveListDetailDelete()
+        {
+            Setup();
+            int id = SaveSchedule("T4A-P", (Day(1), 5), (Day(2), 7));
+            var list = Api.Get("Deliver/GetScheduleList?productCode=T4A-P");
+            Assert.Equal(1, (int)list["total"]);
+            var row = list["data"][0];
+            Assert.Equal($"{id} 产品P 12 7 2", $"{row["Id"]} {row["ProductName"]} {row["TotalOutput"]} {row["MaxDaily"]} {row["DayCount"]}");
+            var detail = Api.Get($"Deliver/GetScheduleDetail?id={id}")["data"];
+            Assert.Equal($"{Day(1)} {Day(2)} T4A型 {Day(1)}=5,{Day(2)}=7", $"{detail["PlanStartDate"]} {detail["PlanEndDate"]} {detail["ProductType"]} "
+                + string.Join(",", detail["daily"].Select(d => $"{d["PlanDate"]}={d["DailyOutput"]}")));
+
+            var refused = Api.Post("Deliver/SaveSchedule", new { ProductCode = "T4A-P", BOMVersion = "T4A-BOM-P", PlanStartDate = Day(1) });
+            Assert.Equal("计划开始日和计划完成日不能为空", (string)refused["message"]);
+
+            // T4A-A is still required by another schedule, T4A-C only by this one
+            TestData.Sql($@"INSERT INTO Material_Requirement (ScheduleId,ChildMaterialId,PlanDate,DailyRequirement) VALUES
+ ({id},'T4A-A','{Day(1)}',1),({id},'T4A-C','{Day(1)}',1),(-4100,'T4A-A','{Day(1)}',1);
+INSERT INTO Material_Delivery (ScheduleId,ChildMaterialId) VALUES ({id},'T4A-A'),({id},'T4A-C');");
+            Assert.True((bool)Api.Post("Deliver/DeleteSchedule", new { Id = id })["success"]);
+            Assert.Equal(0, TestData.Sql($"SELECT Id FROM Production_Schedule WHERE Id={id}").Rows.Count);
+            Assert.Equal(0, TestData.Sql($"SELECT ScheduleId FROM Material_Requirement WHERE ScheduleId={id}").Rows.Count);
+            Assert.Equal(new[] { "T4A-A" }, TestData.Sql("SELECT ChildMaterialId FROM Material_Delivery WHERE ChildMaterialId LIKE 'T4A-%'")
+                .AsEnumerable().Select(r => (string)r[0]));
+        }
+
+        [Fact]
+        public void J11_BoardAndGanttGroupDailyOutput()
+        {
+            Setup();
+            int id = SaveSchedule("T4A-P", (Day(1), 5), (Day(2), 7));
+            var board = Api.Get("Deliver/GetScheduleBoard");
+            var mine = board["data"].Single(s => (int)s["Id"] == id);
+            Assert.Equal($"12 {Day(1)}=5,{Day(2)}=7", $"{mine["TotalOutput"]} " + string.Join(",", mine["Daily"].Select(d => $"{d["PlanDate"]}={d["DailyOutput"]}")));
+            var gantt = Api.Get("Deliver/GetScheduleGantt")["data"].Where(r => (string)r["Id"] == id.ToString());
+            Assert.Equal(new[] { $"{Day(1)}=5", $"{Day(2)}=7" }, gantt.Select(r => $"{r["PlanDate"]}={r["DailyOutput"]}"));
+        }
+
+        [Fact]
+        public void J12_ImportScheduleFromXmlXlsxAndXls()
+        {
+            Setup();
+            string[] header = { "产品编码", "BOM版本", "产品类型", Day(1), Day(2) };
+            var xml = Import("s.xls", ExcelXml(header, new[] { "T4A-P", "T4A-BOM-P", "XML", "3", "4" }));
+            Assert.Equal(1, (int)xml["successCount"]);
+            Assert.Equal($"{Day(1)}=3,{Day(2)}=4", ImportedDaily(Day(1)));
+
+            header[3] = Day(3); header[4] = Day(4);
+            Assert.Equal(1, (int)Import("s.xlsx", Xlsx(header, new[] { "T4A-P", "T4A-BOM-P", "XLSX", "5", "6" }))["successCount"]);
+            Assert.Equal($"{Day(3)}=5,{Day(4)}=6", ImportedDaily(Day(3)));
+
+            var xls = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "../../../data/t4a-schedule.xls"));
+            Assert.Equal(1, (int)Import("s.xls", xls)["successCount"]);
+            Assert.Equal("2026-01-05=9,2026-01-06=4", ImportedDaily("2026-01-05"));
+
+            var noDates = Import("s.xls", ExcelXml(new[] { "产品编码", "BOM版本", "备注" }, new[] { "T4A-P", "T4A-BOM-P", "x" }));
+            Assert.False((bool)noDates["success"]);
+            Assert.StartsWith("未找到日期产量列", (string)noDates["message"]);
+            Setup(); // no future schedules left behind for others' delivery recalcs
+        }
+
+        [Fact]
+        public void J13_RecalcScheduleWritesOutputTimesTotalUsage()
+        {
+            Setup();
+            int id = SaveSchedule("T4A-P", (Day(1), 10), (Day(2), 20));
+            Assert.True((bool)Api.Post("Deliver/RecalcSchedule", new { ScheduleId = id })["success"]);
+            var done = Until($"Deliver/GetRecalcProgress?scheduleId={id}");
+            Assert.True((string)done["status"] == "success", (string)done["message"]);
+            // A = 2 (direct) + 1 x 1 (under virtual V); C = 1 x 3/2; V itself is not required
+            Assert.Equal("T4A-A=3:30,60 T4A-C=1.5:15,30", Requirement(id));
+        }
+
+        [Fact]
+        public void J14_RecalcDeliveryFillsErpStockStopDateAndRisk()
+        {
+            Setup();
+            int id = SaveSchedule("T4A-P", (Day(0), 100), (Day(1), 10));
+            JToken started = null;
+            for (int i = 0; i < 5 && !(bool)(started = Api.Post("Deliver/RecalcDelivery", new { }))["success"]; i++)
+                Until("Deliver/GetDeliveryCalcProgress");
+            Assert.True((bool)started["success"], (string)started["message"]);
+            var done = Until("Deliver/GetDeliveryCalcProgress");
+            Assert.True((string)done["status"] == "success", (string)done["message"]);
+
+            var rows = TestData.Sql($@"SELECT ChildMaterialId, ZhenZeStock, JinJiangStock, ZiYangStock, MassInTransit, ReceivedQty, LineSideStock,
+ AvailableStock, Supplier, Purchaser, ExpectedStopDate, DeliveryRisk FROM Material_Delivery WHERE ScheduleId={id} ORDER BY ChildMaterialId")
+                .AsEnumerable().Select(r => string.Join(" ", r.ItemArray.Select(v => v is decimal d ? d.ToString("0.##") : v is DateTime t ? t.ToString("yyyy-MM-dd") : v.ToString())));
+            // C: 60 in stock + 80 in transit (100-60 requested, 60-20 ordered) + 13 received + 7 line side = 160;
+            // needs 150 today and 15 tomorrow. A has nothing and needs 300 today.
+            Assert.Equal(new[]
+            {
+                $"T4A-A 0 0 0 0 0 0 0   {Day(0)} 断线",
+                $"T4A-C 10 20 30 80 13 7 160 T4A供应商 T4A采购员 {Day(1)} 断线",
+            }, rows);
+        }
+
+        [Fact]
+        public void StopDateWalkAndRiskOutcomes()
+        {
+            Setup();
+            // 10 available, 4 needed a day, arrivals on day 2 (5 pieces) → 6, 7, 3, -1: stops on day 4
+            SaveSchedule("T4A-P", (Day(0), 1), (Day(5), 1));
+            string[] codes = { "T4A-R1", "T4A-R2", "T4A-R3", "T4A-R4" };
+            TestData.Sql(string.Concat(codes.Select(c => $"INSERT INTO Material_Delivery (ScheduleId,ChildMaterialId,AvailableStock) VALUES (-4100,'{c}',{(c == "T4A-R4" ? 100 : 10)});"
+                + string.Concat(Enumerable.Range(0, 4).Select(d => $"INSERT INTO Material_Requirement (ScheduleId,ChildMaterialId,PlanDate,DailyRequirement) VALUES (-4100,'{c}','{Day(d)}',4);")))));
+            int Delivery(string code) => Convert.ToInt32(TestData.Sql($"SELECT Id FROM Material_Delivery WHERE ChildMaterialId='{code}'").Rows[0][0]);
+            void Arrival(string code, int day, int qty) => Assert.True((bool)Api.Post("Deliver/SaveArrivalPlan",
+                new { DeliveryId = Delivery(code), ExpectedArrivalDate = Day(day), ArrivalQty = qty })["success"]);
+            Arrival("T4A-R1", 1, 5);  // arrives before the stop date: 安全
+            Arrival("T4A-R2", 2, 1);  // 10, 6, 3, -1: stops on day 4, arrival day 3... see below
+            Arrival("T4A-R3", 4, 0);  // arrives after the stop date (day 3: 6, 2, -2): 断线
+            Arrival("T4A-R4", 1, 0);  // never runs short: no stop date, 安全
+            var result = TestData.Sql("SELECT ChildMaterialId, ExpectedStopDate, DeliveryRisk FROM Material_Delivery WHERE ScheduleId=-4100 ORDER BY ChildMaterialId")
+                .AsEnumerable().Select(r => $"{r[0]} {(r[1] is DateTime t ? t.ToString("yyyy-MM-dd") : "-")} {r[2]}");
+            Assert.Equal(new[] { $"T4A-R1 {Day(3)} 安全", $"T4A-R2 {Day(3)} 预警", $"T4A-R3 {Day(2)} 断线", "T4A-R4 - 安全" }, result);
+        }
+
+        [Fact]
+        public void UsageMultipliesDownTheBomAndCyclesAreSkipped()
+        {
+            Setup();
+            int id = SaveSchedule("T4A-Q", (Day(1), 10));
+            Api.Post("Deliver/RecalcSchedule", new { ScheduleId = id });
+            Assert.Equal("success", (string)Until($"Deliver/GetRecalcProgress?scheduleId={id}")["status"]);
+            // Q → X x2 → (Q x3 → X again: skipped), Y x4
+            Assert.Equal("T4A-Q=6:60 T4A-X=2:20 T4A-Y=8:80", Requirement(id));
+        }
+
+        [Fact]
+        public void ScheduleImportReadsHeaderDateFormats()
+        {
+            Setup();
+            string[] header = { "产品编码", "BOM版本", "1月5日", "1月6号", "01-07", "1/8", "1.9", "2020-01-10", "2020/01/11(周六)", "备注" };
+            Assert.Equal(1, (int)Import("s.xls", ExcelXml(header, new[] { "T4A-P", "T4A-BOM-P", "1", "2", "3", "4", "5", "6", "7", "8" }))["successCount"]);
+            Assert.Equal($"2020-01-10=6,2020-01-11=7,{Year}-01-05=1,{Year}-01-06=2,{Year}-01-07=3,{Year}-01-08=4,{Year}-01-09=5", ImportedDaily("2020-01-10"));
+        }
+
+        [Fact]
+        public void ScheduleImportAddsContinuationRowsToThePreviousSchedule()
+        {
+            Setup();
+            string[] header = { "产品编码", "BOM版本", "2020-02-01", "2020-02-02" };
+            Import("s.xls", ExcelXml(header, new[] { "T4A-P", "T4A-BOM-P", "5", "-" }, new[] { "", "", "3", "2" }, new[] { "", "T4A-BOM-P", "1", "1" }));
+            Assert.Equal("2020-02-01=9,2020-02-02=3", ImportedDaily("2020-02-01"));
+        }
+    }
+}
