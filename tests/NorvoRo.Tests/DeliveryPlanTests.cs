@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -16,7 +17,7 @@ namespace NorvoRo.Tests
         static string Day(int n) => DateTime.Today.AddDays(n).ToString("yyyy-MM-dd");
         static readonly int Year = DateTime.Today.Year;
 
-        // ERP: P's BOM = A x2 + virtual V (own BOM: C x3/2, A x1); Q's BOM = X x2, X's BOM = Q x3 (cycle) + Y x4.
+        // ERP: P's BOM = A x2 + virtual V (own BOM: C x3/2, A x1), P's older BOM P0 = C x1; Q's BOM = X x2, X's BOM = Q x3 (cycle) + Y x4.
         // Stock of C: 10/20/30 in the three warehouses (+1000 elsewhere), receipt 20 - in-stock 5 - return 2,
         // requisition 100, order 60 (supplier/buyer), line side 7.
         static void Setup()
@@ -45,11 +46,12 @@ INSERT INTO T_BD_MATERIAL (FINTERID,FNUMBER,FNAME,FSPECIFICATION,FERPCLSID,FCATE
 INSERT INTO T_BD_MATERIAL_CATEGORY (FINTERID,FNAME) VALUES (4100090,N'T4A成品'),(4100091,N'T4A原料');
 INSERT INTO T_BD_BOM (FINTERID,FBILLNO,FMATERIALID,FCOMPANYID,FSTATUS,FCHECKDATE,FDELETED) VALUES
  (4100011,'T4A-BOM-P',4100001,986610,40,'2026-01-01',0),(4100012,'T4A-BOM-V',4100003,986610,40,'2026-01-01',0),
- (4100013,'T4A-BOM-Q',4100005,986610,40,'2026-01-01',0),(4100014,'T4A-BOM-X',4100006,986610,40,'2026-01-01',0);
+ (4100013,'T4A-BOM-Q',4100005,986610,40,'2026-01-01',0),(4100014,'T4A-BOM-X',4100006,986610,40,'2026-01-01',0),
+ (4100015,'T4A-BOM-P0',4100001,986610,40,'2025-01-01',0);
 INSERT INTO T_BD_BOMENTRY (FINTERID,FMATERIALID,FNUMERATOR,FDENOMINATOR,FISFEED,FBOMID,FDELETED) VALUES
  (4100011,4100002,2,1,0,NULL,0),(4100011,4100003,1,1,0,4100012,0),(4100012,4100004,3,2,0,NULL,0),
  (4100012,4100002,1,1,0,NULL,0),(4100013,4100006,2,1,0,4100014,0),(4100014,4100005,3,1,0,4100013,0),
- (4100014,4100007,4,1,0,NULL,0);
+ (4100014,4100007,4,1,0,NULL,0),(4100015,4100004,1,1,0,NULL,0);
 INSERT INTO T_BD_STOCK (FINTERID,FNUMBER) VALUES (4100021,'CK059'),(4100022,'CK005'),(4100023,'CK032'),(4100024,'CK999');
 INSERT INTO T_STK_INVENTORY (FMATERIALID,FSTOCKID,FQTY) VALUES (4100004,4100021,10),(4100004,4100022,20),(4100004,4100023,30),(4100004,4100024,1000);
 INSERT INTO T_BAS_BILLTYPE (FINTERID,FNUMBER) VALUES (4100031,'CGSQD01_SYS'),(4100032,'CGDD01_SYS');
@@ -138,6 +140,9 @@ INSERT INTO Production_Delivery (MaterialCode,LineSideStock) VALUES ('T4A-C',7);
             var detail = Api.Get("Deliver/GetBomDetail?productCode=T4A-P&bomVersion=T4A-BOM-P")["data"];
             Assert.Equal(new[] { "1 T4A-P>T4A-A 2 物料A", "2 T4A-V>T4A-A 1 物料A", "2 T4A-V>T4A-C 1.5 物料C" },
                 detail.Select(d => $"{d["Level"]} {d["ParentMaterialId"]}>{d["ChildMaterialId"]} {d["UsageQty"]} {d["MaterialName"]}"));
+
+            Assert.Equal(1, (int)Api.Post("Deliver/ExpandBom", new { ProductCode = "T4A-P", BOMVersion = "T4A-BOM-P0" })["count"]);
+            Assert.Equal("T4A-C", (string)Api.Get("Deliver/GetBomDetail?productCode=T4A-P&bomVersion=T4A-BOM-P0")["data"].Single()["ChildMaterialId"]);
 
             var registered = Api.Post("Deliver/AutoRegisterProduct", new { ProductCode = "T4A-Q" });
             Assert.True((bool)registered["Success"], (string)registered["Message"]);
@@ -281,12 +286,12 @@ INSERT INTO Material_Delivery (ScheduleId,ChildMaterialId) VALUES ({id},'T4A-A')
             void Arrival(string code, int day, int qty) => Assert.True((bool)Api.Post("Deliver/SaveArrivalPlan",
                 new { DeliveryId = Delivery(code), ExpectedArrivalDate = Day(day), ArrivalQty = qty })["success"]);
             Arrival("T4A-R1", 1, 5);  // arrives before the stop date: 安全
-            Arrival("T4A-R2", 2, 1);  // 10, 6, 3, -1: stops on day 4, arrival day 3... see below
-            Arrival("T4A-R3", 4, 0);  // arrives after the stop date (day 3: 6, 2, -2): 断线
-            Arrival("T4A-R4", 1, 0);  // never runs short: no stop date, 安全
+            Arrival("T4A-R2", 2, 1);  // 6, 2, -1: stops on the arrival day: 预警
+            Arrival("T4A-R3", 3, 1);  // 6, 2, -2: arrives after the stop date: 断线
+            // T4A-R4 never runs short: no stop date, 安全
             var result = TestData.Sql("SELECT ChildMaterialId, ExpectedStopDate, DeliveryRisk FROM Material_Delivery WHERE ScheduleId=-4100 ORDER BY ChildMaterialId")
                 .AsEnumerable().Select(r => $"{r[0]} {(r[1] is DateTime t ? t.ToString("yyyy-MM-dd") : "-")} {r[2]}");
-            Assert.Equal(new[] { $"T4A-R1 {Day(3)} 安全", $"T4A-R2 {Day(3)} 预警", $"T4A-R3 {Day(2)} 断线", "T4A-R4 - 安全" }, result);
+            Assert.Equal(new[] { $"T4A-R1 {Day(3)} 安全", $"T4A-R2 {Day(2)} 预警", $"T4A-R3 {Day(2)} 断线", "T4A-R4 - 安全" }, result);
         }
 
         [Fact]
