@@ -277,15 +277,15 @@ INSERT INTO Material_Delivery (ScheduleId,ChildMaterialId) VALUES ({id},'T4A-A')
         public void StopDateWalkAndRiskOutcomes()
         {
             Setup();
-            // 10 available, 4 needed a day, arrivals on day 2 (5 pieces) → 6, 7, 3, -1: stops on day 4
-            SaveSchedule("T4A-P", (Day(0), 1), (Day(5), 1));
+            SaveSchedule("T4A-P", (Day(0), 1), (Day(5), 1)); // the walk runs to the last schedule end
+            // each material: 10 available (R4: 100), 4 needed a day on days 1-4
             string[] codes = { "T4A-R1", "T4A-R2", "T4A-R3", "T4A-R4" };
             TestData.Sql(string.Concat(codes.Select(c => $"INSERT INTO Material_Delivery (ScheduleId,ChildMaterialId,AvailableStock) VALUES (-4100,'{c}',{(c == "T4A-R4" ? 100 : 10)});"
                 + string.Concat(Enumerable.Range(0, 4).Select(d => $"INSERT INTO Material_Requirement (ScheduleId,ChildMaterialId,PlanDate,DailyRequirement) VALUES (-4100,'{c}','{Day(d)}',4);")))));
             int Delivery(string code) => Convert.ToInt32(TestData.Sql($"SELECT Id FROM Material_Delivery WHERE ChildMaterialId='{code}'").Rows[0][0]);
             void Arrival(string code, int day, int qty) => Assert.True((bool)Api.Post("Deliver/SaveArrivalPlan",
                 new { DeliveryId = Delivery(code), ExpectedArrivalDate = Day(day), ArrivalQty = qty })["success"]);
-            Arrival("T4A-R1", 1, 5);  // arrives before the stop date: 安全
+            Arrival("T4A-R1", 1, 5);  // CalcStopDateGlobal's example: 6, 7, 3, -1: stops on day 4, after the arrival: 安全
             Arrival("T4A-R2", 2, 1);  // 6, 2, -1: stops on the arrival day: 预警
             Arrival("T4A-R3", 3, 1);  // 6, 2, -2: arrives after the stop date: 断线
             // T4A-R4 never runs short: no stop date, 安全
