@@ -274,7 +274,8 @@ namespace NorvoRo.Tests
             var level3 = Api.Get($"Procurement/GetAuditReceiveLevel3?yfxmId={b}");
             Assert.True((bool)level3["success"], level3.ToString());
             Assert.Equal("1:高:7 2:超高:", Levels(level3["data"]));
-            Assert.Equal(("2026-03-01", "2026-03-08"), ((string)level3["data"][0]["baseDate"], (string)level3["data"][0]["firstReceiveDate"]));
+            var received = Row(level3["data"], "xh", "1");
+            Assert.Equal(("2026-03-01", "2026-03-08"), ((string)received["baseDate"], (string)received["firstReceiveDate"]));
 
             var project = Row(Api.Get("Procurement/GetAuditReceiveLevel2?yt=2")["data"], "yfxmId", b.ToString());
             Assert.Equal(("T6-P" + b, 2, 1, 1), ((string)project["yfxmName"], (int)project["total"], (int)project["T6-Buyer"], (int)project["未分配"]));
