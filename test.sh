@@ -8,5 +8,5 @@ export CRM_DATA=${CRM_DATA:-$(pwd)/run/crm.json}
 set +e
 dotnet test tests/NorvoRo.Tests -nologo -v q --logger "console;verbosity=normal" | tee run/test.log
 rc=${PIPESTATUS[0]}
-sed -n 's/.*Failed: *\([0-9]*\), Passed: *\([0-9]*\).*/tests: \2 passed, \1 failed/p' run/test.log | tail -1
+echo "tests: $(grep -c '^  Passed ' run/test.log) passed, $(grep -c '^  Failed ' run/test.log) failed"
 exit $rc
