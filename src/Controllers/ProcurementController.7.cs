@@ -35,9 +35,9 @@ namespace NorvoRo.Controllers
                 // int.TryParse writes 0 into the variable when the setting is missing or
                 // unparsable, which replaces the default just assigned. That is why the checks
                 // below reset the values afterwards. A high limit of 0 or below goes back to 5. A
-                // low limit is reset only when it is negative, so a missing low setting ends as 0.
+                // missing or negative low limit goes back to 2; a low limit of 0 is kept.
                 int.TryParse(ConfigurationManager.AppSettings["AuditLeadtimeHigh"], out highThreshold);
-                int.TryParse(ConfigurationManager.AppSettings["AuditLeadtimeLow"], out lowThreshold);
+                if (!int.TryParse(ConfigurationManager.AppSettings["AuditLeadtimeLow"], out lowThreshold)) lowThreshold = 2;
                 if (highThreshold <= 0) highThreshold = 5;
                 if (lowThreshold < 0) lowThreshold = 2;
 
@@ -193,7 +193,7 @@ WHERE YEAR(S.sqrq) = YEAR(CURDATE())
                 var highThreshold = 5;
                 var lowThreshold = 2;
                 int.TryParse(ConfigurationManager.AppSettings["AuditLeadtimeHigh"], out highThreshold);
-                int.TryParse(ConfigurationManager.AppSettings["AuditLeadtimeLow"], out lowThreshold);
+                if (!int.TryParse(ConfigurationManager.AppSettings["AuditLeadtimeLow"], out lowThreshold)) lowThreshold = 2;
                 if (highThreshold <= 0) highThreshold = 5;
                 if (lowThreshold < 0) lowThreshold = 2;
 
@@ -393,7 +393,7 @@ WHERE YEAR(S.sqrq) = YEAR(CURDATE())
                 var highThreshold = 5;
                 var lowThreshold = 2;
                 int.TryParse(ConfigurationManager.AppSettings["AuditLeadtimeHigh"], out highThreshold);
-                int.TryParse(ConfigurationManager.AppSettings["AuditLeadtimeLow"], out lowThreshold);
+                if (!int.TryParse(ConfigurationManager.AppSettings["AuditLeadtimeLow"], out lowThreshold)) lowThreshold = 2;
                 if (highThreshold <= 0) highThreshold = 5;
                 if (lowThreshold < 0) lowThreshold = 2;
 
@@ -580,7 +580,7 @@ ORDER BY S.sqrq DESC, S.djbh DESC";
                 var highThreshold = 4;
                 var lowThreshold = 2;
                 int.TryParse(ConfigurationManager.AppSettings["AuditReceiveHigh"], out highThreshold);
-                int.TryParse(ConfigurationManager.AppSettings["AuditReceiveLow"], out lowThreshold);
+                if (!int.TryParse(ConfigurationManager.AppSettings["AuditReceiveLow"], out lowThreshold)) lowThreshold = 2;
                 if (highThreshold <= 0) highThreshold = 4;
                 if (lowThreshold < 0) lowThreshold = 2;
 

@@ -29,12 +29,12 @@ namespace NorvoRo.Controllers
             {
                 NorvoRo.Common.WmsCommonFunction.UpUserCount("20260904005", "研发订单到料考核时效二级看板");
                 // When a setting is missing or unparsable, TryParse writes 0 over these defaults.
-                // The checks below restore only the high threshold (0 or less becomes 4). A low
-                // threshold of 0 is kept; only a negative value goes back to 2.
+                // The checks below restore the high threshold (0 or less becomes 4). A low
+                // threshold of 0 is kept; a missing or negative value goes back to 2.
                 int highThreshold = 4;
                 int lowThreshold = 2;
                 int.TryParse(ConfigurationManager.AppSettings["AuditReceiveHigh"], out highThreshold);
-                int.TryParse(ConfigurationManager.AppSettings["AuditReceiveLow"], out lowThreshold);
+                if (!int.TryParse(ConfigurationManager.AppSettings["AuditReceiveLow"], out lowThreshold)) lowThreshold = 2;
                 if (highThreshold <= 0) highThreshold = 4;
                 if (lowThreshold < 0) lowThreshold = 2;
 
@@ -189,7 +189,7 @@ WHERE YEAR(S.sqrq) = YEAR(CURDATE())
                 int highThreshold = 4;
                 int lowThreshold = 2;
                 int.TryParse(ConfigurationManager.AppSettings["AuditReceiveHigh"], out highThreshold);
-                int.TryParse(ConfigurationManager.AppSettings["AuditReceiveLow"], out lowThreshold);
+                if (!int.TryParse(ConfigurationManager.AppSettings["AuditReceiveLow"], out lowThreshold)) lowThreshold = 2;
                 if (highThreshold <= 0) highThreshold = 4;
                 if (lowThreshold < 0) lowThreshold = 2;
 

@@ -322,5 +322,41 @@ namespace NorvoRo.Tests
             Assert.Equal("1:yfjhjfrq:2026-03-06:低:1", Rated("promise"));          // line 2 has no promised date: not rated
             Assert.Equal("1:dhrq:2026-03-04:中:3 2:dhrq:2026-03-01:超高:", Rated("std")); // dhrq + standard L/T wlbz days
         }
+    
+
+        /// <summary>Settings that are missing or unreadable fall back to the code's defaults; a low limit of 0 is kept.
+        /// Rewrites src/Web.config for the duration (the program reloads it) and puts it back.</summary>
+        [Fact]
+        public void ThresholdSettingsFallBackToDefaults()
+        {
+            string path = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../src/Web.config"));
+            string original = File.ReadAllText(path);
+            JToken WaitFor(string action, int low)
+            {
+                for (int i = 0; i < 120; i++)
+                {
+                    try { var r = Api.Get("Procurement/" + action); if ((int)r["lowThreshold"] == low) return r; } catch (Exception) { }
+                    System.Threading.Thread.Sleep(500);
+                }
+                throw new TimeoutException("settings were not reloaded");
+            }
+            try
+            {
+                File.WriteAllText(path, original
+                    .Replace("key=\"AuditLeadtimeHigh\" value=\"5\"", "key=\"AuditLeadtimeHigh\" value=\"x\"")
+                    .Replace("<add key=\"AuditLeadtimeLow\" value=\"2\" />", "")
+                    .Replace("key=\"AuditReceiveHigh\" value=\"4\"", "key=\"AuditReceiveHigh\" value=\"0\"")
+                    .Replace("key=\"AuditReceiveLow\" value=\"2\"", "key=\"AuditReceiveLow\" value=\"0\""));
+                var receive = WaitFor("GetAuditReceiveLevel1", 0);
+                Assert.Equal(4, (int)receive["highThreshold"]);
+                var leadtime = Api.Get("Procurement/GetAuditLeadtimeLevel1");
+                Assert.Equal((5, 2), ((int)leadtime["highThreshold"], (int)leadtime["lowThreshold"]));
+            }
+            finally
+            {
+                File.WriteAllText(path, original);
+                WaitFor("GetAuditReceiveLevel1", 2);
+            }
+        }
     }
 }
