@@ -350,8 +350,6 @@ namespace NorvoRo.Controllers
                 // 递归展开并插入
                 var rows = new List<Dictionary<string, object>>();
                 int expanded = 0;
-                // Mend: the BOM found above for the requested version is passed on; without it
-                // RecursiveExpand looked up the newest BOM and stored its children under this version.
                 RecursiveExpand(productCode, bomVersion, productCode, "", 1, 1m, rows, new List<string>(), baseCompanyId, ref expanded, p,
                     bomDt.Rows[0]["FINTERID"].ToStringEx());
                 int added = InsertBomDetail(productCode, bomVersion, rows);

@@ -44,8 +44,6 @@ namespace NorvoRo.Controllers
                 // The date filter decides the sign of the day difference. For "inProgress"
                 // DATEDIFF is ≥ 0, so r1 covers 0 to 3 days. For any other type it is negative, so
                 // every overdue line falls in r1 and r2 to r4 stay 0.
-                // The grouped query is wrapped so that ORDER BY can add up the aliases r1..r4:
-                // MySQL/MariaDB refuse an alias of an aggregate inside an expression (error 1247).
                 string sqlSelect = $@"
                     SELECT * FROM (SELECT S1.gys,
                            SUM(CASE WHEN DATEDIFF(S1.yfjhjfrq, CURDATE()) <= 3 THEN 1 ELSE 0 END) AS r1,
