@@ -1,5 +1,5 @@
 -- NorvoRo's own tables, table type and stored procedures in the SQL Server database that DBHelpe
--- connects to. Columns are the ones the controllers read and write (see notes/schema-notes.md).
+-- connects to. Columns are the ones the controllers read and write.
 -- The ERP/WMS/login tables the program only reads are in stubs/SqlServerStandIn/host-tables.sql.
 
 -- BOM register: one row per product code + BOM version (DeliverController.cs, .7.cs, .8.cs)

@@ -1,6 +1,6 @@
 -- These are the host systems' tables, stand-in for the production ERP/WMS database (Kingdee ERP T_BD_*/T_PUR_*/T_STK_*/P_PUR_*/T_BAS_*/T_PRD_MO*, WMS scan tables ODK_ScanCodeIntercept*, login tables SYS_*).
 -- NorvoRo only reads them (and deletes production orders from T_PRD_MO*, changes SYS_LOGINUSER.GX_PASSWORD).
--- Only the columns the program uses are here; see notes/schema-notes.md for who uses what.
+-- Only the columns the program uses are here.
 
 -- ===== Login system (AuthController) =====
 CREATE TABLE SYS_LOGINUSER (
