@@ -3,8 +3,6 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 ./start.sh
-export K3CLOUD_DATA=${K3CLOUD_DATA:-$(pwd)/run/k3cloud.json}
-export CRM_DATA=${CRM_DATA:-$(pwd)/run/crm.json}
 set +e
 dotnet test tests/NorvoRo.Tests -nologo -v q --logger "console;verbosity=normal" | tee run/test.log
 rc=${PIPESTATUS[0]}

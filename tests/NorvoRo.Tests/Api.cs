@@ -29,6 +29,15 @@ namespace NorvoRo.Tests
             return JToken.Parse(response.Content.ReadAsStringAsync().Result);
         }
 
+        /// <summary>An Excel 2003 XML workbook with the given rows, all cells text.</summary>
+        public static byte[] ExcelXml(params string[][] rows) => Encoding.UTF8.GetBytes(
+            "<?xml version=\"1.0\"?><Workbook xmlns=\"urn:schemas-microsoft-com:office:spreadsheet\" xmlns:ss=\"urn:schemas-microsoft-com:office:spreadsheet\"><Worksheet ss:Name=\"S\"><Table>"
+            + string.Concat(rows.Select(r => "<Row>" + string.Concat(r.Select(c => $"<Cell><Data ss:Type=\"String\">{c}</Data></Cell>")) + "</Row>"))
+            + "</Table></Worksheet></Workbook>");
+
+        /// <summary>The one element of a JSON list whose key has the given value.</summary>
+        public static JToken Row(JToken list, string key, string value) => list.Single(x => (string)x[key] == value);
+
         /// <summary>Rows of the first sheet of an Excel 2003 XML workbook, as cell texts.</summary>
         public static string[][] ExcelXmlRows(byte[] bytes)
         {

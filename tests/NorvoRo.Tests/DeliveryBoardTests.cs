@@ -55,10 +55,7 @@ namespace NorvoRo.Tests
         }
 
         /// <summary>An Excel 2003 XML workbook with the given rows, as Base64.</summary>
-        static string Workbook(params string[][] rows) => Convert.ToBase64String(Encoding.UTF8.GetBytes(
-            "<?xml version=\"1.0\"?><Workbook xmlns=\"urn:schemas-microsoft-com:office:spreadsheet\" xmlns:ss=\"urn:schemas-microsoft-com:office:spreadsheet\">" +
-            "<Worksheet ss:Name=\"S\"><Table>" + string.Concat(rows.Select(r => "<Row>" + string.Concat(r.Select(c =>
-                $"<Cell><Data ss:Type=\"String\">{c}</Data></Cell>")) + "</Row>")) + "</Table></Worksheet></Workbook>"));
+        static string Workbook(params string[][] rows) => Convert.ToBase64String(Api.ExcelXml(rows));
 
         static string[][] Download(string path) => Api.ExcelXmlRows(Api.Http.GetByteArrayAsync(path).Result);
 

@@ -96,11 +96,6 @@ INSERT INTO Production_Delivery (MaterialCode,LineSideStock) VALUES ('T4A-C',7);
         static JToken Import(string fileName, byte[] bytes) =>
             Api.Post("Deliver/ImportScheduleExcel", new { FileName = fileName, FileContent = Convert.ToBase64String(bytes) });
 
-        static byte[] ExcelXml(params string[][] rows) => Encoding.UTF8.GetBytes(
-            "<?xml version=\"1.0\"?><Workbook xmlns=\"urn:schemas-microsoft-com:office:spreadsheet\" xmlns:ss=\"urn:schemas-microsoft-com:office:spreadsheet\"><Worksheet ss:Name=\"S\"><Table>"
-            + string.Concat(rows.Select(r => "<Row>" + string.Concat(r.Select(c => $"<Cell><Data ss:Type=\"String\">{c}</Data></Cell>")) + "</Row>"))
-            + "</Table></Worksheet></Workbook>");
-
         /// <summary>A minimal .xlsx: texts in the shared strings, numbers as values.</summary>
         static byte[] Xlsx(params string[][] rows)
         {
@@ -219,7 +214,7 @@ INSERT INTO Material_Delivery (ScheduleId,ChildMaterialId) VALUES ({id},'T4A-A')
         {
             Setup();
             string[] header = { "产品编码", "BOM版本", "产品类型", Day(1), Day(2) };
-            var xml = Import("s.xls", ExcelXml(header, new[] { "T4A-P", "T4A-BOM-P", "XML", "3", "4" }));
+            var xml = Import("s.xls", Api.ExcelXml(header, new[] { "T4A-P", "T4A-BOM-P", "XML", "3", "4" }));
             Assert.Equal(1, (int)xml["successCount"]);
             Assert.Equal($"{Day(1)}=3,{Day(2)}=4", ImportedDaily(Day(1)));
 
@@ -231,7 +226,7 @@ INSERT INTO Material_Delivery (ScheduleId,ChildMaterialId) VALUES ({id},'T4A-A')
             Assert.Equal(1, (int)Import("s.xls", xls)["successCount"]);
             Assert.Equal("2026-01-05=9,2026-01-06=4", ImportedDaily("2026-01-05"));
 
-            var noDates = Import("s.xls", ExcelXml(new[] { "产品编码", "BOM版本", "备注" }, new[] { "T4A-P", "T4A-BOM-P", "x" }));
+            var noDates = Import("s.xls", Api.ExcelXml(new[] { "产品编码", "BOM版本", "备注" }, new[] { "T4A-P", "T4A-BOM-P", "x" }));
             Assert.False((bool)noDates["success"]);
             Assert.StartsWith("未找到日期产量列", (string)noDates["message"]);
             Setup(); // no future schedules left behind for others' delivery recalcs
@@ -310,7 +305,7 @@ INSERT INTO Material_Delivery (ScheduleId,ChildMaterialId) VALUES ({id},'T4A-A')
         {
             Setup();
             string[] header = { "产品编码", "BOM版本", "1月5日", "1月6号", "01-07", "1/8", "1.9", "2020-01-10", "2020/01/11(周六)", "备注" };
-            Assert.Equal(1, (int)Import("s.xls", ExcelXml(header, new[] { "T4A-P", "T4A-BOM-P", "1", "2", "3", "4", "5", "6", "7", "8" }))["successCount"]);
+            Assert.Equal(1, (int)Import("s.xls", Api.ExcelXml(header, new[] { "T4A-P", "T4A-BOM-P", "1", "2", "3", "4", "5", "6", "7", "8" }))["successCount"]);
             Assert.Equal($"2020-01-10=6,2020-01-11=7,{Year}-01-05=1,{Year}-01-06=2,{Year}-01-07=3,{Year}-01-08=4,{Year}-01-09=5", ImportedDaily("2020-01-10"));
         }
 
@@ -319,7 +314,7 @@ INSERT INTO Material_Delivery (ScheduleId,ChildMaterialId) VALUES ({id},'T4A-A')
         {
             Setup();
             string[] header = { "产品编码", "BOM版本", "2020-02-01", "2020-02-02" };
-            Import("s.xls", ExcelXml(header, new[] { "T4A-P", "T4A-BOM-P", "5", "-" }, new[] { "", "", "3", "2" }, new[] { "", "T4A-BOM-P", "1", "1" }));
+            Import("s.xls", Api.ExcelXml(header, new[] { "T4A-P", "T4A-BOM-P", "5", "-" }, new[] { "", "", "3", "2" }, new[] { "", "T4A-BOM-P", "1", "1" }));
             Assert.Equal("2020-02-01=9,2020-02-02=3", ImportedDaily("2020-02-01"));
         }
     }

@@ -68,7 +68,6 @@ namespace NorvoRo.Tests
             ["FDetailEntity_Link_FBaseUnitQty"] = qty
         };
 
-        static JToken Row(JToken list, string key, string value) => list.Single(x => (string)x[key] == value);
 
         static string Levels(JToken list, string key = "xh") =>
             string.Join(" ", list.OrderBy(x => (string)x[key]).Select(x => $"{x[key]}:{x["riskLevel"]}:{x["days"]}"));
@@ -143,10 +142,10 @@ namespace NorvoRo.Tests
             Assert.Equal(new[] { "T6-PO" + b }, trace["poBillNos"].Values<string>());
             Assert.Equal(new[] { $"T6-RNA{b}:2026-03-12", $"T6-RNB{b}:2026-03-14" }, trace["rnHeaders"].Select(h => $"{h["rnBillNo"]}:{h["rnDate"]}"));
             Assert.Equal(2, trace["poDetails"].Count());
-            var done = Row(trace["summaryList"], "xh", "1");
+            var done = Api.Row(trace["summaryList"], "xh", "1");
             Assert.Equal(("已完成", 10m, 0m, "2026-03-14", 1, -4), ((string)done["status"], (decimal)done["yssl"], (decimal)done["syst"],
                 (string)done["latestReceiveDate"], (int)done["projectDelay"], (int)done["stdDelay"]));
-            var open = Row(trace["summaryList"], "xh", "2");
+            var open = Api.Row(trace["summaryList"], "xh", "2");
             Assert.Equal(("未收货", 0m, 5m, ""), ((string)open["status"], (decimal)open["yssl"], (decimal)open["syst"], (string)open["latestReceiveDate"]));
         }
 
@@ -247,11 +246,11 @@ namespace NorvoRo.Tests
             var list = level3["list"];
             Assert.Equal($"T6-L1:高:7 T6-L2:中:3 T6-L3:低:0 T6-L4:超高:{(DateTime.Now - new DateTime(2026, 3, 1, 10, 0, 0)).Days} T6-L5:低:0",
                 Levels(list, "djbh"));
-            Assert.Equal("2026-03-09", (string)Row(list, "djbh", "T6-L1")["firstPoDate"]);
+            Assert.Equal("2026-03-09", (string)Api.Row(list, "djbh", "T6-L1")["firstPoDate"]);
             Assert.Equal(new[] { "T6-L1" }, Api.Get($"Procurement/GetAuditLeadtimeLevel3?yfxmId={b}&riskLevel=高&buyer=T6-Buyer")["list"]
                 .Select(x => (string)x["djbh"]));
 
-            var project = Row(Api.Get("Procurement/GetAuditLeadtimeLevel2?yt=2")["list"], "yfxmId", b.ToString());
+            var project = Api.Row(Api.Get("Procurement/GetAuditLeadtimeLevel2?yt=2")["list"], "yfxmId", b.ToString());
             Assert.Equal(("T6-P" + b, 5, 2, 3), ((string)project["yfxmName"], (int)project["total"], (int)project["T6-Buyer"], (int)project["未分配"]));
 
             var after = Api.Get("Procurement/GetAuditLeadtimeLevel1");
@@ -274,10 +273,10 @@ namespace NorvoRo.Tests
             var level3 = Api.Get($"Procurement/GetAuditReceiveLevel3?yfxmId={b}");
             Assert.True((bool)level3["success"], level3.ToString());
             Assert.Equal("1:高:7 2:超高:", Levels(level3["data"]));
-            var received = Row(level3["data"], "xh", "1");
+            var received = Api.Row(level3["data"], "xh", "1");
             Assert.Equal(("2026-03-01", "2026-03-08"), ((string)received["baseDate"], (string)received["firstReceiveDate"]));
 
-            var project = Row(Api.Get("Procurement/GetAuditReceiveLevel2?yt=2")["data"], "yfxmId", b.ToString());
+            var project = Api.Row(Api.Get("Procurement/GetAuditReceiveLevel2?yt=2")["data"], "yfxmId", b.ToString());
             Assert.Equal(("T6-P" + b, 2, 1, 1), ((string)project["yfxmName"], (int)project["total"], (int)project["T6-Buyer"], (int)project["未分配"]));
 
             var after = Api.Get("Procurement/GetAuditReceiveLevel1");
@@ -302,7 +301,7 @@ namespace NorvoRo.Tests
             DbReceipt(b + 6, "2026-03-02", b + 1, 5, status: 10); // not audited: line 5 counts as not received
             var data = Api.Get($"Procurement/GetAuditReceiveLevel3?yfxmId={b}&checkType=project")["data"];
             Assert.Equal("1:高:5 2:中:4 3:中:3 4:低:2 5:超高: 6:超高:", Levels(data));
-            Assert.Equal("", (string)Row(data, "xh", "6")["firstReceiveDate"]);
+            Assert.Equal("", (string)Api.Row(data, "xh", "6")["firstReceiveDate"]);
         }
 
         [Fact]

@@ -45,7 +45,6 @@ namespace NorvoRo.Tests
 
         static void Ok(JToken r) => Assert.True((bool)r["success"], r.ToString());
 
-        static JToken Row(JToken data, string key, string value) => data.Single(x => (string)x[key] == value);
 
         [Fact]
         public void RequestListFiltersPagesAndCountsUse()
@@ -62,10 +61,10 @@ namespace NorvoRo.Tests
             var r = Api.Get($"Procurement/GetRequestList?lcbh=YFCGSQ{b / 100}&page=1&pageSize=5");
             Ok(r);
             Assert.Equal(2, (int)r["totalCount"]); // request b+3 is of another year
-            var first = Row(r["data"], "lcbh", $"YFCGSQ{b + 1}");
+            var first = Api.Row(r["data"], "lcbh", $"YFCGSQ{b + 1}");
             Assert.Equal(($"N{b + 1}", $"U{b}", $"P{b}", "5", "2026-01-02 09:30:00"),
                 ((string)first["REQUESTNAME"], (string)first["sqrxm"], (string)first["yfxmmc"], (string)first["djzk"], (string)first["pmAuditTime"]));
-            Assert.Equal("", (string)Row(r["data"], "lcbh", $"YFCGSQ{b + 2}")["pmAuditTime"]);
+            Assert.Equal("", (string)Api.Row(r["data"], "lcbh", $"YFCGSQ{b + 2}")["pmAuditTime"]);
             Assert.Equal(used + 1, UsageCount("20260724001"));
 
             var page2 = Api.Get($"Procurement/GetRequestList?lcbh=YFCGSQ{b / 100}&page=2&pageSize=1");
@@ -93,7 +92,7 @@ namespace NorvoRo.Tests
             Assert.Equal(3, (int)r["totalCount"]);
             Assert.Equal(new[] { $"YFCGSQ{b + 2}/1", $"YFCGSQ{b + 1}/2", $"YFCGSQ{b + 1}/10" },
                 r["data"].Select(x => $"{x["lcbh"]}/{x["xh"]}"));
-            var line = Row(r["data"], "xh", "10");
+            var line = Api.Row(r["data"], "xh", "10");
             Assert.Equal(($"M{b + 1}", "", "2026-03-04"), ((string)line["wlbmCode"], (string)line["yfjhjfrq"], (string)line["cnjhjfrq"]));
             Assert.Equal(used + 1, UsageCount("20260724002"));
 
@@ -185,12 +184,12 @@ namespace NorvoRo.Tests
 
             var top = Api.Get("Procurement/GetProcurementDashboard");
             Ok(top);
-            Assert.Equal(3, (int)Row(top["data"], "month", Month)["X71"]);
-            Assert.Equal(3, (int)Row(top["data"], "month", "合计")["X71"]);
+            Assert.Equal(3, (int)Api.Row(top["data"], "month", Month)["X71"]);
+            Assert.Equal(3, (int)Api.Row(top["data"], "month", "合计")["X71"]);
 
             var level2 = Api.Get($"Procurement/GetProcurementDashboardDetail?month={Month}&ywzt=X71");
             Ok(level2);
-            var project = Row(level2["data"], "yfxmmc", $"P{b}");
+            var project = Api.Row(level2["data"], "yfxmmc", $"P{b}");
             Assert.Equal((3, 1, 1, 1), ((int)project["total"], (int)project["hasPrice"], (int)project["noPrice"], (int)project["_cg_B1"]));
 
             var level3 = Api.Get($"Procurement/GetProcurementDashboardDetailItems?month={Month}&yfxm=P{b}")["data"];
@@ -222,7 +221,7 @@ namespace NorvoRo.Tests
 
             var top = Api.Get("Procurement/GetDeliveryDashboard");
             Ok(top);
-            Assert.Equal(new[] { 4, 3, 2, 1, 2, 1, 1 }, R(Row(top["data"], "yfxmmc", $"P{b}"),
+            Assert.Equal(new[] { 4, 3, 2, 1, 2, 1, 1 }, R(Api.Row(top["data"], "yfxmmc", $"P{b}"),
                 "total", "noOrder", "noTarget", "noPlan", "inProgress", "overdue", "cancelled"));
 
             var l21 = Api.Get($"Procurement/GetDeliveryLevel21?yfxm=P{b}&type=noTarget")["data"];
@@ -232,12 +231,12 @@ namespace NorvoRo.Tests
 
             var l22 = Api.Get($"Procurement/GetDeliveryLevel22?yfxm=P{b}&type=inProgress");
             Ok(l22);
-            Assert.Equal(new[] { 1, 1, 0, 0 }, R(Row(l22["data"], "gys", "G1"), "r1", "r2", "r3", "r4"));
-            Assert.Equal(new[] { 1, 0, 0, 0 }, R(Row(Api.Get($"Procurement/GetDeliveryLevel22?yfxm=P{b}&type=overdue")["data"], "gys", "G2"), "r1", "r2", "r3", "r4"));
+            Assert.Equal(new[] { 1, 1, 0, 0 }, R(Api.Row(l22["data"], "gys", "G1"), "r1", "r2", "r3", "r4"));
+            Assert.Equal(new[] { 1, 0, 0, 0 }, R(Api.Row(Api.Get($"Procurement/GetDeliveryLevel22?yfxm=P{b}&type=overdue")["data"], "gys", "G2"), "r1", "r2", "r3", "r4"));
             Assert.Equal(new[] { $"M{b + 2}" }, Materials(Api.Get($"Procurement/GetDeliveryLevel32?yfxm=P{b}&type=inProgress&gys=G1&range=d7")["data"]));
 
             var no2 = Api.Get($"Procurement/GetDeliveryNoOrder2?yfxm=P{b}")["data"];
-            Assert.Equal(new[] { 1, 0, 2 }, R(Row(no2, "yfxmmc", "合计"), "r1", "r2", "r3"));
+            Assert.Equal(new[] { 1, 0, 2 }, R(Api.Row(no2, "yfxmmc", "合计"), "r1", "r2", "r3"));
             var no3 = Api.Get($"Procurement/GetDeliveryNoOrder3?yfxm=P{b}&range=d9")["data"];
             Assert.Equal(new[] { "=1", "B1=1", "合计=2" }, no3.Select(x => $"{x["yfcgfzr"]}={x["cnt"]}").OrderBy(x => x, StringComparer.Ordinal));
             Assert.Equal(new[] { $"M{b + 3}" }, Materials(Api.Get($"Procurement/GetDeliveryNoOrder4?yfxm=P{b}&range=d1&yfcgfzr=B2")["data"]));
@@ -252,13 +251,13 @@ namespace NorvoRo.Tests
             var days = new[] { 0, 3, 4, 7, 8, 14, 15, -1, -30 };
             for (int i = 0; i < days.Length; i++) Line(b + 11 + i, b + 1, 1, $"{i + 1}", $"yfjhjfrq={Day(days[i])}, gys='G'");
 
-            var top = Row(Api.Get("Procurement/GetDeliveryDashboard")["data"], "yfxmmc", $"P{b}");
+            var top = Api.Row(Api.Get("Procurement/GetDeliveryDashboard")["data"], "yfxmmc", $"P{b}");
             Assert.Equal(new[] { 7, 2 }, R(top, "inProgress", "overdue"));
-            var inProgress = R(Row(Api.Get($"Procurement/GetDeliveryLevel22?yfxm=P{b}&type=inProgress")["data"], "gys", "合计"), "r1", "r2", "r3", "r4");
+            var inProgress = R(Api.Row(Api.Get($"Procurement/GetDeliveryLevel22?yfxm=P{b}&type=inProgress")["data"], "gys", "合计"), "r1", "r2", "r3", "r4");
             Assert.Equal(new[] { 2, 2, 2, 1 }, inProgress);
             Assert.Equal(inProgress, new[] { "d3", "d7", "d14", "d15" }.Select(range =>
                 Api.Get($"Procurement/GetDeliveryLevel32?yfxm=P{b}&type=inProgress&gys=G&range={range}")["data"].Count()));
-            Assert.Equal(new[] { 2, 0, 0, 0 }, R(Row(Api.Get($"Procurement/GetDeliveryLevel22?yfxm=P{b}&type=overdue")["data"], "gys", "合计"), "r1", "r2", "r3", "r4"));
+            Assert.Equal(new[] { 2, 0, 0, 0 }, R(Api.Row(Api.Get($"Procurement/GetDeliveryLevel22?yfxm=P{b}&type=overdue")["data"], "gys", "合计"), "r1", "r2", "r3", "r4"));
             Assert.Equal(2, Api.Get($"Procurement/GetDeliveryLevel32?yfxm=P{b}&type=overdue&gys=G&range=d3")["data"].Count());
         }
 
@@ -272,10 +271,10 @@ namespace NorvoRo.Tests
             for (int i = 0; i < dates.Length; i++) Line(b + 11 + i, b + 1, i + 1, $"{i + 1}", $"yfjhjfrq={dates[i]}, yfcgfzr='B{i % 2}'");
             TestData.Oa($"INSERT INTO formtable_main_39_dt1 (id, cgsqdjbh, wlbm) VALUES ({b + 1}, 'DJ{b + 1}', 'M{b + 9}')"); // the Day(0) line is ordered
 
-            var buckets = R(Row(Api.Get($"Procurement/GetDeliveryNoOrder2?yfxm=P{b}")["data"], "yfxmmc", $"P{b}"), "r1", "r2", "r3");
+            var buckets = R(Api.Row(Api.Get($"Procurement/GetDeliveryNoOrder2?yfxm=P{b}")["data"], "yfxmmc", $"P{b}"), "r1", "r2", "r3");
             Assert.Equal(new[] { 2, 2, 4 }, buckets);
             Assert.Equal(buckets, new[] { "d1", "d3", "d4" }.Select(range =>
-                (int)Row(Api.Get($"Procurement/GetDeliveryNoOrder3?yfxm=P{b}&range={range}")["data"], "yfcgfzr", "合计")["cnt"]));
+                (int)Api.Row(Api.Get($"Procurement/GetDeliveryNoOrder3?yfxm=P{b}&range={range}")["data"], "yfcgfzr", "合计")["cnt"]));
             var later = Api.Get($"Procurement/GetDeliveryNoOrder4?yfxm=P{b}&range=d4&yfcgfzr=B1")["data"];
             Assert.Equal(new[] { $"M{b + 6}", $"M{b + 8}" }, Materials(later));
             Assert.Equal("", (string)later.Single(x => (string)x["wlbmCode"] == $"M{b + 8}")["dayDiff"]);
