@@ -165,13 +165,13 @@ namespace NorvoRo.Controllers
 
                 foreach (int id in ids)
                 {
-                    // 获取排程的产品类型
-                    DataTable ptDt = db.ExecuteTable($"SELECT ISNULL(ProductType,N'') AS ProductType FROM Production_Schedule WHERE Id={id}");
-                    string pt = ptDt.Rows.Count > 0 ? ptDt.Rows[0]["ProductType"].ToStringEx().Trim() : "";
                     db.ExecuteNonQuery($"DELETE FROM Production_Schedule WHERE Id={id}");
                     db.ExecuteNonQuery($"DELETE FROM Production_Schedule_Detail WHERE ScheduleId={id}");
                     DataTable childDt = db.ExecuteTable($"SELECT DISTINCT ChildMaterialId FROM Material_Requirement WHERE ScheduleId={id}");
                     db.ExecuteNonQuery($"DELETE FROM Material_Requirement WHERE ScheduleId={id}");
+                    // 删除本排程自己的交付行及其到货计划，其他排程的行保留
+                    db.ExecuteNonQuery($"DELETE FROM Arrival_Plan WHERE DeliveryId IN (SELECT Id FROM Material_Delivery WHERE ScheduleId={id})");
+                    db.ExecuteNonQuery($"DELETE FROM Material_Delivery WHERE ScheduleId={id}");
                     foreach (DataRow cr in childDt.Rows)
                     {
                         string childId = cr["ChildMaterialId"].ToStringEx();
@@ -181,16 +181,6 @@ namespace NorvoRo.Controllers
                         {
                             db.ExecuteNonQuery($"DELETE FROM Arrival_Plan WHERE DeliveryId IN (SELECT Id FROM Material_Delivery WHERE ChildMaterialId='{Sql(childId)}')");
                             db.ExecuteNonQuery($"DELETE FROM Material_Delivery WHERE ChildMaterialId='{Sql(childId)}'");
-                        }
-                        else if (!string.IsNullOrEmpty(pt))
-                        {
-                            DataTable dfsqlDt = db.ExecuteTable($"SELECT Id, ProductTypes FROM Material_Delivery WHERE ChildMaterialId='{Sql(childId)}'");
-                            if (dfsqlDt.Rows.Count > 0)
-                            {
-                                var sp = new System.Collections.Generic.HashSet<string>(dfsqlDt.Rows[0]["ProductTypes"].ToStringEx().Split(new[]{','}, StringSplitOptions.RemoveEmptyEntries));
-                                sp.Remove(pt);
-                                db.ExecuteNonQuery($"UPDATE Material_Delivery SET ProductTypes=N'{Sql(string.Join(",", sp))}', UpdateTime=GETDATE() WHERE Id={Int(dfsqlDt.Rows[0]["Id"])}");
-                            }
                         }
                     }
                 }

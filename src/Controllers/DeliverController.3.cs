@@ -140,8 +140,8 @@ CREATE CLUSTERED INDEX IX_RecvMass ON #RecvMass(MaterialCode);
 IF OBJECT_ID('tempdb..#MassTransit') IS NOT NULL DROP TABLE #MassTransit;
 SELECT
     ISNULL(a.MaterialCode,b.MaterialCode) AS MaterialCode,
-    ISNULL(CASE WHEN a.ReqQty-b.PoQty>0 THEN a.ReqQty-b.PoQty ELSE 0 END,0)
-  + ISNULL(CASE WHEN b.PoQty-c.RecvQty>0 THEN b.PoQty-c.RecvQty ELSE 0 END,0) AS MassInTransit
+    ISNULL(CASE WHEN ISNULL(a.ReqQty,0)-ISNULL(b.PoQty,0)>0 THEN ISNULL(a.ReqQty,0)-ISNULL(b.PoQty,0) ELSE 0 END,0)
+  + ISNULL(CASE WHEN ISNULL(b.PoQty,0)-ISNULL(c.RecvQty,0)>0 THEN ISNULL(b.PoQty,0)-ISNULL(c.RecvQty,0) ELSE 0 END,0) AS MassInTransit
 INTO #MassTransit
 FROM #ReqMass a
 FULL OUTER JOIN #PoMass b ON a.MaterialCode=b.MaterialCode
@@ -189,8 +189,8 @@ GROUP BY M.FNUMBER;
 IF OBJECT_ID('tempdb..#ResTransit') IS NOT NULL DROP TABLE #ResTransit;
 SELECT
     ISNULL(a.MaterialCode,b.MaterialCode) AS MaterialCode,
-    ISNULL(CASE WHEN a.ReqQty-b.PoQty>0 THEN a.ReqQty-b.PoQty ELSE 0 END,0)
-  + ISNULL(CASE WHEN b.PoQty-c.RecvQty>0 THEN b.PoQty-c.RecvQty ELSE 0 END,0) AS ResearchInTransit
+    ISNULL(CASE WHEN ISNULL(a.ReqQty,0)-ISNULL(b.PoQty,0)>0 THEN ISNULL(a.ReqQty,0)-ISNULL(b.PoQty,0) ELSE 0 END,0)
+  + ISNULL(CASE WHEN ISNULL(b.PoQty,0)-ISNULL(c.RecvQty,0)>0 THEN ISNULL(b.PoQty,0)-ISNULL(c.RecvQty,0) ELSE 0 END,0) AS ResearchInTransit
 INTO #ResTransit
 FROM #ReqRes a
 FULL OUTER JOIN #PoRes b ON a.MaterialCode=b.MaterialCode
@@ -384,8 +384,10 @@ LEFT JOIN #SupByMat SP ON SP.MaterialCode=D.ChildMaterialId;
         // ─── 从需求表同步交付管控表 ────────────────────────────────────────────────
         private void SyncDeliveryFromRequirement(int scheduleId, string productCode, string bomVersion)
         {
-            // 清空旧的交付管控数据
-            db.ExecuteNonQuery($"DELETE FROM Material_Delivery WHERE ScheduleId={scheduleId}");
+            // 删除已不在本排程需求表中的物料行及其到货计划，其余行保留，由下方更新
+            string gone = $"SELECT Id FROM Material_Delivery WHERE ScheduleId={scheduleId} AND ChildMaterialId NOT IN (SELECT ChildMaterialId FROM Material_Requirement WHERE ScheduleId={scheduleId})";
+            db.ExecuteNonQuery($"DELETE FROM Arrival_Plan WHERE DeliveryId IN ({gone})");
+            db.ExecuteNonQuery($"DELETE FROM Material_Delivery WHERE Id IN ({gone})");
 
             // 从需求表取去重后的子物料
             var dt = db.ExecuteTable($@"

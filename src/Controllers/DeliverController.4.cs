@@ -674,7 +674,7 @@ namespace NorvoRo.Controllers
 
         /// <summary>
         /// 将各种日期表头统一转为 yyyy-MM-dd：
-        ///   8月1日 / 8月01日 → 当年月日;  08-01 / 8-1 / 08/01 / 2026-08-01 → 对应年月日;  非日期列 → ""
+        ///   8月1日 / 8月01日 / 08-01 / 8-1 / 08/01 → 当年月日，早于今天六个月以上的取下一年;  2026-08-01 → 对应年月日;  非日期列 → ""
         /// </summary>
         private string ParseHeaderDate(string h)
         {
@@ -684,16 +684,16 @@ namespace NorvoRo.Controllers
             if (string.IsNullOrEmpty(t)) return "";
 
             DateTime dt;
-            if (DateTime.TryParse(t, out dt)) return dt.ToString("yyyy-MM-dd");
-
             int year = DateTime.Now.Year;
+            Func<int, int, string> noYear = (month, day) =>
+                new DateTime(new DateTime(year, month, day) < DateTime.Today.AddMonths(-6) ? year + 1 : year, month, day).ToString("yyyy-MM-dd");
             Match m = Regex.Match(t, @"^\s*(\d{1,2})\s*月\s*(\d{1,2})\s*[日号]?\s*$");
             if (m.Success)
             {
                 int month, day;
                 if (int.TryParse(m.Groups[1].Value, out month) && int.TryParse(m.Groups[2].Value, out day))
                 {
-                    try { return new DateTime(year, month, day).ToString("yyyy-MM-dd"); } catch { return ""; }
+                    try { return noYear(month, day); } catch { return ""; }
                 }
             }
 
@@ -703,9 +703,11 @@ namespace NorvoRo.Controllers
                 int month, day;
                 if (int.TryParse(parts[0], out month) && int.TryParse(parts[1], out day))
                 {
-                    try { return new DateTime(year, month, day).ToString("yyyy-MM-dd"); } catch { }
+                    try { return noYear(month, day); } catch { }
                 }
             }
+
+            if (DateTime.TryParse(t, out dt)) return dt.ToString("yyyy-MM-dd");
 
             return "";
         }

@@ -186,8 +186,8 @@ namespace NorvoRo.Controllers
                 if (id <= 0) return Ok(new { success = false, message = "交付ID无效" });
 
                 // 读库存字段计算 ERP库存数量、AvailableStock（这些字段只能系统自动计算）
-                decimal zhenZe=0, jinJiang=0, ziYang=0, massIT=0, researchIT=0;
-                DataTable deliveryDT = db.ExecuteTable($"SELECT ISNULL(ZhenZeStock,0) AS ZhenZeStock, ISNULL(JinJiangStock,0) AS JinJiangStock, ISNULL(ZiYangStock,0) AS ZiYangStock, ISNULL(MassInTransit,0) AS MassInTransit, ISNULL(ResearchInTransit,0) AS ResearchInTransit FROM Material_Delivery WHERE Id={id}");
+                decimal zhenZe=0, jinJiang=0, ziYang=0, massIT=0, researchIT=0, received=0;
+                DataTable deliveryDT = db.ExecuteTable($"SELECT ISNULL(ZhenZeStock,0) AS ZhenZeStock, ISNULL(JinJiangStock,0) AS JinJiangStock, ISNULL(ZiYangStock,0) AS ZiYangStock, ISNULL(MassInTransit,0) AS MassInTransit, ISNULL(ResearchInTransit,0) AS ResearchInTransit, ISNULL(ReceivedQty,0) AS ReceivedQty FROM Material_Delivery WHERE Id={id}");
                 if (deliveryDT.Rows.Count > 0)
                 {
                     zhenZe = Dec(deliveryDT.Rows[0]["ZhenZeStock"]);
@@ -195,13 +195,15 @@ namespace NorvoRo.Controllers
                     ziYang = Dec(deliveryDT.Rows[0]["ZiYangStock"]);
                     massIT = Dec(deliveryDT.Rows[0]["MassInTransit"]);
                     researchIT = Dec(deliveryDT.Rows[0]["ResearchInTransit"]);
+                    received = Dec(deliveryDT.Rows[0]["ReceivedQty"]);
                 }
                 decimal erpStock = zhenZe + jinJiang + ziYang;
                 decimal inTransitSum = massIT + researchIT;
                 // AvailableStock is ERP stock plus in-transit plus the line-side figure from the
-                // request. For example, 10+20+5 in the three warehouses, 3+2 in transit and 4
-                // line-side gives 35+5+4 = 44.
-                decimal availableStock = erpStock + inTransitSum + lineSideStock;
+                // request plus the received quantity, as RecalcDelivery writes it. For example,
+                // 10+20+5 in the three warehouses, 3+2 in transit, 4 line-side and 6 received gives
+                // 35+5+4+6 = 50.
+                decimal availableStock = erpStock + inTransitSum + lineSideStock + received;
 
                 // DeliveryRisk is always reset to NULL here, whatever the client sent.
                 // RecalcDeliveryRiskOnly below fills it in again.

@@ -391,10 +391,11 @@ namespace NorvoRo.Controllers
                            COUNT(DISTINCT D.ProductCode) AS ProductCount,
                            SUM(CASE WHEN D.DeliveryRisk='断线' THEN 1 ELSE 0 END) AS DangerCount,
                            SUM(CASE WHEN D.DeliveryRisk='预警' THEN 1 ELSE 0 END) AS WarnCount,
-                           ISNULL(SUM(I.FQTY),0) AS TotalStock
+                           ISNULL(MAX(I.FQTY),0) AS TotalStock
                     FROM Material_Delivery D
-                    LEFT JOIN T_BD_MATERIAL M ON D.ChildMaterialId=M.FNUMBER AND M.FDELETED=0 AND M.FCOMPANYID = 986610
-                    LEFT JOIN T_STK_INVENTORY I ON M.FINTERID=I.FMATERIALID
+                    LEFT JOIN (SELECT M.FNUMBER, SUM(I.FQTY) AS FQTY FROM T_BD_MATERIAL M
+                               INNER JOIN T_STK_INVENTORY I ON M.FINTERID=I.FMATERIALID
+                               WHERE M.FDELETED=0 AND M.FCOMPANYID = 986610 GROUP BY M.FNUMBER) I ON D.ChildMaterialId=I.FNUMBER
                     " + whereExtra + @"
                     GROUP BY D.ChildMaterialId
                     ORDER BY D.ChildMaterialId");

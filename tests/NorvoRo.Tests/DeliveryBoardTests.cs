@@ -65,7 +65,7 @@ namespace NorvoRo.Tests
             const int b = 4200100; const string p = "T4B-15-";
             Reset(b, p);
             Schedule(b, p + "P");
-            Delivery(b + 1, b, p + "A", $"ProductTypes=N'{p}TY', Supplier=N'S1', AvailableStock=100, ZhenZeStock=10, JinJiangStock=20, ZiYangStock=5, MassInTransit=3, ResearchInTransit=2, DeliveryRisk=N'安全'");
+            Delivery(b + 1, b, p + "A", $"ProductTypes=N'{p}TY', Supplier=N'S1', AvailableStock=100, ZhenZeStock=10, JinJiangStock=20, ZiYangStock=5, MassInTransit=3, ResearchInTransit=2, ReceivedQty=5, DeliveryRisk=N'安全'");
             Delivery(b + 2, b, p + "B", $"ProductTypes=N'{p}TY', Supplier=N'S2', BOMLevel=2, DeliveryRisk=N'安全'");
             Delivery(b + 3, b, p + "C", $"ProductTypes=N'{p}TY', Supplier=N'S1', ExpectedArrivalDate='{Day(3)}', DeliveryRisk=N'安全'");
             Req(b, p + "A", -1, 100); Req(b, p + "A", 1, 30); Req(b, p + "A", 2, 20);
@@ -83,11 +83,11 @@ namespace NorvoRo.Tests
             Assert.Equal(new[] { "1", "2" }, plans.Select(x => (string)x["BatchNo"]));
             Assert.Equal((Day(3), "6", "待发货"), ((string)plans[0]["ExpectedArrivalDate"], (string)plans[0]["ArrivalQty"], (string)plans[0]["Status"]));
 
-            // 10+20+5 in stock, 3+2 in transit, 4 line-side: 44 available, short on day 2 (44-30-20 < 0), no arrival.
+            // 10+20+5 in stock, 3+2 in transit, 4 line-side, 5 received: 49 available, short on day 2 (49-30-20 < 0), no arrival.
             var saved = Api.Post("Deliver/SaveDelivery", new { Id = b + 1, Supplier = "S9", LineSideStock = 4, DeliveryRisk = "安全", Remark = "R" });
             Assert.True((bool)saved["success"], saved.ToString());
             var d = Detail(b + 1);
-            Assert.Equal(("44", "35", "5", "4", "S9", "R"), ((string)d["AvailableStock"], (string)d["ERPStockQty"], (string)d["InTransitQty"],
+            Assert.Equal(("49", "35", "5", "4", "S9", "R"), ((string)d["AvailableStock"], (string)d["ERPStockQty"], (string)d["InTransitQty"],
                 (string)d["LineSideStock"], (string)d["Supplier"], (string)d["Remark"]));
             Assert.Equal((Day(2), "", "断线"), Risk(b + 1));
             Assert.False((bool)Api.Post("Deliver/SaveDelivery", new { Id = 0 })["success"]);
@@ -149,13 +149,15 @@ namespace NorvoRo.Tests
             Delivery(b + 1, b, p + "A", "DeliveryRisk=N'安全'");
             Plan(b + 1, 1, 1, 9); Plan(b + 1, 2, 2, 9);
 
-            var header = new[] { "子项物料编码", Day(6), DateTime.Today.AddDays(3).ToString("yyyy/M/d") };
+            // "M月d日" has no year: the 5th of next month is read in next month's year, also in December
+            var next = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 5).AddMonths(1);
+            var header = new[] { "子项物料编码", next.ToString("M月d日"), DateTime.Today.AddDays(3).ToString("yyyy/M/d") };
             var r = Api.Post("Deliver/ImportBatchArrivalPlan", new { FileBase64 = Workbook(header, new[] { p + "A", "7", "5" }, new[] { p + "X", "1", "" }) });
             Assert.True((bool)r["Result"], r.ToString());
             Assert.Equal((2, 2), ((int)r["Inserted"], (int)r["Deleted"]));
             Assert.Equal(p + "X", (string)r["NotFound"].Single());
             var plans = Detail(b + 1)["ArrivalPlans"];
-            Assert.Equal(new[] { ("1", Day(3), "5"), ("2", Day(6), "7") },
+            Assert.Equal(new[] { ("1", Day(3), "5"), ("2", next.ToString("yyyy-MM-dd"), "7") },
                 plans.Select(x => ((string)x["BatchNo"], (string)x["ExpectedArrivalDate"], (string)x["ArrivalQty"])));
             Assert.Equal(Day(3), (string)Detail(b + 1)["ExpectedArrivalDate"]);
 
@@ -286,9 +288,12 @@ namespace NorvoRo.Tests
             var withArrival = Api.Get($"Deliver/GetBoardGantt?productType={p}X&risk=安全")["Data"].Single(x => (int)x["DeliveryId"] == b + 11);
             Assert.Equal((Day(4), 6.0), ((string)withArrival["Arrival"].Single()["date"], (double)withArrival["Arrival"].Single()["qty"]));
 
+            // each material's stock and each delivery row count once: M has two rows, N two stock rows
+            TestData.Sql($"INSERT INTO T_STK_INVENTORY (FMATERIALID, FSTOCKID, FQTY) VALUES ({b}, 1, 650); UPDATE Material_Delivery SET DeliveryRisk=N'预警' WHERE Id={b + 13}");
             var shared = Api.Get($"Deliver/GetSharedMaterial?childMaterialId={p}M")["Data"].Single();
-            Assert.Equal(("2", "1", "0"), ((string)shared["ProductCount"], (string)shared["DangerCount"], (string)shared["WarnCount"]));
-            Assert.Equal("42", (string)Api.Get($"Deliver/GetSharedMaterial?childMaterialId={p}N")["Data"].Single()["TotalStock"]);
+            Assert.Equal(("2", "1", "0", "650"), ((string)shared["ProductCount"], (string)shared["DangerCount"], (string)shared["WarnCount"], (string)shared["TotalStock"]));
+            var sharedN = Api.Get($"Deliver/GetSharedMaterial?childMaterialId={p}N")["Data"].Single();
+            Assert.Equal(("42", "1"), ((string)sharedN["TotalStock"], (string)sharedN["WarnCount"]));
         }
 
         [Fact]

@@ -15,7 +15,6 @@ namespace NorvoRo.Tests
     public class DeliveryPlanTests
     {
         static string Day(int n) => DateTime.Today.AddDays(n).ToString("yyyy-MM-dd");
-        static readonly int Year = DateTime.Today.Year;
 
         // ERP: P's BOM = A x2 + virtual V (own BOM: C x3/2, A x1), P's older BOM P0 = C x1; Q's BOM = X x2, X's BOM = Q x3 (cycle) + Y x4.
         // Stock of C: 10/20/30 in the three warehouses (+1000 elsewhere), receipt 20 - in-stock 5 - return 2,
@@ -186,15 +185,18 @@ INSERT INTO Production_Schedule (ProductCode,BOMVersion,ProductType) VALUES ('T4
             var refused = Api.Post("Deliver/SaveSchedule", new { ProductCode = "T4A-P", BOMVersion = "T4A-BOM-P", PlanStartDate = Day(1) });
             Assert.Equal("计划开始日和计划完成日不能为空", (string)refused["message"]);
 
-            // T4A-A is still required by another schedule, T4A-C only by this one
+            // T4A-A is still required by another schedule, T4A-C only by this one; this schedule's own rows go, with their plans
             TestData.Sql($@"INSERT INTO Material_Requirement (ScheduleId,ChildMaterialId,PlanDate,DailyRequirement) VALUES
  ({id},'T4A-A','{Day(1)}',1),({id},'T4A-C','{Day(1)}',1),(-4100,'T4A-A','{Day(1)}',1);
-INSERT INTO Material_Delivery (ScheduleId,ChildMaterialId) VALUES ({id},'T4A-A'),({id},'T4A-C');");
+INSERT INTO Material_Delivery (ScheduleId,ChildMaterialId) VALUES ({id},'T4A-A'),({id},'T4A-C'),(-4100,'T4A-A');
+INSERT INTO Arrival_Plan (DeliveryId) SELECT Id FROM Material_Delivery WHERE ChildMaterialId LIKE 'T4A-%';");
+            var own = string.Join(",", TestData.Sql($"SELECT Id FROM Material_Delivery WHERE ScheduleId={id}").AsEnumerable().Select(r => r[0]));
             Assert.True((bool)Api.Post("Deliver/DeleteSchedule", new { Id = id })["success"]);
             Assert.Equal(0, TestData.Sql($"SELECT Id FROM Production_Schedule WHERE Id={id}").Rows.Count);
             Assert.Equal(0, TestData.Sql($"SELECT ScheduleId FROM Material_Requirement WHERE ScheduleId={id}").Rows.Count);
-            Assert.Equal(new[] { "T4A-A" }, TestData.Sql("SELECT ChildMaterialId FROM Material_Delivery WHERE ChildMaterialId LIKE 'T4A-%'")
-                .AsEnumerable().Select(r => (string)r[0]));
+            Assert.Equal(new[] { "-4100 T4A-A 1" }, TestData.Sql(@"SELECT ScheduleId, ChildMaterialId, (SELECT COUNT(*) FROM Arrival_Plan A WHERE A.DeliveryId=D.Id)
+ FROM Material_Delivery D WHERE ChildMaterialId LIKE 'T4A-%'").AsEnumerable().Select(r => $"{r[0]} {r[1]} {r[2]}"));
+            Assert.Equal(0, TestData.Sql($"SELECT Id FROM Arrival_Plan WHERE DeliveryId IN ({own})").Rows.Count);
         }
 
         [Fact]
@@ -248,24 +250,41 @@ INSERT INTO Material_Delivery (ScheduleId,ChildMaterialId) VALUES ({id},'T4A-A')
         public void J14_RecalcDeliveryFillsErpStockStopDateAndRisk()
         {
             Setup();
+            // A: an audited order of 20 with nothing received, a research requisition of 3 with no order
+            TestData.Sql($@"INSERT INTO T_BAS_BILLTYPE (FINTERID,FNUMBER) VALUES (4100033,'CGSQD07_SYS');
+INSERT INTO P_PUR_Requisition (FINTERID,FBILLTYPEID,FSTATUS,FDATE,FDELETED) VALUES (4100052,4100033,40,'{Day(0)}',0);
+INSERT INTO P_PUR_RequisitionENTRY (FINTERID,FMATERIALID,FQTY) VALUES (4100052,4100002,3);
+INSERT INTO T_PUR_POORDER (FINTERID,FBILLNO,FDATE,FBILLTYPEID,FSTATUS,FDELETED) VALUES (4100062,'T4A-PO2','{Day(0)}',4100032,40,0);
+INSERT INTO T_PUR_POORDERENTRY (FENTRYID,FINTERID,FMATERIALID,FQTY,FDELETED) VALUES (1,4100062,4100002,20,0);");
             int id = SaveSchedule("T4A-P", (Day(0), 100), (Day(1), 10));
-            JToken started = null;
-            for (int i = 0; i < 5 && !(bool)(started = Api.Post("Deliver/RecalcDelivery", new { }))["success"]; i++)
-                Until("Deliver/GetDeliveryCalcProgress");
-            Assert.True((bool)started["success"], (string)started["message"]);
-            var done = Until("Deliver/GetDeliveryCalcProgress");
-            Assert.True((string)done["status"] == "success", (string)done["message"]);
+            void Recalc()
+            {
+                JToken started = null;
+                for (int i = 0; i < 5 && !(bool)(started = Api.Post("Deliver/RecalcDelivery", new { }))["success"]; i++)
+                    Until("Deliver/GetDeliveryCalcProgress");
+                Assert.True((bool)started["success"], (string)started["message"]);
+                var done = Until("Deliver/GetDeliveryCalcProgress");
+                Assert.True((string)done["status"] == "success", (string)done["message"]);
+            }
+            Recalc();
 
-            var rows = TestData.Sql($@"SELECT ChildMaterialId, ZhenZeStock, JinJiangStock, ZiYangStock, MassInTransit, ReceivedQty, LineSideStock,
+            var rows = TestData.Sql($@"SELECT ChildMaterialId, ZhenZeStock, JinJiangStock, ZiYangStock, MassInTransit, ResearchInTransit, ReceivedQty, LineSideStock,
  AvailableStock, Supplier, Purchaser, ExpectedStopDate, DeliveryRisk FROM Material_Delivery WHERE ScheduleId={id} ORDER BY ChildMaterialId")
                 .AsEnumerable().Select(r => string.Join(" ", r.ItemArray.Select(v => v is decimal d ? d.ToString("0.##") : v is DateTime t ? t.ToString("yyyy-MM-dd") : v.ToString())));
             // C: 60 in stock + 80 in transit (100-60 requested, 60-20 ordered) + 13 received + 7 line side = 160;
-            // needs 150 today and 15 tomorrow. A has nothing and needs 300 today.
+            // needs 150 today and 15 tomorrow. A has 20+3 in transit and needs 300 today.
             Assert.Equal(new[]
             {
-                $"T4A-A 0 0 0 0 0 0 0   {Day(0)} 断线",
-                $"T4A-C 10 20 30 80 13 7 160 T4A供应商 T4A采购员 {Day(1)} 断线",
+                $"T4A-A 0 0 0 20 3 0 0 23   {Day(0)} 断线",
+                $"T4A-C 10 20 30 80 0 13 7 160 T4A供应商 T4A采购员 {Day(1)} 断线",
             }, rows);
+
+            // A plan of 1 for C tomorrow makes it 预警 (10+1-15 < 0 on the arrival day); a second recalc keeps the row and its plan
+            int c = Convert.ToInt32(TestData.Sql($"SELECT Id FROM Material_Delivery WHERE ScheduleId={id} AND ChildMaterialId='T4A-C'").Rows[0][0]);
+            Assert.True((bool)Api.Post("Deliver/SaveArrivalPlan", new { DeliveryId = c, ExpectedArrivalDate = Day(1), ArrivalQty = 1 })["success"]);
+            Recalc();
+            var again = TestData.Sql($"SELECT Id, ExpectedArrivalDate, DeliveryRisk FROM Material_Delivery WHERE ScheduleId={id} AND ChildMaterialId='T4A-C'").Rows[0];
+            Assert.Equal($"{c} {Day(1)} 预警", $"{again[0]} {(again[1] is DateTime t ? t.ToString("yyyy-MM-dd") : "-")} {again[2]}");
         }
 
         [Fact]
@@ -304,9 +323,12 @@ INSERT INTO Material_Delivery (ScheduleId,ChildMaterialId) VALUES ({id},'T4A-A')
         public void ScheduleImportReadsHeaderDateFormats()
         {
             Setup();
-            string[] header = { "产品编码", "BOM版本", "1月5日", "1月6号", "01-07", "1/8", "1.9", "2020-01-10", "2020/01/11(周六)", "备注" };
+            // a header with no year is read in this year, or in the next when that would be more than six months ago
+            DateTime n = DateTime.Today.AddMonths(1), old = DateTime.Today.AddMonths(-7);
+            string N(int day) => new DateTime(n.Year, n.Month, day).ToString("yyyy-MM-dd");
+            string[] header = { "产品编码", "BOM版本", $"{n.Month}月5日", $"{n.Month}月6号", $"{n.Month:00}-07", $"{n.Month}/8", $"{n.Month}.9", "2020-01-10", "2020/01/11(周六)", $"{old.Month}-12", "备注" };
             Assert.Equal(1, (int)Import("s.xls", Api.ExcelXml(header, new[] { "T4A-P", "T4A-BOM-P", "1", "2", "3", "4", "5", "6", "7", "8" }))["successCount"]);
-            Assert.Equal($"2020-01-10=6,2020-01-11=7,{Year}-01-05=1,{Year}-01-06=2,{Year}-01-07=3,{Year}-01-08=4,{Year}-01-09=5", ImportedDaily("2020-01-10"));
+            Assert.Equal($"2020-01-10=6,2020-01-11=7,{N(5)}=1,{N(6)}=2,{N(7)}=3,{N(8)}=4,{N(9)}=5,{old.Year + 1}-{old.Month:00}-12=8", ImportedDaily("2020-01-10"));
         }
 
         [Fact]
