@@ -79,7 +79,7 @@ namespace NorvoRo.Controllers
                     if (string.IsNullOrEmpty(ywzt)) ywzt = "0";
 
                     if (!summary.ContainsKey(month)) summary[month] = new Dictionary<string, int>();
-                    summary[month][ywzt] = cnt;
+                    summary[month][ywzt] = (summary[month].ContainsKey(ywzt) ? summary[month][ywzt] : 0) + cnt;
                     months.Add(month);
                     status.Add(ywzt);
 

@@ -181,11 +181,16 @@ namespace NorvoRo.Tests
             Line(b + 13, b + 1, 3, "3", "ywzt='X71'");
             Line(b + 14, b + 1, 4, "4", "ywzt='2'"); Line(b + 15, b + 2, 5, "1", "ywzt='2'");
             Line(b + 16, b + 3, 6, "1", "ywzt='2'"); Line(b + 17, b + 3, 7, "2", "ywzt='3'");
+            Request(b + 4, b); Line(b + 18, b + 4, 8, "1", "ywzt=NULL"); Line(b + 19, b + 4, 9, "2", "ywzt=''");
 
             var top = Api.Get("Procurement/GetProcurementDashboard");
             Ok(top);
             Assert.Equal(3, (int)Api.Row(top["data"], "month", Month)["X71"]);
             Assert.Equal(3, (int)Api.Row(top["data"], "month", "合计")["X71"]);
+            // NULL, '' and '0' all count in column "0", as in its drill-down
+            var blank = Api.Get($"Procurement/GetProcurementDashboardDetail?month={Month}&ywzt=0")["data"];
+            Assert.Equal(2, (int)Api.Row(blank, "yfxmmc", $"P{b}")["total"]);
+            Assert.Equal((int)Api.Row(blank, "yfxmmc", "合计")["total"], (int)Api.Row(top["data"], "month", Month)["0"]);
 
             var level2 = Api.Get($"Procurement/GetProcurementDashboardDetail?month={Month}&ywzt=X71");
             Ok(level2);
