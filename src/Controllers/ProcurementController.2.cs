@@ -143,10 +143,10 @@ namespace NorvoRo.Controllers
                 {
                     var statusArr = status.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                     // A single value, or a list that splits into one item, is matched with "="
-                    // against the raw input, so "3," is compared as the text "3,".
+                    // against that item, so "3," is compared as "3".
                     if (statusArr.Length <= 1)
                     {
-                        sqlParams["@status"] = status;
+                        sqlParams["@status"] = statusArr.Length == 1 ? statusArr[0] : status;
                         conditions.Add("S1.ywzt = @status");
                     }
                     else

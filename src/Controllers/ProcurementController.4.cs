@@ -266,13 +266,13 @@ namespace NorvoRo.Controllers
         [HttpPost]
         public IHttpActionResult ExportXlsx()
         {
+            MySqlUtils ora = new MySqlUtils();
             try
             {
                 string input = Request.Content.ReadAsStringAsync().Result;
                 var jsonObj = Newtonsoft.Json.Linq.JObject.Parse(input);
                 var idsArr = jsonObj["ids"] as Newtonsoft.Json.Linq.JArray;
 
-                MySqlUtils ora = new MySqlUtils();
                 string oaConnectionString = ConfigurationManager.ConnectionStrings["OAConnection"].ConnectionString;
                 ora.ConnectionString = oaConnectionString;
                 ora.GetConnection();
@@ -301,8 +301,6 @@ namespace NorvoRo.Controllers
                             ORDER BY S.lcbh,S1.xh";
                     dt = ora.ExecQuery(sql);
                 }
-
-                ora.Dispose();
 
                 var sb = new System.Text.StringBuilder();
                 sb.AppendLine("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
@@ -352,6 +350,10 @@ namespace NorvoRo.Controllers
             {
                 Logger.Error("导出异常:", ex);
                 return Ok(new { success = false, message = ex.Message });
+            }
+            finally
+            {
+                ora.Dispose();
             }
         }
         private string EscapeXml(string val){if(string.IsNullOrEmpty(val))return"";return val.Replace("&","&amp;").Replace("<","&lt;").Replace(">","&gt;").Replace("\"","&quot;").Replace("'","&apos;");}

@@ -26,13 +26,13 @@ namespace NorvoRo.Controllers
         [HttpGet]
         public IHttpActionResult GetProcurementDashboard()
         {
+            MySqlUtils oaMysqlSer = new MySqlUtils();
             try
             {
                 // The usage count is recorded before the query runs, so it also counts calls that
                 // end in an error.
                 WmsCommonFunction.UpUserCount("20260728001", "采购看板");
 
-                MySqlUtils oaMysqlSer = new MySqlUtils();
                 string mysqlStringOA = ConfigurationManager.ConnectionStrings["OAConnection"].ConnectionString;
                 oaMysqlSer.ConnectionString = mysqlStringOA;
                 oaMysqlSer.GetConnection();
@@ -47,7 +47,6 @@ namespace NorvoRo.Controllers
                     GROUP BY DATE_FORMAT(S.sqrq, '%Y-%m'), S1.ywzt
                     ORDER BY month, S1.ywzt";
                 DataTable dt = oaMysqlSer.ExecQuery(sql);
-                oaMysqlSer.Dispose();
 
                 // 状态标签
                 var statusLabels = new Dictionary<string, string>
@@ -124,6 +123,10 @@ namespace NorvoRo.Controllers
                 // Callers have to check the success flag.
                 return Ok(new { success = false, message = ex.Message });
             }
+            finally
+            {
+                oaMysqlSer.Dispose();
+            }
         }
 
         /// <summary>
@@ -132,9 +135,9 @@ namespace NorvoRo.Controllers
         [HttpGet]
         public IHttpActionResult GetProcurementDashboardDetail(string month, string ywzt)
         {
+            MySqlUtils oaMysqlSer = new MySqlUtils();
             try
             {
-                MySqlUtils oaMysqlSer = new MySqlUtils();
                 string mysqlStringOA = ConfigurationManager.ConnectionStrings["OAConnection"].ConnectionString;
                 oaMysqlSer.ConnectionString = mysqlStringOA;
                 oaMysqlSer.GetConnection();
@@ -155,7 +158,6 @@ namespace NorvoRo.Controllers
                     ORDER BY S4.yfxm, S1.xh";
 
                 DataTable dt = oaMysqlSer.ExecQuery(sql);
-                oaMysqlSer.Dispose();
 
                 var grouped = new Dictionary<string, Dictionary<string, object>>();
                 var allPersons = new HashSet<string>();
@@ -250,6 +252,10 @@ namespace NorvoRo.Controllers
                 Logger.Error("获取采购看板二级列表异常:", ex);
                 return Ok(new { success = false, message = ex.Message });
             }
+            finally
+            {
+                oaMysqlSer.Dispose();
+            }
         }
 
         /// <summary>
@@ -258,22 +264,21 @@ namespace NorvoRo.Controllers
         [HttpGet]
         public IHttpActionResult GetProcurementDashboardDetailItems(string month, string yfxm)
         {
+            MySqlUtils oaMysqlSer = new MySqlUtils();
             try
             {
-                MySqlUtils oaMysqlSer = new MySqlUtils();
                 string mysqlStringOA = ConfigurationManager.ConnectionStrings["OAConnection"].ConnectionString;
                 oaMysqlSer.ConnectionString = mysqlStringOA;
                 oaMysqlSer.GetConnection();
 
-                // The request log is left-joined on logtypes 0 and 2. A line with several matching
-                // log rows appears once per row and is counted once per row. A line with no log
-                // row gets a null dayDiff.
+                // Only the latest request log date of logtypes 0 and 2 is left-joined, so each line
+                // appears and is counted once. A line with no log row gets a null dayDiff.
                 string sql = @"
                     SELECT S1.id, S1.ywzt,
                            DATEDIFF(CURDATE(), LEFT(wrl.operatedate, 10)) AS dayDiff
                     FROM formtable_main_23 S
                     JOIN formtable_main_23_dt1 S1 ON S.id = S1.mainid
-                    LEFT JOIN workflow_requestlog wrl ON wrl.requestid = S.requestId AND wrl.logtype IN ('0','2')
+                    LEFT JOIN (SELECT requestid, MAX(operatedate) AS operatedate FROM workflow_requestlog WHERE logtype IN ('0','2') GROUP BY requestid) wrl ON wrl.requestid = S.requestId
                     LEFT JOIN uf_gxyfxm S4 ON S.yfxm = S4.id
                     WHERE DATE_FORMAT(S.sqrq, '%Y-%m') = '" + EscapeSqlValue(month) + @"'
                       AND S4.yfxm = '" + EscapeSqlValue(yfxm) + @"'
@@ -282,7 +287,6 @@ namespace NorvoRo.Controllers
                     LIMIT 10000";
 
                 DataTable dt = oaMysqlSer.ExecQuery(sql);
-                oaMysqlSer.Dispose();
 
                 // Both statuses get all three ranges preset to 0, so the response always has the
                 // same shape even when there are no rows.
@@ -330,14 +334,18 @@ namespace NorvoRo.Controllers
                 Logger.Error("获取采购看板三级列表异常:", ex);
                 return Ok(new { success = false, message = ex.Message });
             }
+            finally
+            {
+                oaMysqlSer.Dispose();
+            }
         }
 
         [HttpGet]
         public IHttpActionResult GetProcurementDashboardYwztSummary(string month, string yfxm, string ywzt)
         {
+            MySqlUtils oaMysqlSer = new MySqlUtils();
             try
             {
-                MySqlUtils oaMysqlSer = new MySqlUtils();
                 string mysqlStringOA = ConfigurationManager.ConnectionStrings["OAConnection"].ConnectionString;
                 oaMysqlSer.ConnectionString = mysqlStringOA;
                 oaMysqlSer.GetConnection();
@@ -352,7 +360,6 @@ namespace NorvoRo.Controllers
                       AND S1.ywzt IS NOT NULL AND S1.ywzt != ''";
 
                 DataTable dt = oaMysqlSer.ExecQuery(sql);
-                oaMysqlSer.Dispose();
 
                 // The raw DataTable is serialized as it is, one row per distinct non-empty status.
                 return Ok(new { success = true, data = dt });
@@ -361,14 +368,18 @@ namespace NorvoRo.Controllers
             {
                 return Ok(new { success = false, message = ex.Message });
             }
+            finally
+            {
+                oaMysqlSer.Dispose();
+            }
         }
 
         [HttpGet]
         public IHttpActionResult GetProcurementDashboardLevel4(string month, string yfxm, string ywzt, string rangeType)
         {
+            MySqlUtils oaMysqlSer = new MySqlUtils();
             try
             {
-                MySqlUtils oaMysqlSer = new MySqlUtils();
                 string mysqlStringOA = ConfigurationManager.ConnectionStrings["OAConnection"].ConnectionString;
                 oaMysqlSer.ConnectionString = mysqlStringOA;
                 oaMysqlSer.GetConnection();
@@ -390,7 +401,7 @@ namespace NorvoRo.Controllers
                     JOIN formtable_main_23_dt1 S1 ON S.id = S1.mainid
                     LEFT JOIN uf_wlbm S5 ON S1.wlbmyf = S5.id
                     LEFT JOIN uf_gxyfxm S4 ON S.yfxm = S4.id
-                    LEFT JOIN workflow_requestlog wrl ON wrl.requestid = S.requestId AND wrl.logtype IN ('0','2')
+                    LEFT JOIN (SELECT requestid, MAX(operatedate) AS operatedate FROM workflow_requestlog WHERE logtype IN ('0','2') GROUP BY requestid) wrl ON wrl.requestid = S.requestId
                     WHERE DATE_FORMAT(S.sqrq, '%Y-%m') = '" + EscapeSqlValue(month) + @"'
                       AND S4.yfxm = '" + EscapeSqlValue(yfxm) + @"'
                       AND S1.ywzt = '" + EscapeSqlValue(ywzt) + @"'
@@ -398,7 +409,6 @@ namespace NorvoRo.Controllers
                     ORDER BY wrl.operatedate DESC, S.lcbh, S1.xh";
 
                 DataTable dt = oaMysqlSer.ExecQuery(sql);
-                oaMysqlSer.Dispose();
 
                 var result = new List<Dictionary<string, object>>();
                 foreach (DataRow row in dt.Rows)
@@ -430,6 +440,10 @@ namespace NorvoRo.Controllers
                 Logger.Error("获取采购看板四级列表异常:", ex);
                 return Ok(new { success = false, message = ex.Message });
             }
+            finally
+            {
+                oaMysqlSer.Dispose();
+            }
         }
 
         /// <summary>
@@ -438,9 +452,9 @@ namespace NorvoRo.Controllers
         [HttpGet]
         public IHttpActionResult GetDeliveryDashboard()
         {
+            MySqlUtils oaMysqlSer = new MySqlUtils();
             try
             {
-                MySqlUtils oaMysqlSer = new MySqlUtils();
                 string mysqlStringOA = ConfigurationManager.ConnectionStrings["OAConnection"].ConnectionString;
                 oaMysqlSer.ConnectionString = mysqlStringOA;
                 oaMysqlSer.GetConnection();
@@ -467,7 +481,6 @@ namespace NorvoRo.Controllers
                     ORDER BY S4.yfxm";
 
                 DataTable dt = oaMysqlSer.ExecQuery(sql);
-                oaMysqlSer.Dispose();
 
                 var result = new List<Dictionary<string, object>>();
                 int totalQty=0, totalNoOrder=0, totalNoTarget=0, totalNoPlan=0, totalInProgress=0, totalOverdue=0, totalCancelled=0;
@@ -507,6 +520,10 @@ namespace NorvoRo.Controllers
                 Logger.Error("获取交付看板异常:", ex);
                 return Ok(new { success = false, message = ex.Message });
             }
+            finally
+            {
+                oaMysqlSer.Dispose();
+            }
         }
 
         /// <summary>
@@ -515,9 +532,9 @@ namespace NorvoRo.Controllers
         [HttpGet]
         public IHttpActionResult GetDeliveryLevel21(string yfxm, string type)
         {
+            MySqlUtils oaMysqlSer = new MySqlUtils();
             try
             {
-                MySqlUtils oaMysqlSer = new MySqlUtils();
                 string mysqlStringOA = ConfigurationManager.ConnectionStrings["OAConnection"].ConnectionString;
                 oaMysqlSer.ConnectionString = mysqlStringOA;
                 oaMysqlSer.GetConnection();
@@ -540,7 +557,6 @@ namespace NorvoRo.Controllers
                     ORDER BY cnt DESC";
 
                 DataTable dt = oaMysqlSer.ExecQuery(sql);
-                oaMysqlSer.Dispose();
 
                 var result = new List<Dictionary<string, object>>();
                 int totalCnt = 0;
@@ -563,6 +579,10 @@ namespace NorvoRo.Controllers
                 Logger.Error("获取1号二级看板异常:", ex);
                 return Ok(new { success = false, message = ex.Message });
             }
+            finally
+            {
+                oaMysqlSer.Dispose();
+            }
         }
 
         /// <summary>
@@ -571,9 +591,9 @@ namespace NorvoRo.Controllers
         [HttpGet]
         public IHttpActionResult GetDeliveryLevel31(string yfxm, string type, string yfcgfzr)
         {
+            MySqlUtils oaMysqlSer = new MySqlUtils();
             try
             {
-                MySqlUtils oaMysqlSer = new MySqlUtils();
                 string mysqlStringOA = ConfigurationManager.ConnectionStrings["OAConnection"].ConnectionString;
                 oaMysqlSer.ConnectionString = mysqlStringOA;
                 oaMysqlSer.GetConnection();
@@ -605,7 +625,6 @@ namespace NorvoRo.Controllers
                     ORDER BY S.lcbh, S1.xh";
 
                 DataTable dt = oaMysqlSer.ExecQuery(sql);
-                oaMysqlSer.Dispose();
 
                 var result = new List<Dictionary<string, object>>();
                 foreach (DataRow row in dt.Rows)
@@ -631,6 +650,10 @@ namespace NorvoRo.Controllers
             {
                 Logger.Error("获取1号三级看板异常:", ex);
                 return Ok(new { success = false, message = ex.Message });
+            }
+            finally
+            {
+                oaMysqlSer.Dispose();
             }
         }
     }

@@ -26,9 +26,9 @@ namespace NorvoRo.Controllers
         [HttpGet]
         public IHttpActionResult GetDeliveryLevel22(string yfxm, string type)
         {
+            MySqlUtils mySqlUtils = new MySqlUtils();
             try
             {
-                MySqlUtils mySqlUtils = new MySqlUtils();
                 string oaConnStr = ConfigurationManager.ConnectionStrings["OAConnection"].ConnectionString;
                 mySqlUtils.ConnectionString = oaConnStr;
                 mySqlUtils.GetConnection();
@@ -61,9 +61,6 @@ namespace NorvoRo.Controllers
                     ORDER BY (r1+r2+r3+r4) DESC";
 
                 DataTable dtResult = mySqlUtils.ExecQuery(sqlSelect);
-                // Dispose is skipped when the query throws, so the connection is only released on
-                // success.
-                mySqlUtils.Dispose();
 
                 var result = new List<Dictionary<string, object>>();
                 int totalR1 = 0, totalR2 = 0, totalR3 = 0, totalR4 = 0;
@@ -106,6 +103,11 @@ namespace NorvoRo.Controllers
                 // Errors still return HTTP 200; clients must check the success flag.
                 return Ok(new { success = false, message = ex.Message });
             }
+            finally
+            {
+                // Runs on success and on failure, so the connection is always released.
+                mySqlUtils.Dispose();
+            }
         }
 
         /// <summary>
@@ -114,9 +116,9 @@ namespace NorvoRo.Controllers
         [HttpGet]
         public IHttpActionResult GetDeliveryLevel32(string yfxm, string type, string gys, string range)
         {
+            MySqlUtils mySqlUtils = new MySqlUtils();
             try
             {
-                MySqlUtils mySqlUtils = new MySqlUtils();
                 string oaConnStr = ConfigurationManager.ConnectionStrings["OAConnection"].ConnectionString;
                 mySqlUtils.ConnectionString = oaConnStr;
                 mySqlUtils.GetConnection();
@@ -160,7 +162,6 @@ namespace NorvoRo.Controllers
                     ORDER BY S1.yfjhjfrq, S.lcbh, S1.xh";
 
                 DataTable dtResult = mySqlUtils.ExecQuery(sqlSelect);
-                mySqlUtils.Dispose();
 
                 var list = new List<Dictionary<string, object>>();
                 foreach (DataRow row in dtResult.Rows)
@@ -190,6 +191,10 @@ namespace NorvoRo.Controllers
                 Logger.Error("获取2号三级看板异常:", ex);
                 return Ok(new { success = false, message = ex.Message });
             }
+            finally
+            {
+                mySqlUtils.Dispose();
+            }
         }
         #endregion
 
@@ -201,9 +206,9 @@ namespace NorvoRo.Controllers
         [HttpGet]
         public IHttpActionResult GetDeliveryNoOrder2(string yfxm)
         {
+            MySqlUtils mySqlUtils = new MySqlUtils();
             try
             {
-                MySqlUtils mySqlUtils = new MySqlUtils();
                 string oaConnStr = ConfigurationManager.ConnectionStrings["OAConnection"].ConnectionString;
                 mySqlUtils.ConnectionString = oaConnStr;
                 mySqlUtils.GetConnection();
@@ -227,7 +232,6 @@ namespace NorvoRo.Controllers
                     GROUP BY S4.yfxm";
 
                 DataTable dtResult = mySqlUtils.ExecQuery(sqlSelect);
-                mySqlUtils.Dispose();
 
                 var result = new List<Dictionary<string, object>>();
                 int totalR1 = 0, totalR2 = 0, totalR3 = 0;
@@ -265,6 +269,10 @@ namespace NorvoRo.Controllers
                 Logger.Error("获取未转单二级看板异常:", ex);
                 return Ok(new { success = false, message = ex.Message });
             }
+            finally
+            {
+                mySqlUtils.Dispose();
+            }
         }
 
         /// <summary>
@@ -273,9 +281,9 @@ namespace NorvoRo.Controllers
         [HttpGet]
         public IHttpActionResult GetDeliveryNoOrder3(string yfxm, string range)
         {
+            MySqlUtils mySqlUtils = new MySqlUtils();
             try
             {
-                MySqlUtils mySqlUtils = new MySqlUtils();
                 string oaConnStr = ConfigurationManager.ConnectionStrings["OAConnection"].ConnectionString;
                 mySqlUtils.ConnectionString = oaConnStr;
                 mySqlUtils.GetConnection();
@@ -306,7 +314,6 @@ namespace NorvoRo.Controllers
                     ORDER BY cnt DESC";
 
                 DataTable dtResult = mySqlUtils.ExecQuery(sqlSelect);
-                mySqlUtils.Dispose();
 
                 var list = new List<Dictionary<string, object>>();
                 int total = 0;
@@ -334,6 +341,10 @@ namespace NorvoRo.Controllers
                 Logger.Error("获取未转单三级看板异常:", ex);
                 return Ok(new { success = false, message = ex.Message });
             }
+            finally
+            {
+                mySqlUtils.Dispose();
+            }
         }
 
         /// <summary>
@@ -342,9 +353,9 @@ namespace NorvoRo.Controllers
         [HttpGet]
         public IHttpActionResult GetDeliveryNoOrder4(string yfxm, string range, string yfcgfzr)
         {
+            MySqlUtils mySqlUtils = new MySqlUtils();
             try
             {
-                MySqlUtils mySqlUtils = new MySqlUtils();
                 string oaConnStr = ConfigurationManager.ConnectionStrings["OAConnection"].ConnectionString;
                 mySqlUtils.ConnectionString = oaConnStr;
                 mySqlUtils.GetConnection();
@@ -382,7 +393,6 @@ namespace NorvoRo.Controllers
                     ORDER BY S1.yfjhjfrq, S.lcbh, S1.xh";
 
                 DataTable dtResult = mySqlUtils.ExecQuery(sqlSelect);
-                mySqlUtils.Dispose();
 
                 var list = new List<Dictionary<string, object>>();
                 foreach (DataRow row in dtResult.Rows)
@@ -411,6 +421,10 @@ namespace NorvoRo.Controllers
             {
                 Logger.Error("获取未转单四级看板异常:", ex);
                 return Ok(new { success = false, message = ex.Message });
+            }
+            finally
+            {
+                mySqlUtils.Dispose();
             }
         }
         #endregion

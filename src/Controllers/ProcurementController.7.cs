@@ -413,9 +413,9 @@ WHERE YEAR(S.sqrq) = YEAR(CURDATE())
                 }
                 else if (yfxmId == "未指定")
                 {
-                    // A missing project is matched as NULL, empty or '0' on the main table. It
-                    // does not depend on whether the join to uf_gxyfxm found a row.
-                    whereList.Add("(S.yfxm IS NULL OR S.yfxm = '' OR S.yfxm = '0')");
+                    // A missing project is matched as no uf_gxyfxm row for the header, the same
+                    // test by which the level-2 summary groups a line under "未指定".
+                    whereList.Add("S4.id IS NULL");
                 }
 
                 var whereStr = string.Join(" AND ", whereList);
@@ -462,8 +462,9 @@ ORDER BY S.sqrq DESC, S.djbh DESC";
                     seenKey.Add(dedupKey);
 
                     var ytUse = row["ytUse"].ToString();
-                    // ytUse is compared here exactly as the SQL returns it, without the 0/1/2
-                    // folding done in the two summary views.
+                    // ytUse gets the same 0/1/2 folding as in the two summary views before it is
+                    // compared.
+                    if (ytUse != "0" && ytUse != "1" && ytUse != "2") ytUse = "1";
                     if (!string.IsNullOrEmpty(yt) && ytUse != yt) continue;
 
                     DateTime? pmSpsj = null;

@@ -208,7 +208,7 @@ WHERE YEAR(S.sqrq) = YEAR(CURDATE())
                 if (!string.IsNullOrEmpty(yfxmId) && yfxmId != "未指定")
                     whereConditions.Add("S4.id = " + int.Parse(yfxmId));
                 else if (yfxmId == "未指定")
-                    whereConditions.Add("(S.yfxm IS NULL OR S.yfxm = '' OR S.yfxm = '0')");
+                    whereConditions.Add("S4.id IS NULL");
 
                 string whereClause = string.Join(" AND ", whereConditions);
 

@@ -350,9 +350,9 @@ namespace NorvoRo.Controllers
             if (!string.IsNullOrEmpty(ywzt))
             {
                 // A comma-separated status list becomes an IN clause, with empty entries dropped.
-                // With one entry the whole ywzt string is compared, e.g. "1," is compared as "1,".
+                // With one entry that entry is compared, e.g. "1," is compared as "1".
                 var ztList = ywzt.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-                if (ztList.Length == 1) wheres.Add($"S1.ywzt = '{SqlEscape(ywzt)}'");
+                if (ztList.Length == 1) wheres.Add($"S1.ywzt = '{SqlEscape(ztList[0])}'");
                 else wheres.Add($"S1.ywzt IN ({string.Join(",", ztList.Select(x => $"'{SqlEscape(x)}'"))})");
             }
             if (!string.IsNullOrEmpty(yfcgfzr)) wheres.Add($"S1.yfcgfzr LIKE '%{SqlEscape(yfcgfzr)}%'");

@@ -256,6 +256,10 @@ namespace NorvoRo.Tests
             var after = Api.Get("Procurement/GetAuditLeadtimeLevel1");
             Assert.Equal((5, 2), ((int)after["highThreshold"], (int)after["lowThreshold"]));
             Assert.Equal(new[] { 1, 1, 1, 2 }, new[] { "超高", "高", "中", "低" }.Select(l => Cell(after["ytStat"], l) - Cell(before["ytStat"], l)));
+
+            // a header whose project id has no project row is listed under "未指定"
+            Request(b + 7, "T6-U" + b, b + 99, "2026-03-01 10:00:00"); Line(b + 17, b + 7, "1");
+            Assert.Contains("T6-U" + b, Api.Get("Procurement/GetAuditLeadtimeLevel3?yfxmId=未指定&pageSize=100000")["list"].Select(x => (string)x["djbh"]));
         }
 
         [Fact]
@@ -283,6 +287,12 @@ namespace NorvoRo.Tests
             Assert.Equal((4, 2), ((int)after["highThreshold"], (int)after["lowThreshold"]));
             foreach (var (mode, expected) in new[] { ("project", new[] { 1, 1, 0, 0 }), ("std", new[] { 1, 1, 0, 0 }), ("promise", new[] { 0, 0, 0, 0 }) })
                 Assert.Equal(expected, new[] { "超高", "高", "中", "低" }.Select(l => Cell(after["modeStat"][mode], l) - Cell(before["modeStat"][mode], l)));
+
+            // a header whose project id has no project row counts under "未指定", and that drill-down lists it
+            Request(b + 2, "T6-U" + b, b + 99); Line(b + 13, b + 2, "1", "dhrq='2026-03-01'");
+            var unassigned = Api.Get("Procurement/GetAuditReceiveLevel3?yfxmId=未指定&yt=2&pageSize=100000");
+            Assert.Contains("T6-U" + b, unassigned["data"].Select(x => (string)x["djbh"]));
+            Assert.Equal((int)Api.Row(Api.Get("Procurement/GetAuditReceiveLevel2?yt=2")["data"], "yfxmId", "未指定")["total"], (int)unassigned["total"]);
         }
 
         [Fact]

@@ -173,8 +173,10 @@ namespace NorvoRo.Tests
             const int b = 7100400;
             Reset(b);
             Request(b + 1, b); Request(b + 2, b); Request(b + 3, b);
+            // request b+1 also has an older submit: only the latest log date of a request counts
             TestData.Oa($@"INSERT INTO workflow_requestlog (requestid, nodeid, logtype, operatedate, operatetime) VALUES
-                ({b + 1}, 844, '0', {Day(-1)}, '08:00:00'), ({b + 2}, 844, '2', {Day(-5)}, '08:00:00'), ({b + 3}, 844, '0', {Day(-10)}, '08:00:00')");
+                ({b + 1}, 844, '0', {Day(-1)}, '08:00:00'), ({b + 2}, 844, '2', {Day(-5)}, '08:00:00'), ({b + 3}, 844, '0', {Day(-10)}, '08:00:00'),
+                ({b + 1}, 844, '2', {Day(-9)}, '08:00:00')");
             // status "X71" is this test's own, so its column counts only these lines
             Line(b + 11, b + 1, 1, "1", "ywzt='X71', twobj='5', yfcgfzr='B1'");
             Line(b + 12, b + 1, 2, "2", "ywzt='X71', twobj='0', yfcgfzr='B1'");
@@ -206,6 +208,7 @@ namespace NorvoRo.Tests
 
             var level4 = Api.Get($"Procurement/GetProcurementDashboardLevel4?month={Month}&yfxm=P{b}&ywzt=2&rangeType=3以内")["data"].Single();
             Assert.Equal(($"M{b + 4}", "1"), ((string)level4["wlbmCode"], (string)level4["dayDiff"]));
+            Assert.Equal(new[] { $"M{b + 6}" }, Materials(Api.Get($"Procurement/GetProcurementDashboardLevel4?month={Month}&yfxm=P{b}&ywzt=2&rangeType=7天以上")["data"]));
         }
 
         static int[] R(JToken row, params string[] keys) => keys.Select(k => (int)row[k]).ToArray();
