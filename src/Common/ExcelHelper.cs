@@ -135,8 +135,8 @@ namespace NorvoRo.Common
 
                 var sheet = workbook.Worksheets[0];
 
-                // ExportDataTable 将整张sheet读为DataTable
-                var dt = sheet.ExportDataTable();
+                // ExportDataTable 将整张sheet读为DataTable（首行不作列名，保留为第0行）
+                var dt = sheet.ExportDataTable(sheet.AllocatedRange, false);
 
                 if (dt != null)
                 {
@@ -246,13 +246,16 @@ namespace NorvoRo.Common
                         {
                             var cells = rowNode.SelectNodes("a:c", ns);
                             var rowCells = new System.Collections.Generic.SortedDictionary<int, string>();
+                            int lastCol = -1;
                             if (cells != null)
                             {
                                 foreach (XmlNode cell in cells)
                                 {
                                     var refAttr = cell.Attributes?["r"]?.Value ?? "";
                                     var type = cell.Attributes?["t"]?.Value ?? "";
-                                    int colIndex = ColRefToIndex(refAttr);
+                                    // 无 r 属性的单元格紧跟前一单元格
+                                    int colIndex = string.IsNullOrEmpty(refAttr) ? lastCol + 1 : ColRefToIndex(refAttr);
+                                    lastCol = colIndex;
                                     var vNode = cell.SelectSingleNode("a:v", ns);
                                     string val = "";
                                     if (type == "s" && vNode != null)
@@ -260,6 +263,11 @@ namespace NorvoRo.Common
                                         int sharedIdx;
                                         if (int.TryParse(vNode.InnerText, out sharedIdx) && sharedStrings.ContainsKey(sharedIdx))
                                             val = sharedStrings[sharedIdx];
+                                    }
+                                    else if (type == "inlineStr")
+                                    {
+                                        // 内联字符串：文本在 is/t 中
+                                        val = cell.SelectSingleNode("a:is", ns)?.InnerText ?? "";
                                     }
                                     else if (vNode != null)
                                     {

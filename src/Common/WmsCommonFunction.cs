@@ -29,22 +29,33 @@ namespace NorvoRo.Common
             int month = dateTime.Month;
             string number = EscapeSqlText(FNumber);
             string name = EscapeSqlText(FName);
-            string sql = $@"SELECT * 
-                            from T_Oth_DevelopmentInfo
-                            WHERE FYear = {year}  and FMonth = {month} and FNumber = '{number}'";
-            string newSql = string.Empty;
-            DataTable dt = helper.ExecuteTable(sql);
-            if (dt != null && dt.Rows.Count > 0)
+            // 同一事务内加应用锁，读取与更新/插入不被并发请求打断
+            helper.BeginTransaction();
+            try
             {
-                newSql = $@"UPDATE T_Oth_DevelopmentInfo set FCount = {Convert.ToInt32(dt.Rows[0]["FCount"]) + 1}
-                               WHERE FYear = {year}  and FMonth = {month} and FNumber = '{number}'";
+                helper.ExecuteNonQuery("EXEC sp_getapplock @Resource='T_Oth_DevelopmentInfo', @LockMode='Exclusive', @LockTimeout=30000");
+                string sql = $@"SELECT * 
+                                from T_Oth_DevelopmentInfo
+                                WHERE FYear = {year}  and FMonth = {month} and FNumber = '{number}'";
+                string newSql = string.Empty;
+                DataTable dt = helper.ExecuteTable(sql);
+                if (dt != null && dt.Rows.Count > 0)
+                {
+                    newSql = $@"UPDATE T_Oth_DevelopmentInfo set FCount = {Convert.ToInt32(dt.Rows[0]["FCount"]) + 1}
+                                   WHERE FYear = {year}  and FMonth = {month} and FNumber = '{number}'";
+                }
+                else
+                {
+                    newSql = $@"INSERT into T_Oth_DevelopmentInfo(FYear,FMonth,FNumber,FName,FCount)
+                            values ({year} ,{month},'{number}','{name}',1)";
+                }
+                helper.ExecuteNonQuery(newSql);
+                helper.CommitTransaction();
             }
-            else
+            finally
             {
-                newSql = $@"INSERT into T_Oth_DevelopmentInfo(FYear,FMonth,FNumber,FName,FCount)
-                        values ({year} ,{month},'{number}','{name}',1)";
+                helper.RollbackTransaction();
             }
-            helper.ExecuteNonQuery(newSql);
         }
 
         /// <summary>

@@ -32,6 +32,18 @@ namespace NorvoRo.Controllers
         }
 
         /// <summary>
+        /// 删除CRM数据，返回值不为200时抛出异常
+        /// </summary>
+        private static void DeleteCrm(CrmApi crmApi, string entity, string id, string token)
+        {
+            CreateReturnData CReturn = JsonConvert.DeserializeObject<CreateReturnData>(crmApi.DeleteApi(entity, id, token));
+            if (CReturn == null || CReturn.code != "200")
+            {
+                throw new Exception("返回值：" + CReturn?.code + "，删除CRM数据失败：" + entity + "，内码：" + id + "，" + CReturn?.msg);
+            }
+        }
+
+        /// <summary>
         /// Test
         /// 获取软件是否运行
         /// </summary>
@@ -901,6 +913,7 @@ namespace NorvoRo.Controllers
             catch (Exception ex)
             {
                 LogHelper.WriteLog("更新金蝶付款申请单部门字段异常：" + ex.Message);
+                return Content(System.Net.HttpStatusCode.InternalServerError, new { state = "false", description = "更新金蝶付款申请单部门字段异常：" + ex.Message });
             }
             finally
             {
@@ -940,6 +953,7 @@ namespace NorvoRo.Controllers
             catch (Exception ex)
             {
                 LogHelper.WriteLog("WMS删除生产任务单异常：" + ex.Message);
+                return Content(System.Net.HttpStatusCode.InternalServerError, new { state = "false", description = "WMS删除生产任务单异常：" + ex.Message });
             }
             finally
             {
@@ -988,11 +1002,11 @@ namespace NorvoRo.Controllers
                                 foreach (var list1 in List1)
                                 {
                                     string id1 = list1["id"].ToString();
-                                    crmApi.DeleteApi("shippingAdviceDetail__c", id1, token1);
+                                    DeleteCrm(crmApi, "shippingAdviceDetail__c", id1, token1);
                                 }
                             }
 
-                            crmApi.DeleteApi("shippingAdvice__c", id, token1);
+                            DeleteCrm(crmApi, "shippingAdvice__c", id, token1);
                         }
                     }
 
@@ -1003,6 +1017,7 @@ namespace NorvoRo.Controllers
             catch (Exception ex)
             {
                 LogHelper.WriteLog("删除CRM 发货通知单异常：" + ex.Message);
+                return Content(System.Net.HttpStatusCode.InternalServerError, new { state = "false", description = "删除CRM 发货通知单异常：" + ex.Message });
             }
 
             return Ok(obj);
@@ -1049,7 +1064,7 @@ namespace NorvoRo.Controllers
                                 foreach (var list2 in List1)
                                 {
                                     string id2 = list2["id"].ToString();
-                                    crmApi.DeleteApi("salesDeliveryDetailSN__c", id2, token1);
+                                    DeleteCrm(crmApi, "salesDeliveryDetailSN__c", id2, token1);
                                 }
                             }
 
@@ -1065,12 +1080,12 @@ namespace NorvoRo.Controllers
                                 foreach (var list2 in List2)
                                 {
                                     string id2 = list2["id"].ToString();
-                                    crmApi.DeleteApi("salesDeliveryDetail__c", id2, token1);
+                                    DeleteCrm(crmApi, "salesDeliveryDetail__c", id2, token1);
                                 }
                             }
 
                             //删除销售出库单
-                            crmApi.DeleteApi("salesDelivery__c", id, token1);
+                            DeleteCrm(crmApi, "salesDelivery__c", id, token1);
                         }
                     }
 
@@ -1081,6 +1096,7 @@ namespace NorvoRo.Controllers
             catch (Exception ex)
             {
                 LogHelper.WriteLog("删除CRM 销售出库单异常：" + ex.Message);
+                return Content(System.Net.HttpStatusCode.InternalServerError, new { state = "false", description = "删除CRM 销售出库单异常：" + ex.Message });
             }
 
             return Ok(obj);

@@ -167,7 +167,8 @@ namespace NorvoRo.Controllers
                     WHERE FType = '" + safeType + @"'
                       AND FDate >= CONVERT(date, GETDATE())";
                 DataTable dtStats = db.ExecuteTable(sqlStats);
-                if (dtStats.Rows.Count == 0)
+                // 聚合查询总返回一行，今日无记录时 ProductCount 为 0
+                if (dtStats.Rows.Count == 0 || dtStats.Rows[0]["ProductCount"].ToInt() == 0)
                     return Ok(new { success = false, message = "未找到该机型数据" });
 
                 DataRow statsRow = dtStats.Rows[0];

@@ -1,4 +1,4 @@
-// Stand-in for the Spire.XLS library: Workbook, Worksheets and Worksheet.ExportDataTable, reading
+// Stand-in for the Spire.XLS library: Workbook, Worksheets, Worksheet.AllocatedRange and ExportDataTable, reading
 // workbooks over ExcelDataReader (binary .xls and .xlsx). Only the members the program calls.
 using System;
 using System.Collections.Generic;
@@ -86,11 +86,38 @@ namespace Spire.Xls
         }
 
         /// <summary>
-        /// The whole sheet as a DataTable (a copy, so callers may change it).
+        /// The used cells of the sheet.
         /// </summary>
-        public DataTable ExportDataTable()
+        public CellRange AllocatedRange => new CellRange(data);
+
+        /// <summary>
+        /// The range as a DataTable (a copy, so callers may change it). With exportColumnNames the first
+        /// row names the columns and is left out of the rows; without it every row is a data row.
+        /// </summary>
+        public DataTable ExportDataTable(CellRange range, bool exportColumnNames)
         {
-            return data.Copy();
+            DataTable table = range.Data.Copy();
+            if (exportColumnNames && table.Rows.Count > 0)
+            {
+                for (int c = 0; c < table.Columns.Count; c++)
+                {
+                    string name = Convert.ToString(table.Rows[0][c]);
+                    if (name.Length > 0 && !table.Columns.Contains(name))
+                        table.Columns[c].ColumnName = name;
+                }
+                table.Rows.RemoveAt(0);
+            }
+            return table;
         }
+    }
+
+    public class CellRange
+    {
+        internal CellRange(DataTable data)
+        {
+            Data = data;
+        }
+
+        internal DataTable Data { get; }
     }
 }

@@ -95,12 +95,13 @@ INSERT INTO Production_Delivery (MaterialCode,LineSideStock) VALUES ('T4A-C',7);
         static JToken Import(string fileName, byte[] bytes) =>
             Api.Post("Deliver/ImportScheduleExcel", new { FileName = fileName, FileContent = Convert.ToBase64String(bytes) });
 
-        /// <summary>A minimal .xlsx: texts in the shared strings, numbers as values.</summary>
-        static byte[] Xlsx(params string[][] rows)
+        /// <summary>A minimal .xlsx: texts in the shared strings (or inline), numbers as values.</summary>
+        static byte[] Xlsx(bool inline, params string[][] rows)
         {
             var texts = rows.SelectMany(r => r).Where(c => !decimal.TryParse(c, out _)).Distinct().ToList();
             string Cell(string c, int col, int row) => decimal.TryParse(c, out _)
                 ? $"<c r=\"{(char)('A' + col)}{row}\"><v>{c}</v></c>"
+                : inline ? $"<c r=\"{(char)('A' + col)}{row}\" t=\"inlineStr\"><is><t>{c}</t></is></c>"
                 : $"<c r=\"{(char)('A' + col)}{row}\" t=\"s\"><v>{texts.IndexOf(c)}</v></c>";
             const string ns = "xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"";
             var ms = new MemoryStream();
@@ -221,8 +222,11 @@ INSERT INTO Arrival_Plan (DeliveryId) SELECT Id FROM Material_Delivery WHERE Chi
             Assert.Equal($"{Day(1)}=3,{Day(2)}=4", ImportedDaily(Day(1)));
 
             header[3] = Day(3); header[4] = Day(4);
-            Assert.Equal(1, (int)Import("s.xlsx", Xlsx(header, new[] { "T4A-P", "T4A-BOM-P", "XLSX", "5", "6" }))["successCount"]);
+            Assert.Equal(1, (int)Import("s.xlsx", Xlsx(false, header, new[] { "T4A-P", "T4A-BOM-P", "XLSX", "5", "6" }))["successCount"]);
             Assert.Equal($"{Day(3)}=5,{Day(4)}=6", ImportedDaily(Day(3)));
+            header[3] = Day(5); header[4] = Day(6);
+            Assert.Equal(1, (int)Import("s.xlsx", Xlsx(true, header, new[] { "T4A-P", "T4A-BOM-P", "INLINE", "7", "8" }))["successCount"]);
+            Assert.Equal($"{Day(5)}=7,{Day(6)}=8", ImportedDaily(Day(5)));
 
             var xls = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "../../../data/t4a-schedule.xls"));
             Assert.Equal(1, (int)Import("s.xls", xls)["successCount"]);

@@ -180,11 +180,11 @@ namespace NorvoRo.Tests
         }
 
         [Fact]
-        public void J25_MissingRequestIdIsLoggedAndNothingSaved()
+        public void J25_MissingRequestIdIsReportedAndNothingSaved()
         {
             TestData.WriteErp(JObject.Parse("{'CN_PAYAPPLY':[{'FID':6100599,'FBILLNO':'T6-PAY9','FDEPARTMENT.FNUMBER':'OLD'}]}"));
             long logLength = new FileInfo(LogFile).Length;
-            Assert.Equal(HttpStatusCode.OK, UpKingdeeDept("{}"));
+            Assert.Equal(HttpStatusCode.InternalServerError, UpKingdeeDept("{}"));
             Assert.Contains("更新金蝶付款申请单部门字段异常：请检查是否传参 RequestID！", ReadFrom(LogFile, logLength));
             Assert.Equal("OLD", (string)TestData.ReadErp()["CN_PAYAPPLY"][0]["FDEPARTMENT.FNUMBER"]);
         }
