@@ -101,9 +101,8 @@ namespace NorvoRo.Controllers
                     }
                     else
                     {
-                        db.ExecuteNonQuery($@"INSERT INTO Production_Schedule (ProductCode,BOMVersion,ProductType,Factory,Region,Country,PlanStartDate,PlanEndDate,Status,Remark,CreateUser) 
+                        id = GetLastIdentity($@"INSERT INTO Production_Schedule (ProductCode,BOMVersion,ProductType,Factory,Region,Country,PlanStartDate,PlanEndDate,Status,Remark,CreateUser) 
                             VALUES ('{Sql(productCode)}','{Sql(bomVersion)}',N'{Sql(productType)}',N'{Sql(factory)}',N'{Sql(region)}',N'{Sql(country)}','{Sql(startDate)}','{Sql(endDate)}',N'{Sql(status)}',N'{Sql(remark)}','{Sql(createUser)}')");
-                        id = GetLastIdentity();
                     }
                 }
 
@@ -117,9 +116,10 @@ namespace NorvoRo.Controllers
             catch (Exception ex) { Logger.Error("SaveSchedule异常:", ex); return Ok(new { success = false, message = ex.Message }); }
         }
 
-        private int GetLastIdentity()
+        private int GetLastIdentity(string insertSql)
         {
-            DataTable dt = db.ExecuteTable("SELECT IDENT_CURRENT('Production_Schedule') AS ID");
+            // 插入与取Id同一批次执行，SCOPE_IDENTITY()只取本次插入的Id，不受其他会话同时插入的影响
+            DataTable dt = db.ExecuteTable(insertSql + "; SELECT SCOPE_IDENTITY() AS ID");
             return Int(dt.Rows[0]["ID"]);
         }
 

@@ -463,7 +463,11 @@ LEFT JOIN #SupByMat SP ON SP.MaterialCode=D.ChildMaterialId;
 
                 // The progress entry is set to running before the work is queued. A poll made
                 // right after this response then sees the run instead of the default reply.
-                RecalcProgressMap[scheduleId] = new RecalcProgress { ScheduleId = scheduleId, Percent = 0, Stage = "准备重算", Status = "running", Message = "", StartTime = DateTime.Now };
+                // Only the entry read above is replaced (or one is added when there was none), so of
+                // two requests at the same moment only the first starts a run.
+                var fresh = new RecalcProgress { ScheduleId = scheduleId, Percent = 0, Stage = "准备重算", Status = "running", Message = "", StartTime = DateTime.Now };
+                if (!(existing != null && RecalcProgressMap.TryUpdate(scheduleId, fresh, existing)) && !RecalcProgressMap.TryAdd(scheduleId, fresh))
+                    return Ok(new { success = false, message = "该排程正在重算中，请稍候" });
                 // The work runs on a pool thread, so this request returns at once. Failures are
                 // reported only through the progress entry and the log.
                 ThreadPool.QueueUserWorkItem(_ => {

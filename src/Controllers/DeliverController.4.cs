@@ -28,7 +28,7 @@ namespace NorvoRo.Controllers
                 p.Percent = 5;
                 p.Message = "正在展开BOM... 已展开 0 条子物料";
                 string msg;
-                int totalExpanded = EnsureProductRegistered(productCode, bomVersion, out msg, p);
+                int totalExpanded = EnsureProductRegistered(productCode, ref bomVersion, out msg, p);
 
                 if (totalExpanded < 0)
                 {
@@ -58,11 +58,10 @@ namespace NorvoRo.Controllers
             }
             finally
             {
-                // 10分钟后清理进度记录，释放内存
+                // 10分钟后清理本次的进度记录（已被新一次重算替换的不动），释放内存
                 System.Threading.Tasks.Task.Delay(TimeSpan.FromMinutes(10)).ContinueWith(_ =>
                 {
-                    RecalcProgress removed;
-                    RecalcProgressMap.TryRemove(scheduleId, out removed);
+                    ((ICollection<KeyValuePair<int, RecalcProgress>>)RecalcProgressMap).Remove(new KeyValuePair<int, RecalcProgress>(scheduleId, p));
                 });
             }
         }
@@ -84,11 +83,14 @@ namespace NorvoRo.Controllers
                         return Ok(new { success = false, message = "物料交付正在重算中，请稍候" });
                 }
 
-                DeliveryCalcMap[0] = new RecalcProgress
+                var fresh = new RecalcProgress
                 {
                     ScheduleId = 0, Percent = 0, Stage = "准备重算",
                     Status = "running", Message = "", StartTime = DateTime.Now
                 };
+                // 只替换上面读到的那条记录（或在无记录时新增），并发的另一请求已先占位则不再启动
+                if (!(existing != null && DeliveryCalcMap.TryUpdate(0, fresh, existing)) && !DeliveryCalcMap.TryAdd(0, fresh))
+                    return Ok(new { success = false, message = "物料交付正在重算中，请稍候" });
 
                 System.Threading.ThreadPool.QueueUserWorkItem(_ =>
                 {
@@ -195,6 +197,7 @@ namespace NorvoRo.Controllers
                 }
 
                 int done = 0;
+                var bomErrors = new List<string>();
                 foreach (DataRow row in schedRows.Rows)
                 {
                     done++;
@@ -211,7 +214,12 @@ namespace NorvoRo.Controllers
                     DataTable chk = db.ExecuteTable("SELECT ISNULL(SUM(CASE WHEN ISNULL(IsVirtual,0)=0 THEN 1 ELSE 0 END),0) AS CNT FROM Product_BOM_Detail WHERE ProductCode='" + Sql(product) + "' AND BOMVersion='" + Sql(version) + "'");
                     if (chk.Rows.Count == 0 || Int(chk.Rows[0]["CNT"]) == 0)
                     {
-                        EnsureProductRegistered(product, version, out string bomMsg, null);   // 全量注册（走金蝶）
+                        if (EnsureProductRegistered(product, ref version, out string bomMsg, null) < 0)   // 全量注册（走金蝶）
+                        {
+                            // 展开失败：记下原因，不在空BOM上重算该排程需求（保留原需求）
+                            bomErrors.Add(bomMsg);
+                            continue;
+                        }
                     }
 
                     // 3. 排程需求重算
@@ -258,14 +266,15 @@ namespace NorvoRo.Controllers
                 int reqCount = kpiRows.Rows.Count > 0 ? Int(kpiRows.Rows[0]["CNT"]) : 0;
                 sw.Stop();
                 p.Status = "success"; p.Percent = 100; p.Stage = "完成";
-                p.Message = $"重算完成：有效排程{totalSched}个，物料{reqCount}种，耗时{sw.Elapsed.TotalSeconds:F0}秒";
+                p.Message = $"重算完成：有效排程{totalSched}个，物料{reqCount}种，耗时{sw.Elapsed.TotalSeconds:F0}秒"
+                    + (bomErrors.Count > 0 ? "；BOM展开失败" + bomErrors.Count + "个：" + string.Join("；", bomErrors) : "");
             }
             finally
             {
+                // 30分钟后清理本次的进度记录（已被新一次重算替换的不动）
                 System.Threading.Tasks.Task.Delay(TimeSpan.FromMinutes(30)).ContinueWith(_ =>
                 {
-                    RecalcProgress removed;
-                    DeliveryCalcMap.TryRemove(0, out removed);
+                    ((ICollection<KeyValuePair<int, RecalcProgress>>)DeliveryCalcMap).Remove(new KeyValuePair<int, RecalcProgress>(0, p));
                 });
             }
         }
@@ -578,9 +587,8 @@ namespace NorvoRo.Controllers
             }
             else
             {
-                db.ExecuteNonQuery($@"INSERT INTO Production_Schedule (ProductCode,BOMVersion,ProductType,Factory,Region,Country,PlanStartDate,PlanEndDate,Status,CreateUser) 
+                scheduleId = GetLastIdentity($@"INSERT INTO Production_Schedule (ProductCode,BOMVersion,ProductType,Factory,Region,Country,PlanStartDate,PlanEndDate,Status,CreateUser) 
                     VALUES ('{Sql(product)}','{Sql(version)}',N'{Sql(productType)}',N'{Sql(factory)}',N'{Sql(region)}',N'{Sql(country)}','{Sql(start)}','{Sql(end)}',N'{Sql(status)}','')");
-                scheduleId = GetLastIdentity();
             }
 
             // 每列5月3日 / 5月4日 / ... 对应一条明细

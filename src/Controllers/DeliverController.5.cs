@@ -7,6 +7,7 @@ using Spire.Xls;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.SqlClient;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -36,6 +37,8 @@ namespace NorvoRo.Controllers
             {
                 // WHERE 1=1 lets each optional filter be appended with AND.
                 string where = " WHERE 1=1 ";
+                if (!string.IsNullOrEmpty(productCode))
+                    where += " AND D.ProductCode=@ProductCode ";
                 if (!string.IsNullOrEmpty(productType))
                     where += " AND D.ProductTypes LIKE '%" + Sql(productType) + "%' ";
                 if (!string.IsNullOrEmpty(supplier))
@@ -49,7 +52,7 @@ namespace NorvoRo.Controllers
                 if (!string.IsNullOrEmpty(keyword))
                     where += " AND (D.ChildMaterialId LIKE '%" + Sql(keyword) + "%' OR D.MaterialName LIKE N'%" + Sql(keyword) + "%') ";
 
-                DataTable countDT = db.ExecuteTable("SELECT COUNT(*) AS CNT FROM Material_Delivery D " + where);
+                DataTable countDT = db.ExecuteTable("SELECT COUNT(*) AS CNT FROM Material_Delivery D " + where, CommandType.Text, new SqlParameter("@ProductCode", productCode ?? ""));
                 int total = Int(countDT.Rows[0]["CNT"]);
 
                 // Page is 1-based. The OFFSET is (page-1)*pageSize, so page 3 with size 50 skips
@@ -66,7 +69,7 @@ namespace NorvoRo.Controllers
                     FROM Material_Delivery D
                     {where}
                     ORDER BY D.BOMLevel, D.ChildMaterialId
-                    OFFSET {offset} ROWS FETCH NEXT {pageSize} ROWS ONLY");
+                    OFFSET {offset} ROWS FETCH NEXT {pageSize} ROWS ONLY", CommandType.Text, new SqlParameter("@ProductCode", productCode ?? ""));
 
                 var list = new List<Dictionary<string, object>>();
                 foreach (DataRow dr in dt.Rows)

@@ -127,11 +127,12 @@ namespace NorvoRo.Controllers
                     }
                 }
 
-                // 重新计算涉及交付的期望到货日期（最近一批到货日期）
+                // 重新计算涉及交付的期望到货日期（最近一批到货日期），再重算停线日期与交付风险（全局计算一次）
                 foreach (int did in affectedDeliveryIds)
                 {
                     UpdateDeliveryArrivalDate(did);
                 }
+                if (affectedDeliveryIds.Count > 0) CalcStopDateGlobal();
 
                 string resultMsg = $"导入完成，清除 {totalDeleted} 个旧批次，新增 {totalInserted} 个到货批次，涉及 {parsed.Count - notFoundChildIds.Count} 个物料";
                 if (notFoundChildIds.Count > 0)
@@ -479,7 +480,7 @@ namespace NorvoRo.Controllers
                     string riskVal = dr["DeliveryRisk"].ToStringEx();
                     if (riskVal == "断线") danger = cnt;
                     else if (riskVal == "预警") warn = cnt;
-                    else if (riskVal == "安全") safe = cnt;
+                    else if (riskVal == "安全" || riskVal == "") safe += cnt;   // 风险为空按安全计（同GetBoardStats）
                 }
                 return Ok(new { Result = true, TotalMaterials = totalFull, DangerMaterials = danger, WarnMaterials = warn, SafeMaterials = safe });
             }

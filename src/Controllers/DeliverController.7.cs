@@ -436,7 +436,7 @@ namespace NorvoRo.Controllers
                 if (string.IsNullOrEmpty(productCode)) return Ok(new { Success = false, Message = "产品编码不能为空" });
 
                 string msg;
-                int rows = EnsureProductRegistered(productCode, bomVersion, out msg, null);
+                int rows = EnsureProductRegistered(productCode, ref bomVersion, out msg, null);
                 if (rows < 0) return Ok(new { Success = false, Message = msg, IsToday = false });
 
                 // 查询实际登记版本号和产品名称

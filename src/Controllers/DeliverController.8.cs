@@ -46,7 +46,7 @@ namespace NorvoRo.Controllers
             {
                 Func<string, string, string, string> makeWhere = (col, op, val) =>
                 {
-                    if (string.IsNullOrEmpty(val)) return "";
+                    if (string.IsNullOrEmpty(val) && op != "为空" && op != "不为空") return "";   // 为空/不为空不需要值
                     string v = Sql(val);
                     switch (op)
                     {

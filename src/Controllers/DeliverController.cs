@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.SqlClient;
 using System.Net.Http.Headers;
 using System.Web.Http;
 using NorvoRo.Common;
@@ -157,6 +158,15 @@ namespace NorvoRo.Controllers
 
                 if (id > 0)
                 {
+                    DataTable dup = db.ExecuteTable("SELECT Id FROM Product_BOM_Master WHERE ProductCode=@ProductCode AND BOMVersion=@BOMVersion AND Id<>@Id", CommandType.Text,
+                        new SqlParameter("@ProductCode", productCode), new SqlParameter("@BOMVersion", bomVersion), new SqlParameter("@Id", id));
+                    if (dup.Rows.Count > 0)
+                        return Ok(new { success = false, msg = "该产品编码+BOM版本已存在" });
+
+                    // 产品编码或BOM版本变更时删除旧编码+版本下的明细（同删除BOM），新编码+版本的明细由BOM展开生成
+                    db.ExecuteNonQuery(string.Format(@"DELETE FROM Product_BOM_Detail WHERE EXISTS (SELECT 1 FROM Product_BOM_Master M WHERE M.Id={0}
+                        AND M.ProductCode=Product_BOM_Detail.ProductCode AND M.BOMVersion=Product_BOM_Detail.BOMVersion
+                        AND (M.ProductCode<>'{1}' OR M.BOMVersion<>'{2}'))", id, Sql(productCode), Sql(bomVersion)));
                     db.ExecuteNonQuery(string.Format(@"UPDATE Product_BOM_Master SET 
                         ProductCode='{0}', BOMVersion='{1}', 
                         ProductName=N'{2}', Status={3}, UpdateTime=GETDATE() WHERE Id={4}",
@@ -275,7 +285,7 @@ namespace NorvoRo.Controllers
                     return Ok(new { success = false, msg = "产品编码不能为空" });
 
                 string msg; int added;
-                added = EnsureProductRegistered(productCode, bomVersion, out msg);
+                added = EnsureProductRegistered(productCode, ref bomVersion, out msg);
                 if (added < 0) return Ok(new { success = false, msg = msg });
 
                 return Ok(new { success = true, msg = string.Format("BOM展开成功，共{0}条子物料明细", added), count = added, bomVersion = bomVersion });
@@ -290,8 +300,9 @@ namespace NorvoRo.Controllers
         /// <summary>
         /// 确保 BOM 已在 Product_BOM_Master 中登记，已登记无明细时补展开
         /// 所有操作包在一个 SQL 事务 + applock 中，杜绝并发脏读
+        /// bomVersion 为空时带回实际展开的金蝶BOM版本
         /// </summary>
-        private int EnsureProductRegistered(string productCode, string bomVersion, out string msg, RecalcProgress p = null)
+        private int EnsureProductRegistered(string productCode, ref string bomVersion, out string msg, RecalcProgress p = null)
         {
             msg = "";
             if (string.IsNullOrEmpty(productCode)) { msg = "产品编码不能为空"; return -1; }
@@ -301,7 +312,8 @@ namespace NorvoRo.Controllers
             try
             {
                 string lockRes = "BOMExpand_" + productCode + "_" + bomVersion;
-                db.ExecuteNonQuery("EXEC sp_getapplock @Resource='" + Sql(lockRes) + "', @LockMode='Exclusive', @LockTimeout=30000");
+                // @LockTimeout=-1：等到锁释放为止，不在超时后无锁继续展开
+                db.ExecuteNonQuery("EXEC sp_getapplock @Resource='" + Sql(lockRes) + "', @LockMode='Exclusive', @LockTimeout=-1");
 
                 DataTable matDt = db.ExecuteTable(@"
                     SELECT TOP 1 FINTERID, FNUMBER, FNAME FROM T_BD_MATERIAL 

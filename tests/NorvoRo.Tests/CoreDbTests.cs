@@ -170,8 +170,10 @@ namespace NorvoRo.Tests
             Assert.Equal("T3-BOM-C", (string)page2["data"].Single()["ProductCode"]);
 
             string id = (string)BomList("keyword=T3-BOM-B").Single()["Id"];
+            TestData.Sql("INSERT INTO Product_BOM_Detail (ProductCode, BOMVersion, ChildMaterialId) VALUES ('T3-BOM-B', 'V1', 'T3-C0')"); // goes with the change to V2
             Assert.True((bool)SaveBom(new { Id = id, ProductCode = "T3-BOM-B", BOMVersion = "V2", ProductName = "整机乙改", Status = 1 })["success"]);
             Assert.Equal($"{id}|V2|整机乙改|1", string.Join("|", BomList("keyword=T3-BOM-B").Select(r => $"{r["Id"]}|{r["BOMVersion"]}|{r["ProductName"]}|{r["Status"]}")));
+            Assert.Equal("该产品编码+BOM版本已存在", (string)SaveBom(new { Id = id, ProductCode = "T3-BOM-A", BOMVersion = "V1" })["msg"]);
 
             TestData.Sql(@"INSERT INTO Product_BOM_Detail (ProductCode, BOMVersion, ChildMaterialId) VALUES
                 ('T3-BOM-B', 'V2', 'T3-C1'), ('T3-BOM-B', 'V2', 'T3-C2'), ('T3-BOM-B', 'V1', 'T3-C3')");

@@ -78,6 +78,7 @@ namespace NorvoRo.Tests
             Assert.Equal(p + "B", (string)Api.Get($"Deliver/GetDeliveryList?productType={p}TY&pageSize=2&page=2")["data"].Single()["ChildMaterialId"]);
             Assert.Equal(p + "B", (string)Api.Get($"Deliver/GetDeliveryList?keyword={p}&supplier=S2")["data"].Single()["ChildMaterialId"]);
             Assert.Equal(p + "B", (string)Api.Get($"Deliver/GetDeliveryList?keyword={p}&bomLevel=2")["data"].Single()["ChildMaterialId"]);
+            Assert.Equal((3, 0), ((int)Api.Get($"Deliver/GetDeliveryList?keyword={p}&productCode={p}P")["total"], (int)Api.Get($"Deliver/GetDeliveryList?keyword={p}&productCode={p}Q")["total"]));
 
             var plans = Detail(b + 3)["ArrivalPlans"];
             Assert.Equal(new[] { "1", "2" }, plans.Select(x => (string)x["BatchNo"]));
@@ -148,6 +149,7 @@ namespace NorvoRo.Tests
             Schedule(b, p + "P");
             Delivery(b + 1, b, p + "A", "DeliveryRisk=N'安全'");
             Plan(b + 1, 1, 1, 9); Plan(b + 1, 2, 2, 9);
+            Req(b, p + "A", 1, 4);
 
             // "M月d日" has no year: the 5th of next month is read in next month's year, also in December
             var next = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 5).AddMonths(1);
@@ -159,7 +161,8 @@ namespace NorvoRo.Tests
             var plans = Detail(b + 1)["ArrivalPlans"];
             Assert.Equal(new[] { ("1", Day(3), "5"), ("2", next.ToString("yyyy-MM-dd"), "7") },
                 plans.Select(x => ((string)x["BatchNo"], (string)x["ExpectedArrivalDate"], (string)x["ArrivalQty"])));
-            Assert.Equal(Day(3), (string)Detail(b + 1)["ExpectedArrivalDate"]);
+            // nothing in stock and 4 needed tomorrow: the line stops tomorrow, before the first new batch
+            Assert.Equal((Day(1), Day(3), "断线"), Risk(b + 1));
 
             r = Api.Post("Deliver/ImportBatchArrivalPlan", new { FileBase64 = Workbook(new[] { "子项物料编码", Day(6), "abc" }, new[] { p + "A", "1", "1" }) });
             Assert.False((bool)r["Result"]);

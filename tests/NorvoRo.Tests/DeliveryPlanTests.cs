@@ -157,6 +157,9 @@ INSERT INTO Production_Delivery (MaterialCode,LineSideStock) VALUES ('T4A-C',7);
                 page["data"].Select(m => $"{m["code"]} {m["bomVersion"]} {m["hasBom"]}"));
             var products = Api.Get("Deliver/GetKingdeeMaterials?codeVal=T4A-&category=T4A成品")["data"];
             Assert.Equal(new[] { "T4A-P", "T4A-Q" }, products.Select(m => (string)m["code"]));
+            // 为空 / 不为空 take no value: V, Q, X and Y have no spec, P, A and C have one
+            Assert.Equal((4, 3), ((int)Api.Get("Deliver/GetKingdeeMaterials?codeOp=开始于&codeVal=T4A-&specOp=为空")["total"],
+                (int)Api.Get("Deliver/GetKingdeeMaterials?codeOp=开始于&codeVal=T4A-&specOp=不为空")["total"]));
 
             TestData.Sql(@"INSERT INTO Product_BOM_Master (ProductCode,BOMVersion,ProductName,Status) VALUES ('T4A-OPT','T4A-OPTV',N'选项',1);
 INSERT INTO Material_Delivery (ScheduleId,ChildMaterialId,Supplier,Purchaser) VALUES (-4100,'T4A-OPT',N'T4A供应商甲',N'T4A采购员甲');
@@ -257,7 +260,10 @@ INSERT INTO P_PUR_RequisitionENTRY (FINTERID,FMATERIALID,FQTY) VALUES (4100052,4
 INSERT INTO T_PUR_POORDER (FINTERID,FBILLNO,FDATE,FBILLTYPEID,FSTATUS,FDELETED) VALUES (4100062,'T4A-PO2','{Day(0)}',4100032,40,0);
 INSERT INTO T_PUR_POORDERENTRY (FENTRYID,FINTERID,FMATERIALID,FQTY,FDELETED) VALUES (1,4100062,4100002,20,0);");
             int id = SaveSchedule("T4A-P", (Day(0), 100), (Day(1), 10));
-            void Recalc()
+            // Z has no BOM in the ERP: its schedule keeps its requirement and the run names it
+            int z = SaveSchedule("T4A-Z", (Day(0), 1));
+            TestData.Sql($"INSERT INTO Material_Requirement (ScheduleId,ChildMaterialId,PlanDate,DailyRequirement) VALUES ({z},'T4A-ZC','{Day(1)}',1)");
+            JToken Recalc()
             {
                 JToken started = null;
                 for (int i = 0; i < 5 && !(bool)(started = Api.Post("Deliver/RecalcDelivery", new { }))["success"]; i++)
@@ -265,8 +271,10 @@ INSERT INTO T_PUR_POORDERENTRY (FENTRYID,FINTERID,FMATERIALID,FQTY,FDELETED) VAL
                 Assert.True((bool)started["success"], (string)started["message"]);
                 var done = Until("Deliver/GetDeliveryCalcProgress");
                 Assert.True((string)done["status"] == "success", (string)done["message"]);
+                return done;
             }
-            Recalc();
+            Assert.Contains("[T4A-Z]", (string)Recalc()["message"]);
+            Assert.Equal(1, TestData.Sql($"SELECT ScheduleId FROM Material_Requirement WHERE ScheduleId={z}").Rows.Count);
 
             var rows = TestData.Sql($@"SELECT ChildMaterialId, ZhenZeStock, JinJiangStock, ZiYangStock, MassInTransit, ResearchInTransit, ReceivedQty, LineSideStock,
  AvailableStock, Supplier, Purchaser, ExpectedStopDate, DeliveryRisk FROM Material_Delivery WHERE ScheduleId={id} ORDER BY ChildMaterialId")
