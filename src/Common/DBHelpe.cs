@@ -63,11 +63,11 @@ namespace NorvoRo.Common
         }
 
         /// <summary>
-        /// 执行SQL语句，返回受影响行数
+        /// 执行SQL语句（支持参数），返回受影响行数
         /// </summary>
-        public int ExecuteNonQuery(string strSQL)
+        public int ExecuteNonQuery(string strSQL, params SqlParameter[] parameters)
         {
-            return Run(strSQL, CommandType.Text, null, command => command.ExecuteNonQuery());
+            return Run(strSQL, CommandType.Text, parameters, command => command.ExecuteNonQuery());
         }
 
         /// <summary>

@@ -164,9 +164,10 @@ namespace NorvoRo.Controllers
                         return Ok(new { success = false, msg = "该产品编码+BOM版本已存在" });
 
                     // 产品编码或BOM版本变更时删除旧编码+版本下的明细（同删除BOM），新编码+版本的明细由BOM展开生成
-                    db.ExecuteNonQuery(string.Format(@"DELETE FROM Product_BOM_Detail WHERE EXISTS (SELECT 1 FROM Product_BOM_Master M WHERE M.Id={0}
+                    db.ExecuteNonQuery(@"DELETE FROM Product_BOM_Detail WHERE EXISTS (SELECT 1 FROM Product_BOM_Master M WHERE M.Id=@Id
                         AND M.ProductCode=Product_BOM_Detail.ProductCode AND M.BOMVersion=Product_BOM_Detail.BOMVersion
-                        AND (M.ProductCode<>'{1}' OR M.BOMVersion<>'{2}'))", id, Sql(productCode), Sql(bomVersion)));
+                        AND (M.ProductCode<>@ProductCode OR M.BOMVersion<>@BOMVersion))",
+                        new SqlParameter("@Id", id), new SqlParameter("@ProductCode", productCode), new SqlParameter("@BOMVersion", bomVersion));
                     db.ExecuteNonQuery(string.Format(@"UPDATE Product_BOM_Master SET 
                         ProductCode='{0}', BOMVersion='{1}', 
                         ProductName=N'{2}', Status={3}, UpdateTime=GETDATE() WHERE Id={4}",

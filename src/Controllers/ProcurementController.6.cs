@@ -105,7 +105,6 @@ namespace NorvoRo.Controllers
             }
             finally
             {
-                // Runs on success and on failure, so the connection is always released.
                 mySqlUtils.Dispose();
             }
         }
