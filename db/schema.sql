@@ -2,7 +2,7 @@
 -- connects to. Columns are the ones the controllers read and write.
 -- The ERP/WMS/login tables the program only reads are in stubs/SqlServerStandIn/host-tables.sql.
 
--- BOM register: one row per product code + BOM version (DeliverController.cs, .7.cs, .8.cs)
+-- BOM register: one row per product code + BOM version (DeliverController)
 CREATE TABLE Product_BOM_Master (
     Id INT IDENTITY(1,1) PRIMARY KEY,
     ProductCode NVARCHAR(100) NOT NULL,
@@ -33,7 +33,7 @@ CREATE INDEX IX_Product_BOM_Detail_ProductCode ON Product_BOM_Detail(ProductCode
 CREATE INDEX IX_Product_BOM_Detail_Parent ON Product_BOM_Detail(ParentMaterialId);
 CREATE INDEX IX_Product_BOM_Detail_Child ON Product_BOM_Detail(ChildMaterialId);
 
--- Production schedules (DeliverController.2.cs SaveSchedule, .4.cs SaveImportedSchedule)
+-- Production schedules (DeliverController SaveSchedule, SaveImportedSchedule)
 CREATE TABLE Production_Schedule (
     Id INT IDENTITY(1,1) PRIMARY KEY,
     ProductCode NVARCHAR(100) NOT NULL,
@@ -52,7 +52,7 @@ CREATE TABLE Production_Schedule (
 );
 CREATE INDEX IX_Production_Schedule_PlanEndDate ON Production_Schedule(PlanEndDate);
 
--- Daily output of a schedule (DeliverController.2.cs SaveScheduleDetail)
+-- Daily output of a schedule (DeliverController SaveScheduleDetail)
 CREATE TABLE Production_Schedule_Detail (
     ScheduleId INT NOT NULL,
     ProductCode NVARCHAR(100) NULL,
@@ -62,7 +62,7 @@ CREATE TABLE Production_Schedule_Detail (
 );
 CREATE INDEX IX_Production_Schedule_Detail_ScheduleId ON Production_Schedule_Detail(ScheduleId);
 
--- Daily material requirement per schedule (DeliverController.2.cs RecalcScheduleRequirement)
+-- Daily material requirement per schedule (DeliverController RecalcScheduleRequirement)
 CREATE TABLE Material_Requirement (
     ScheduleId INT NOT NULL,
     ProductCode NVARCHAR(100) NULL,
@@ -79,8 +79,8 @@ CREATE TABLE Material_Requirement (
 CREATE INDEX IX_Material_Requirement_ScheduleId ON Material_Requirement(ScheduleId);
 CREATE INDEX IX_Material_Requirement_Child ON Material_Requirement(ChildMaterialId);
 
--- Material delivery control per schedule + child material (DeliverController.3.cs SyncDeliveryFromRequirement,
--- AutoSyncErpStockGlobalCore, CalcStopDateGlobal; .5.cs SaveDelivery)
+-- Material delivery control per schedule + child material (DeliverController SyncDeliveryFromRequirement,
+-- AutoSyncErpStockGlobalCore, CalcStopDateGlobal, SaveDelivery)
 CREATE TABLE Material_Delivery (
     Id INT IDENTITY(1,1) PRIMARY KEY,
     ScheduleId INT NOT NULL,
@@ -113,7 +113,7 @@ CREATE TABLE Material_Delivery (
 CREATE INDEX IX_Material_Delivery_ScheduleId ON Material_Delivery(ScheduleId);
 CREATE INDEX IX_Material_Delivery_Child ON Material_Delivery(ChildMaterialId);
 
--- Arrival batches of a delivery (DeliverController.5.cs SaveArrivalPlan, .6.cs ImportBatchArrivalPlan)
+-- Arrival batches of a delivery (DeliverController SaveArrivalPlan, ImportBatchArrivalPlan)
 CREATE TABLE Arrival_Plan (
     Id INT IDENTITY(1,1) PRIMARY KEY,
     DeliveryId INT NOT NULL,
@@ -127,7 +127,7 @@ CREATE TABLE Arrival_Plan (
 );
 CREATE INDEX IX_Arrival_Plan_DeliveryId ON Arrival_Plan(DeliveryId);
 
--- Line-side stock per material code (DeliverController.5.cs SaveProductionDelivery, ImportProductionDelivery)
+-- Line-side stock per material code (DeliverController SaveProductionDelivery, ImportProductionDelivery)
 CREATE TABLE Production_Delivery (
     Id INT IDENTITY(1,1) PRIMARY KEY,
     MaterialCode NVARCHAR(100) NOT NULL,
@@ -151,14 +151,14 @@ CREATE INDEX IX_T_Oth_DevelopmentInfo_FNumber ON T_Oth_DevelopmentInfo(FNumber);
 GO
 
 -- Table-valued parameter of the two procedures: OA purchase request numbers (djbh)
--- (ProcurementController.6.cs BuildPoDateMapBySp / BuildReceiveDateMapBySp)
+-- (ProcurementController BuildPoDateMapBySp / BuildReceiveDateMapBySp)
 CREATE TYPE dbo.Utf8DjbhList AS TABLE (
     djbh NVARCHAR(100)
 );
 GO
 
 -- First ERP purchase order date per OA purchase request number.
--- Link as in ProcurementController.2.cs: T_PUR_POORDERENTRY.FSRCBILLNO holds the request numbers,
+-- Link as in ProcurementController GetProcurementBoardList: T_PUR_POORDERENTRY.FSRCBILLNO holds the request numbers,
 -- separated by ',' '，' or ' '; only audited (FSTATUS 40), undeleted orders count.
 -- The separators are turned into ',' and the list wrapped in commas, so the match is exact.
 CREATE PROCEDURE dbo.SP_GetPoFirstDateByDjbhList
@@ -180,7 +180,7 @@ END
 GO
 
 -- First receipt date per OA purchase request number and receipt entry id (FENTRYID).
--- Link as in ProcurementController.2.cs: request number -> T_PUR_POORDERENTRY.FSRCBILLNO ->
+-- Link as in ProcurementController GetProcurementBoardList: request number -> T_PUR_POORDERENTRY.FSRCBILLNO ->
 -- T_PUR_POORDER.FBILLNO = T_PUR_RECEIVEENTRY.FORDERBILLNO -> T_PUR_RECEIVE; only audited
 -- (FSTATUS 40), undeleted orders and receipts count. The caller keys the result by djbh + "_" + FENTRYID
 -- and matches it against the OA line number xh, as GetProcurementBoardList matches rnEntryId with xh.
