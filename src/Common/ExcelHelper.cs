@@ -308,7 +308,7 @@ namespace NorvoRo.Common
         /// <summary>
         /// 将 DataTable 导出为 Excel 2003 XML 格式（.xls）
         /// </summary>
-        public static byte[] ExportHtmlTable(System.Data.DataTable dt, string sheetName)
+        public static byte[] ExportXlsXml(System.Data.DataTable dt, string sheetName)
         {
             var sb = new StringBuilder();
             sb.AppendLine("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");

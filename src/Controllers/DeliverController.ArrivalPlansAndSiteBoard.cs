@@ -109,8 +109,7 @@ namespace NorvoRo.Controllers
                     affectedDeliveryIds.Add(deliveryId);
 
                     // 清除该交付的所有旧批次计划
-                    int deleted = db.ExecuteNonQuery($"DELETE FROM Arrival_Plan WHERE DeliveryId={deliveryId}");
-                    totalDeleted += deleted;
+                    totalDeleted += db.ExecuteNonQuery($"DELETE FROM Arrival_Plan WHERE DeliveryId={deliveryId}");
 
                     // 按日期排序后插入新批次（BatchNo按日期升序编号）
                     var sortedItems = kv.Value.OrderBy(x => x.Key).ToList();
@@ -151,7 +150,7 @@ namespace NorvoRo.Controllers
         {
             try
             {
-                int id = NorvoRo.Common.Extensions.ToInt(obj["Id"].ToStringEx());
+                int id = obj["Id"].ToStringEx().ToInt();
                 // 先取 DeliveryId
                 DataTable dtPlan = db.ExecuteTable($"SELECT DeliveryId FROM Arrival_Plan WHERE Id={id}");
                 int deliveryId = dtPlan.Rows.Count > 0 ? Int(dtPlan.Rows[0]["DeliveryId"]) : 0;
@@ -490,7 +489,7 @@ namespace NorvoRo.Controllers
         /// <summary>
         /// 将字符串转为IN子句安全格式（处理大量IN值的分批情况）
         /// </summary>
-        private static List<string> BuildInBatches(IEnumerable<string> quotedValues, int batchSize = 1000)
+        private static List<string> BuildInBatches(IEnumerable<string> quotedValues, int batchSize = InBatchSize)
         {
             var result = new List<string>();
             var batch = new List<string>();

@@ -171,7 +171,7 @@ namespace NorvoRo.Controllers
         {
             try
             {
-                int id = NorvoRo.Common.Extensions.ToInt(NorvoRo.Common.Extensions.ToStringEx(obj["Id"]));
+                int id = obj["Id"].ToStringEx().ToInt();
                 string supplier = obj["Supplier"]?.ToString() ?? "";
                 string purchaser = obj["Purchaser"]?.ToString() ?? "";
                 string expectedStopDate = obj["ExpectedStopDate"]?.ToString() ?? "";
@@ -184,8 +184,6 @@ namespace NorvoRo.Controllers
                 string deliveryProgress = obj["DeliveryProgress"]?.ToString() ?? "";
                 string remark = obj["Remark"]?.ToString() ?? "";
 
-                // This check runs only after the request fields are read, so a malformed
-                // LineSideStock value fails before a bad Id is reported.
                 if (id <= 0) return Ok(new { success = false, message = "交付ID无效" });
 
                 // 读库存字段计算 ERP库存数量、AvailableStock（这些字段只能系统自动计算）
@@ -295,7 +293,7 @@ namespace NorvoRo.Controllers
         {
             try
             {
-                int id = NorvoRo.Common.Extensions.ToInt(NorvoRo.Common.Extensions.ToStringEx(obj["Id"]));
+                int id = obj["Id"].ToStringEx().ToInt();
                 string materialCode = obj["MaterialCode"]?.ToString()?.Trim() ?? "";
                 string materialName = obj["MaterialName"]?.ToString()?.Trim() ?? "";
                 // A missing LineSideStock is parsed as "0".
@@ -428,8 +426,8 @@ namespace NorvoRo.Controllers
                 for (int i = 1; i < rows.Count; i++)
                 {
                     string[] cells = rows[i];
-                    System.Func<int, string> gc = (int idx) => (idx >= 0 && idx < cells.Length) ? (cells[idx] ?? "").Trim() : "";
-                    string matCode = gc(idxMatCode);
+                    System.Func<int, string> cell = (int idx) => (idx >= 0 && idx < cells.Length) ? (cells[idx] ?? "").Trim() : "";
+                    string matCode = cell(idxMatCode);
                     if (string.IsNullOrEmpty(matCode)) continue;
 
                     // Each row has its own try/catch, so one bad row is counted in failed and its
@@ -437,9 +435,9 @@ namespace NorvoRo.Controllers
                     // not rolled back.
                     try
                     {
-                        string matName = idxMatName >= 0 ? gc(idxMatName) : "";
-                        decimal lineStock = Dec(gc(idxLineStock));
-                        string rawDate = idxDate >= 0 ? gc(idxDate) : "";
+                        string matName = idxMatName >= 0 ? cell(idxMatName) : "";
+                        decimal lineStock = Dec(cell(idxLineStock));
+                        string rawDate = idxDate >= 0 ? cell(idxDate) : "";
                         string stockDateVal = "NULL";
                         // A date that cannot be parsed is stored as NULL rather than failing the
                         // row.
@@ -502,9 +500,9 @@ namespace NorvoRo.Controllers
                 sample["日期"] = "2026-08-25";
                 dt.Rows.Add(sample);
 
-                // The workbook is produced as an HTML table with an .xls name. This is the format
+                // The workbook is produced as Excel 2003 XML with an .xls name. This is the format
                 // the non-xlsx branch of the import is paired with.
-                byte[] bytes = ExcelHelper.ExportHtmlTable(dt, "生产交付导入模板");
+                byte[] bytes = ExcelHelper.ExportXlsXml(dt, "生产交付导入模板");
                 return ExcelHelper.DownloadResult(bytes, "生产交付导入模板.xls");
             }
             catch (Exception ex)
@@ -550,7 +548,7 @@ namespace NorvoRo.Controllers
                     });
                 }
 
-                byte[] bytes = ExcelHelper.ExportHtmlTable(exportDT, "生产交付");
+                byte[] bytes = ExcelHelper.ExportXlsXml(exportDT, "生产交付");
                 // The file name carries the server's local date as yyyyMMdd.
                 return ExcelHelper.DownloadResult(bytes, "生产交付_" + DateTime.Now.ToString("yyyyMMdd") + ".xls");
             }
@@ -570,9 +568,9 @@ namespace NorvoRo.Controllers
         {
             try
             {
-                int deliveryId = NorvoRo.Common.Extensions.ToInt(NorvoRo.Common.Extensions.ToStringEx(obj["DeliveryId"]));
-                int id = NorvoRo.Common.Extensions.ToInt(NorvoRo.Common.Extensions.ToStringEx(obj["Id"]));
-                int batchNo = NorvoRo.Common.Extensions.ToInt(NorvoRo.Common.Extensions.ToStringEx(obj["BatchNo"]));
+                int deliveryId = obj["DeliveryId"].ToStringEx().ToInt();
+                int id = obj["Id"].ToStringEx().ToInt();
+                int batchNo = obj["BatchNo"].ToStringEx().ToInt();
                 string expectedDate = obj["ExpectedArrivalDate"]?.ToString() ?? "";
                 string actualDate = obj["ActualArrivalDate"]?.ToString() ?? "";
                 decimal qty = Dec(obj["ArrivalQty"]);

@@ -264,16 +264,15 @@ LEFT JOIN #SupByMat SP ON SP.MaterialCode=D.ChildMaterialId;
             var dtWin = db.ExecuteTable(@"
                 SELECT MAX(PlanEndDate) AS WinEnd FROM Production_Schedule");
             var today = DateTime.Now.Date;
-            // If there is no schedule, or the value can't be parsed, GetDate returns MinValue. It
+            // If there is no schedule, or the value can't be parsed, ParseDate returns MinValue. It
             // is raised to today, so the loop checks only today.
-            var globalEnd = GetDate(dtWin.Rows[0]["WinEnd"]);
+            var globalEnd = ParseDate(dtWin.Rows[0]["WinEnd"]);
             if (globalEnd < today) globalEnd = today;
 
             foreach (DataRow row in dtAll.Rows)
             {
                 int     id      = Int(row["Id"]);
                 string  matCode = row["ChildMaterialId"].ToStringEx();
-                decimal avail   = Dec(row["AvailableStock"]);
 
                 // 取该物料各日需求
                 var dReqs = db.ExecuteTable($@"
@@ -298,7 +297,7 @@ LEFT JOIN #SupByMat SP ON SP.MaterialCode=D.ChildMaterialId;
                 }
 
                 string stopDate   = "";
-                decimal stock     = avail;
+                decimal stock     = Dec(row["AvailableStock"]);
                 // Stock is carried forward day by day. For example, with 10 available, 4 required
                 // per day and 5 arriving on day 2, the balance runs 6, 7, 3, −1. Day 4 becomes the
                 // stop date.
@@ -332,7 +331,7 @@ LEFT JOIN #SupByMat SP ON SP.MaterialCode=D.ChildMaterialId;
                     UpdateTime=GETDATE()");
         }
 
-        private DateTime GetDate(object o)
+        private DateTime ParseDate(object o)
         {
             DateTime r;
             // Null or unparseable input gives DateTime.MinValue, never an exception.

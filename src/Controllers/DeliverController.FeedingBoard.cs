@@ -47,7 +47,6 @@ namespace NorvoRo.Controllers
                     whereFilters += " AND (D.ChildMaterialId LIKE '%" + kw + "%' OR D.MaterialName LIKE N'%" + kw + "%' OR S.ProductCode LIKE '%" + kw + "%') ";
                 }
 
-                string sqlFilters = whereFilters;
 
             // No pagination in SQL — we aggregate in C# so MAX stock across products is correct
             DataTable dt = db.ExecuteTable(@"
@@ -60,7 +59,7 @@ namespace NorvoRo.Controllers
                            D.Purchaser, D.Supplier
                     FROM Material_Delivery D
                     INNER JOIN Production_Schedule S ON D.ScheduleId=S.Id
-                    " + sqlFilters + @"
+                    " + whereFilters + @"
                     ORDER BY (CASE D.DeliveryRisk WHEN N'断线' THEN 0 WHEN N'预警' THEN 1 WHEN N'安全' THEN 2 ELSE 3 END),
                              D.ChildMaterialId");
 
@@ -93,9 +92,7 @@ namespace NorvoRo.Controllers
             if (dt.Rows.Count > 0)
             {
                 // Start of current year to avoid pulling years of history
-                DateTime yearStart = DateTime.Now;
-                yearStart = new DateTime(yearStart.Year, 1, 1);
-                string cyearStart = yearStart.ToString("yyyy-MM-dd");
+                string yearStartStr = new DateTime(DateTime.Now.Year, 1, 1).ToString("yyyy-MM-dd");
                 // Batch-collect distinct material codes
                 string materialIdsCode = string.Join(",", dt.Rows.Cast<DataRow>().Select(r => "'" + Sql(r["ChildMaterialId"].ToString()) + "'").Distinct());
 
@@ -106,7 +103,7 @@ namespace NorvoRo.Controllers
                         INNER JOIN P_PUR_RequisitionENTRY S1 ON S.FINTERID=S1.FINTERID
                         INNER JOIN T_BAS_BILLTYPE S2 ON S.FBILLTYPEID=S2.FINTERID
                         INNER JOIN T_BD_MATERIAL M ON S1.FMATERIALID=M.FINTERID
-                        WHERE S.FSTATUS='40' AND S.FDATE>='" + cyearStart + @"' AND S.FDELETED=0
+                        WHERE S.FSTATUS='40' AND S.FDATE>='" + yearStartStr + @"' AND S.FDELETED=0
                           AND S2.FNUMBER IN ('CGSQD01_SYS','CGSQD20_SYS','CGSQD07_SYS')
                           AND M.FNUMBER IN (" + materialIdsCode + @")
                         GROUP BY M.FNUMBER");
@@ -121,7 +118,7 @@ namespace NorvoRo.Controllers
                         INNER JOIN T_BAS_BILLTYPE S2 ON S.FBILLTYPEID=S2.FINTERID
                         LEFT JOIN T_BAS_ASSISTANTDATAENTRY S3 ON S1.F_RESEARCHPROJECT=S3.FINTERID
                         INNER JOIN T_BD_MATERIAL M ON S1.FMATERIALID=M.FINTERID
-                        WHERE S.FSTATUS='40' AND S.FDATE>='" + cyearStart + @"' AND S.FDELETED=0
+                        WHERE S.FSTATUS='40' AND S.FDATE>='" + yearStartStr + @"' AND S.FDELETED=0
                           AND ((S2.FNUMBER IN ('CGDD01_SYS','CGDD02_SYS','CGDD21_SYS') AND ISNULL(S3.FNUMBER,'')<>'GSSH')
                                OR S2.FNUMBER='CGDD11_SYS')
                           AND M.FNUMBER IN (" + materialIdsCode + @")
@@ -187,7 +184,7 @@ namespace NorvoRo.Controllers
                 string childRisk = rows[0]["DeliveryRisk"].ToStringEx();
                 string materialName = "";
                 int minLevel = int.MaxValue;
-                decimal stockArrivalQty = decimal.Zero; // sum of arrival plan qty across deliveries
+                decimal arrivalPlanTotal = decimal.Zero; // sum of arrival plan qty across deliveries
                 HashSet<string> supplierSet = new HashSet<string>();
                 HashSet<string> purchaserSet = new HashSet<string>();
                 HashSet<string> productTypeSet = new HashSet<string>();
@@ -195,10 +192,10 @@ namespace NorvoRo.Controllers
                 HashSet<string> remarkSet = new HashSet<string>();
                 foreach (DataRow r in rows)
                 {
-                    string d1 = DateStr(r["ExpectedStopDate"]);
-                    if (!string.IsNullOrEmpty(d1) && (string.IsNullOrEmpty(minStopDate) || string.Compare(d1, minStopDate) < 0)) minStopDate = d1;
-                    string d2 = DateStr(r["ExpectedArrivalDate"]);
-                    if (!string.IsNullOrEmpty(d2) && (string.IsNullOrEmpty(minArrivalDate) || string.Compare(d2, minArrivalDate) < 0)) minArrivalDate = d2;
+                    string stopDate = DateStr(r["ExpectedStopDate"]);
+                    if (!string.IsNullOrEmpty(stopDate) && (string.IsNullOrEmpty(minStopDate) || string.Compare(stopDate, minStopDate) < 0)) minStopDate = stopDate;
+                    string arrivalDate = DateStr(r["ExpectedArrivalDate"]);
+                    if (!string.IsNullOrEmpty(arrivalDate) && (string.IsNullOrEmpty(minArrivalDate) || string.Compare(arrivalDate, minArrivalDate) < 0)) minArrivalDate = arrivalDate;
                     string rVal = r["DeliveryRisk"].ToStringEx();
                     if (RiskOrder(rVal) < RiskOrder(childRisk)) childRisk = rVal;
                     string name = r["MaterialName"].ToStringEx();
@@ -216,14 +213,13 @@ namespace NorvoRo.Controllers
                     string rem = r["Remark"].ToStringEx();
                     if (!string.IsNullOrEmpty(rem)) remarkSet.Add(rem);
                     string delId = r["Id"].ToString();
-                    if (arrivalQtyByDelivery.ContainsKey(delId)) stockArrivalQty += arrivalQtyByDelivery[delId];
+                    if (arrivalQtyByDelivery.ContainsKey(delId)) arrivalPlanTotal += arrivalQtyByDelivery[delId];
                 }
                 decimal erpStock = rows.Max(r => Dec(r["ERPStockQty"]));
                 decimal receivedQty = rows.Max(r => Dec(r["ReceivedQty"]));
                 decimal lineSideStock = rows.Max(r => Dec(r["LineSideStock"]));
                 decimal reqQty = reqQtyMap.ContainsKey(childId) ? reqQtyMap[childId] : 0;
                 decimal poQty = poQtyMap.ContainsKey(childId) ? poQtyMap[childId] : 0;
-                decimal arrivalPlanTotal = stockArrivalQty;
 
                 string aggProductCodes = productCodesByChild.ContainsKey(childId) ? string.Join(",", productCodesByChild[childId]) : "";
 
@@ -285,9 +281,9 @@ namespace NorvoRo.Controllers
                 string monthEnd = lastOfMonth.ToString("yyyy-MM-dd");
 
                 // No today-filter: plan-end keeps only currently active schedules
-                string sqlOnlyToday = " WHERE S.PlanEndDate>='" + today + "' ";
-                if (!string.IsNullOrEmpty(risk)) sqlOnlyToday += " AND D.DeliveryRisk=N'" + Sql(risk) + "' ";
-                if (!string.IsNullOrEmpty(productType)) sqlOnlyToday += " AND (','+ISNULL(D.ProductTypes,'')+',' LIKE '%," + Sql(productType) + ",%') ";
+                string whereFilters = " WHERE S.PlanEndDate>='" + today + "' ";
+                if (!string.IsNullOrEmpty(risk)) whereFilters += " AND D.DeliveryRisk=N'" + Sql(risk) + "' ";
+                if (!string.IsNullOrEmpty(productType)) whereFilters += " AND (','+ISNULL(D.ProductTypes,'')+',' LIKE '%," + Sql(productType) + ",%') ";
 
                 DataTable dt = db.ExecuteTable(@"
                     SELECT D.Id, D.ScheduleId, D.ChildMaterialId, D.MaterialName, D.BOMLevel, D.DeliveryRisk,
@@ -295,7 +291,7 @@ namespace NorvoRo.Controllers
                            S.ProductCode, S.BOMVersion
                     FROM Material_Delivery D
                     INNER JOIN Production_Schedule S ON D.ScheduleId=S.Id
-                    " + sqlOnlyToday + @"
+                    " + whereFilters + @"
                     ORDER BY (CASE D.DeliveryRisk WHEN N'断线' THEN 0 WHEN N'预警' THEN 1 ELSE 2 END), D.ChildMaterialId");
 
                 // Load all Material_Requirement rows for this month
@@ -346,7 +342,7 @@ namespace NorvoRo.Controllers
                 foreach (DataRow r in dt.Rows)
                 {
                     int delId = Int(r["Id"]);
-                    string childId = r["ScheduleId"].ToString() + "_" + r["ChildMaterialId"].ToString();
+                    string reqKey = r["ScheduleId"].ToString() + "_" + r["ChildMaterialId"].ToString();
                     result.Add(new Dictionary<string, object>
                     {
                         ["DeliveryId"] = delId,
@@ -359,7 +355,7 @@ namespace NorvoRo.Controllers
                         ["ExpectedArrivalDate"] = DateStr(r["ExpectedArrivalDate"]),
                         ["ProductCode"] = r["ProductCode"].ToStringEx(),
                         ["BOMVersion"] = r["BOMVersion"].ToStringEx(),
-                        ["Requirement"] = reqMap.ContainsKey(childId) ? reqMap[childId] : new Dictionary<string, double>(),
+                        ["Requirement"] = reqMap.ContainsKey(reqKey) ? reqMap[reqKey] : new Dictionary<string, double>(),
                         ["Arrival"] = arrivalMap.ContainsKey(delId) ? arrivalMap[delId] : new List<Dictionary<string, object>>()
                     });
                 }
@@ -436,21 +432,21 @@ namespace NorvoRo.Controllers
                 if (string.IsNullOrEmpty(productCode)) return Ok(new { Success = false, Message = "产品编码不能为空" });
 
                 string msg;
-                int rows = EnsureProductRegistered(productCode, ref bomVersion, out msg, null);
-                if (rows < 0) return Ok(new { Success = false, Message = msg, IsToday = false });
+                int added = EnsureProductRegistered(productCode, ref bomVersion, out msg, null);
+                if (added < 0) return Ok(new { Success = false, Message = msg, IsToday = false });
 
                 // 查询实际登记版本号和产品名称
                 DataTable regDt = db.ExecuteTable(@"SELECT M.ProductCode, M.BOMVersion, M.ProductName FROM Product_BOM_Master M 
                     WHERE M.ProductCode='" + Sql(productCode) + @"' AND M.BOMVersion=(SELECT TOP 1 BOMVersion FROM Product_BOM_Master WHERE ProductCode='" + Sql(productCode) + @"' ORDER BY UpdateTime DESC)");
-                string pname = "";
+                string productName = "";
                 string version = bomVersion;
                 if (regDt.Rows.Count > 0)
                 {
-                    pname = regDt.Rows[0]["ProductName"].ToStringEx();
+                    productName = regDt.Rows[0]["ProductName"].ToStringEx();
                     version = regDt.Rows[0]["BOMVersion"].ToStringEx();
                 }
 
-                return Ok(new { Success = true, Message = "产品已登记并展开BOM", IsToday = true, ProductCode = productCode, BOMVersion = version, ProductName = pname, FlatRows = rows });
+                return Ok(new { Success = true, Message = "产品已登记并展开BOM", IsToday = true, ProductCode = productCode, BOMVersion = version, ProductName = productName, FlatRows = added });
             }
             catch (Exception ex)
             {

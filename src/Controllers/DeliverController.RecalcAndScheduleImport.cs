@@ -77,7 +77,7 @@ namespace NorvoRo.Controllers
             {
                 // 防止并发重复请求
                 var existing = default(RecalcProgress);
-                if (DeliveryCalcMap.TryGetValue(0, out existing))
+                if (DeliveryCalcMap.TryGetValue(DeliveryCalcKey, out existing))
                 {
                     if (existing.Status == "running" && (DateTime.Now - existing.StartTime).TotalMinutes < 60)
                         return Ok(new { success = false, message = "物料交付正在重算中，请稍候" });
@@ -89,7 +89,7 @@ namespace NorvoRo.Controllers
                     Status = "running", Message = "", StartTime = DateTime.Now
                 };
                 // 只替换上面读到的那条记录（或在无记录时新增），并发的另一请求已先占位则不再启动
-                if (!(existing != null && DeliveryCalcMap.TryUpdate(0, fresh, existing)) && !DeliveryCalcMap.TryAdd(0, fresh))
+                if (!(existing != null && DeliveryCalcMap.TryUpdate(DeliveryCalcKey, fresh, existing)) && !DeliveryCalcMap.TryAdd(DeliveryCalcKey, fresh))
                     return Ok(new { success = false, message = "物料交付正在重算中，请稍候" });
 
                 System.Threading.ThreadPool.QueueUserWorkItem(_ =>
@@ -99,7 +99,7 @@ namespace NorvoRo.Controllers
                     {
                         Logger.Error("RecalcDelivery后台执行异常:", ex);
                         RecalcProgress p;
-                        if (DeliveryCalcMap.TryGetValue(0, out p))
+                        if (DeliveryCalcMap.TryGetValue(DeliveryCalcKey, out p))
                         {
                             p.Status = "error"; p.Stage = "重算失败"; p.Message = ex.Message;
                         }
@@ -122,7 +122,7 @@ namespace NorvoRo.Controllers
         public IHttpActionResult GetDeliveryCalcProgress()
         {
             var p = default(RecalcProgress);
-            if (DeliveryCalcMap.TryGetValue(0, out p))
+            if (DeliveryCalcMap.TryGetValue(DeliveryCalcKey, out p))
             {
                 return Ok(new
                 {
@@ -144,7 +144,7 @@ namespace NorvoRo.Controllers
         /// </summary>
         private void RunDeliveryRecalc()
         {
-            var p = DeliveryCalcMap[0];
+            var p = DeliveryCalcMap[DeliveryCalcKey];
             var sw = System.Diagnostics.Stopwatch.StartNew();
             try
             {
@@ -245,10 +245,10 @@ namespace NorvoRo.Controllers
                 p.Percent = 90;
                 // 全量重算预计到货日
                 int arrivalCount = 0;
-                DataTable delRows = db.ExecuteTable(@"
+                DataTable deliveryRows = db.ExecuteTable(@"
                     SELECT Id FROM Material_Delivery WHERE ScheduleId IN 
                     (SELECT Id FROM Production_Schedule WHERE PlanEndDate>='" + today + "')");
-                foreach (DataRow dr in delRows.Rows)
+                foreach (DataRow dr in deliveryRows.Rows)
                 {
                     UpdateDeliveryArrivalDate(Int(dr["Id"]));
                     arrivalCount++;
@@ -274,7 +274,7 @@ namespace NorvoRo.Controllers
                 // 30分钟后清理本次的进度记录（已被新一次重算替换的不动）
                 System.Threading.Tasks.Task.Delay(TimeSpan.FromMinutes(30)).ContinueWith(_ =>
                 {
-                    ((ICollection<KeyValuePair<int, RecalcProgress>>)DeliveryCalcMap).Remove(new KeyValuePair<int, RecalcProgress>(0, p));
+                    ((ICollection<KeyValuePair<int, RecalcProgress>>)DeliveryCalcMap).Remove(new KeyValuePair<int, RecalcProgress>(DeliveryCalcKey, p));
                 });
             }
         }
@@ -304,7 +304,7 @@ namespace NorvoRo.Controllers
 
                 for (int i = 0; i < 4; i++) dt.Rows.Add(dt.NewRow());
 
-                byte[] data = ExcelHelper.ExportHtmlTable(dt, "到货计划导入模板");
+                byte[] data = ExcelHelper.ExportXlsXml(dt, "到货计划导入模板");
                 return ExcelHelper.DownloadResult(data, "到货计划导入模板.xls");
             }
             catch (Exception ex)
@@ -398,7 +398,7 @@ namespace NorvoRo.Controllers
                 row3[$"{today.Month}月10日"] = "30";
                 dt.Rows.Add(row3);
 
-                byte[] data = ExcelHelper.ExportHtmlTable(dt, "排程导入模板");
+                byte[] data = ExcelHelper.ExportXlsXml(dt, "排程导入模板");
                 return ExcelHelper.DownloadResult(data, "生产排程导入模板.xls");
             }
             catch (Exception ex)
@@ -467,7 +467,6 @@ namespace NorvoRo.Controllers
                 // ---- 收集日期产量列：表头如 8月1日、08-01、2026-08-01 等 ----
                 // dateColMap : 列索引 → 规范化 yyyy-MM-dd
                 Dictionary<int, string> dateColMap = new Dictionary<int, string>();
-                string defaultWeek = "";
                 for (int i = 0; i < header.Length; i++)
                 {
                     string h = (header[i] ?? "").Trim();
@@ -476,7 +475,6 @@ namespace NorvoRo.Controllers
                     if (!string.IsNullOrEmpty(norm))
                     {
                         dateColMap[i] = norm;
-                        if (string.IsNullOrEmpty(defaultWeek)) defaultWeek = norm;
                     }
                 }
 
@@ -505,11 +503,11 @@ namespace NorvoRo.Controllers
                         {
                             order.Add(key);
                             aggregates[key] = new Dictionary<string, decimal>();
-                            string ist = cell(idxStatus);
-                            if (string.IsNullOrEmpty(ist)) ist = "待开始";
+                            string status = cell(idxStatus);
+                            if (string.IsNullOrEmpty(status)) status = "待开始";
                             meta[key] = new string[] {
                                 product, version, cell(idxType), cell(idxFactory), cell(idxRegion),
-                                cell(idxCountry), ist, cell(idxStart), cell(idxEnd) };
+                                cell(idxCountry), status, cell(idxStart), cell(idxEnd) };
                         }
                         ParseDailyRow(cells, dateColMap, aggregates[key]);
                     }
@@ -587,7 +585,7 @@ namespace NorvoRo.Controllers
             }
             else
             {
-                scheduleId = GetLastIdentity($@"INSERT INTO Production_Schedule (ProductCode,BOMVersion,ProductType,Factory,Region,Country,PlanStartDate,PlanEndDate,Status,CreateUser) 
+                scheduleId = InsertAndGetId($@"INSERT INTO Production_Schedule (ProductCode,BOMVersion,ProductType,Factory,Region,Country,PlanStartDate,PlanEndDate,Status,CreateUser) 
                     VALUES ('{Sql(product)}','{Sql(version)}',N'{Sql(productType)}',N'{Sql(factory)}',N'{Sql(region)}',N'{Sql(country)}','{Sql(start)}','{Sql(end)}',N'{Sql(status)}','')");
             }
 
@@ -645,13 +643,13 @@ namespace NorvoRo.Controllers
 
         private string GetBomVersions(string product, bool validOnly)
         {
-            string w = validOnly ? " AND B.FDELETED=0" : "";
-            DataTable vd = db.ExecuteTable(
+            string deletedFilter = validOnly ? " AND B.FDELETED=0" : "";
+            DataTable versionDt = db.ExecuteTable(
                 "SELECT DISTINCT B.FBILLNO FROM T_BD_BOM B" +
                 " LEFT JOIN T_BD_MATERIAL M ON B.FMATERIALID=M.FINTERID" +
-                " WHERE M.FNUMBER='" + Sql(product) + "' AND B.FCOMPANYID=986610" + w);
+                " WHERE M.FNUMBER='" + Sql(product) + "' AND B.FCOMPANYID=986610" + deletedFilter);
             List<string> list = new List<string>();
-            foreach (DataRow r in vd.Rows)
+            foreach (DataRow r in versionDt.Rows)
             {
                 string v = (r["FBILLNO"] ?? "").ToString().Trim();
                 if (!string.IsNullOrEmpty(v) && !list.Contains(v)) list.Add(v);

@@ -92,16 +92,16 @@ namespace NorvoRo.Controllers
                 else
                 {
                     // 查是否已有相同三元组
-                    DataTable ex = db.ExecuteTable($@"SELECT Id FROM Production_Schedule 
+                    DataTable existDt = db.ExecuteTable($@"SELECT Id FROM Production_Schedule 
                         WHERE ProductCode='{Sql(productCode)}' AND BOMVersion='{Sql(bomVersion)}' AND PlanStartDate='{Sql(startDate)}'");
-                    if (ex.Rows.Count > 0)
+                    if (existDt.Rows.Count > 0)
                     {
-                        id = Int(ex.Rows[0]["Id"]);
+                        id = Int(existDt.Rows[0]["Id"]);
                         db.ExecuteNonQuery($@"UPDATE Production_Schedule SET ProductType=N'{Sql(productType)}', Factory=N'{Sql(factory)}', Region=N'{Sql(region)}', Country=N'{Sql(country)}', UpdateTime=GETDATE() WHERE Id={id}");
                     }
                     else
                     {
-                        id = GetLastIdentity($@"INSERT INTO Production_Schedule (ProductCode,BOMVersion,ProductType,Factory,Region,Country,PlanStartDate,PlanEndDate,Status,Remark,CreateUser) 
+                        id = InsertAndGetId($@"INSERT INTO Production_Schedule (ProductCode,BOMVersion,ProductType,Factory,Region,Country,PlanStartDate,PlanEndDate,Status,Remark,CreateUser) 
                             VALUES ('{Sql(productCode)}','{Sql(bomVersion)}',N'{Sql(productType)}',N'{Sql(factory)}',N'{Sql(region)}',N'{Sql(country)}','{Sql(startDate)}','{Sql(endDate)}',N'{Sql(status)}',N'{Sql(remark)}','{Sql(createUser)}')");
                     }
                 }
@@ -116,7 +116,7 @@ namespace NorvoRo.Controllers
             catch (Exception ex) { Logger.Error("SaveSchedule异常:", ex); return Ok(new { success = false, message = ex.Message }); }
         }
 
-        private int GetLastIdentity(string insertSql)
+        private int InsertAndGetId(string insertSql)
         {
             // 插入与取Id同一批次执行，SCOPE_IDENTITY()只取本次插入的Id，不受其他会话同时插入的影响
             DataTable dt = db.ExecuteTable(insertSql + "; SELECT SCOPE_IDENTITY() AS ID");
@@ -217,7 +217,7 @@ namespace NorvoRo.Controllers
                     int sid = Int(r["Id"]);
                     if (!grouped.ContainsKey(sid))
                     {
-                        int ec = Int(db.ExecuteTable($"SELECT COUNT(*) AS CNT FROM Product_BOM_Detail WHERE ProductCode='{Sql(r["ProductCode"].ToStringEx())}' AND BOMVersion='{Sql(r["BOMVersion"].ToStringEx())}'").Rows[0]["CNT"]);
+                        int bomDetailCount = Int(db.ExecuteTable($"SELECT COUNT(*) AS CNT FROM Product_BOM_Detail WHERE ProductCode='{Sql(r["ProductCode"].ToStringEx())}' AND BOMVersion='{Sql(r["BOMVersion"].ToStringEx())}'").Rows[0]["CNT"]);
                         grouped[sid] = new Dictionary<string, object>
                         {
                             ["Id"] = sid,
@@ -231,7 +231,7 @@ namespace NorvoRo.Controllers
                             ["Country"] = r["Country"].ToStringEx(),
                             ["PlanStartDate"] = DateStr(r["PlanStartDate"]),
                             ["PlanEndDate"] = DateStr(r["PlanEndDate"]),
-                            ["BOMExpandCount"] = ec,
+                            ["BOMExpandCount"] = bomDetailCount,
                             ["TotalOutput"] = 0m,
                             ["Daily"] = new List<Dictionary<string, object>>()
                         };
@@ -295,18 +295,18 @@ namespace NorvoRo.Controllers
         // ==== 重算物料需求（读 Production_Schedule 排程）====
         private void RecalcScheduleRequirement(int scheduleId, string productCode, string bomVersion, RecalcProgress p = null)
         {
-            void mf(string t, int v) { if (p != null) { p.Message = t; p.Percent = v; } }
+            void ReportProgress(string message, int percent) { if (p != null) { p.Message = message; p.Percent = percent; } }
             db.ExecuteNonQuery($"DELETE FROM Material_Requirement WHERE ScheduleId={scheduleId}");
-            mf("正在读取BOM明细...", 58);
+            ReportProgress("正在读取BOM明细...", 58);
             DataTable bomDt = db.ExecuteTable($@"
                 SELECT ParentMaterialId, ChildMaterialId, UsageQty, Level, MaterialName, Spec, Unit, IsVirtual 
                 FROM Product_BOM_Detail 
                 WHERE ProductCode='{Sql(productCode)}' AND BOMVersion='{Sql(bomVersion)}'");
-            if (bomDt.Rows.Count == 0) { mf("无BOM明细", 100); return; }
+            if (bomDt.Rows.Count == 0) { ReportProgress("无BOM明细", 100); return; }
             DataTable dailyDt = db.ExecuteTable($"SELECT PlanDate, DailyOutput FROM Production_Schedule_Detail WHERE ScheduleId={scheduleId}");
-            if (dailyDt.Rows.Count == 0) { mf("无每日产量", 100); return; }
+            if (dailyDt.Rows.Count == 0) { ReportProgress("无每日产量", 100); return; }
 
-            mf("正在计算物料总用量...", 62);
+            ReportProgress("正在计算物料总用量...", 62);
             var totalUsage = new Dictionary<string, decimal>();
             BuildTotalUsage(productCode, bomVersion, 1m, totalUsage, new List<string>());
 
@@ -348,7 +348,7 @@ namespace NorvoRo.Controllers
             }
             if (allInsertSqls.Count > 0)
                 db.ExecuteNonQuery(string.Join(";", allInsertSqls));
-            mf("完成", 100);
+            ReportProgress("完成", 100);
         }
 
         private void AutoSyncErpStockGlobal()
@@ -364,7 +364,7 @@ namespace NorvoRo.Controllers
                 }
                 catch (System.Data.SqlClient.SqlException sqlEx) when (sqlEx.Number == 1205 || sqlEx.Number == 1222)
                 {
-                    Logger.Warn($"AutoSyncErpStockGlobal 死锁/超时(attempt={attempt}/3): {sqlEx.Message}");
+                    Logger.Warn($"AutoSyncErpStockGlobal 死锁/超时(attempt={attempt}/{maxRetries}): {sqlEx.Message}");
                     if (attempt == maxRetries) throw;
                     Thread.Sleep(200 * attempt); // 线性退避: 200ms, 400ms
                     continue;

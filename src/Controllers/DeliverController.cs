@@ -86,7 +86,7 @@ namespace NorvoRo.Controllers
         }
 
         // ═══════════════════════════════════════════
-        // BOM管理 - 一级产品BOM（变化点10）
+        // BOM管理 - 一级产品BOM
         // ═══════════════════════════════════════════
 
         /// <summary>
@@ -285,8 +285,8 @@ namespace NorvoRo.Controllers
                 if (string.IsNullOrEmpty(productCode))
                     return Ok(new { success = false, msg = "产品编码不能为空" });
 
-                string msg; int added;
-                added = EnsureProductRegistered(productCode, ref bomVersion, out msg);
+                string msg;
+                int added = EnsureProductRegistered(productCode, ref bomVersion, out msg);
                 if (added < 0) return Ok(new { success = false, msg = msg });
 
                 return Ok(new { success = true, msg = string.Format("BOM展开成功，共{0}条子物料明细", added), count = added, bomVersion = bomVersion });
@@ -474,8 +474,7 @@ namespace NorvoRo.Controllers
 
                 string childName = r["ChildName"].ToStringEx();
                 string childSpec = r["ChildSpec"].ToStringEx();
-                var ercObj = r["ChildErpClsId"];
-                string erpClsId = ercObj != null ? ercObj.ToStringEx() : "";
+                string erpClsId = r["ChildErpClsId"].ToStringEx();
                 bool isVirtual = (erpClsId == "5" || erpClsId == "9");
                 string childBomId = r["ChildBomId"].ToStringEx();
 
