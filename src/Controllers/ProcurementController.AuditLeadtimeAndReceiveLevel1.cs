@@ -24,7 +24,6 @@ namespace NorvoRo.Controllers
         public IHttpActionResult GetAuditLeadtimeLevel1()
         {
             MySqlUtils myHelper = new MySqlUtils();
-            DBHelpe ORACLEhelper = DBHelpe.GetInstance();
 
             try
             {
@@ -140,17 +139,17 @@ WHERE YEAR(S.sqrq) = YEAR(CURDATE())
                         certifyDays = (int)(endDate - pmSpsj.Value).TotalDays;
                     }
 
-                    string riskLevel2;
+                    string itemRisk;
                     // The limits compare whole days because the cast drops the fraction, so 5.9
                     // days counts as 5. With limits 5 and 2, a PO after 4 days is 中 and one after
                     // 6 days is 高. With no PO, 7 days open is 超高 and 3 days open is 低. Without a
                     // PO an item is never 中 or 高, and it stays 低 until it passes the high limit.
-                    if (!hasPO && certifyDays > highThreshold) riskLevel2 = "超高";
-                    else if (hasPO && certifyDays > highThreshold) riskLevel2 = "高";
-                    else if (hasPO && certifyDays > lowThreshold) riskLevel2 = "中";
-                    else riskLevel2 = "低";
+                    if (!hasPO && certifyDays > highThreshold) itemRisk = "超高";
+                    else if (hasPO && certifyDays > highThreshold) itemRisk = "高";
+                    else if (hasPO && certifyDays > lowThreshold) itemRisk = "中";
+                    else itemRisk = "低";
 
-                    ytStat[riskLevel2][yt]++;
+                    ytStat[itemRisk][yt]++;
                 }
 
                 return Ok(new
@@ -269,7 +268,7 @@ WHERE YEAR(S.sqrq) = YEAR(CURDATE())
                     var hasPO = !string.IsNullOrEmpty(djbh) && poDateMap.ContainsKey(djbh) && poDateMap[djbh] > DateTime.MinValue;
 
                     int certifyDays;
-                    string riskLevel2;
+                    string itemRisk;
 
                     // The branches give the same buckets as the level-1 summary, so the counts
                     // here line up with its cells.
@@ -278,25 +277,25 @@ WHERE YEAR(S.sqrq) = YEAR(CURDATE())
                         var firstPoDate = poDateMap[djbh];
                         certifyDays = (int)(firstPoDate - pmSpsj.Value).TotalDays;
                         if (certifyDays > highThreshold)
-                            riskLevel2 = "高";
+                            itemRisk = "高";
                         else if (certifyDays > lowThreshold)
-                            riskLevel2 = "中";
+                            itemRisk = "中";
                         else
-                            riskLevel2 = "低";
+                            itemRisk = "低";
                     }
                     else
                     {
                         var endDate = DateTime.Now;
                         certifyDays = (int)(endDate - pmSpsj.Value).TotalDays;
                         if (certifyDays > highThreshold)
-                            riskLevel2 = "超高";
+                            itemRisk = "超高";
                         else
-                            riskLevel2 = "低";
+                            itemRisk = "低";
                     }
 
                     // totalCount is incremented only after both filters, so it equals the sum of
                     // every buyer cell in list.
-                    if (!string.IsNullOrEmpty(riskLevel) && riskLevel2 != riskLevel) continue;
+                    if (!string.IsNullOrEmpty(riskLevel) && itemRisk != riskLevel) continue;
 
                     totalCount++;
 
@@ -384,7 +383,6 @@ WHERE YEAR(S.sqrq) = YEAR(CURDATE())
             string buyer = "")
         {
             MySqlUtils myHelper = new MySqlUtils();
-            DBHelpe ORACLEhelper = DBHelpe.GetInstance();
 
             try
             {
@@ -480,30 +478,30 @@ ORDER BY S.sqrq DESC, S.djbh DESC";
                     var hasPO = !string.IsNullOrEmpty(djbh) && poDateMap.ContainsKey(djbh) && poDateMap[djbh] > DateTime.MinValue;
 
                     int certifyDays;
-                    string riskLevel2;
+                    string itemRisk;
 
                     if (hasPO)
                     {
                         var firstPoDate = poDateMap[djbh];
                         certifyDays = (int)(firstPoDate - pmSpsj.Value).TotalDays;
                         if (certifyDays > highThreshold)
-                            riskLevel2 = "高";
+                            itemRisk = "高";
                         else if (certifyDays > lowThreshold)
-                            riskLevel2 = "中";
+                            itemRisk = "中";
                         else
-                            riskLevel2 = "低";
+                            itemRisk = "低";
                     }
                     else
                     {
                         var endDate = DateTime.Now;
                         certifyDays = (int)(endDate - pmSpsj.Value).TotalDays;
                         if (certifyDays > highThreshold)
-                            riskLevel2 = "超高";
+                            itemRisk = "超高";
                         else
-                            riskLevel2 = "低";
+                            itemRisk = "低";
                     }
 
-                    if (!string.IsNullOrEmpty(riskLevel) && riskLevel2 != riskLevel) continue;
+                    if (!string.IsNullOrEmpty(riskLevel) && itemRisk != riskLevel) continue;
 
                     if (!string.IsNullOrEmpty(buyer))
                     {
@@ -532,7 +530,7 @@ ORDER BY S.sqrq DESC, S.djbh DESC";
                         { "pmSpsj", pmSpsj.Value.ToString("yyyy-MM-dd HH:mm:ss") },
                         { "firstPoDate", hasPO ? poDateMap[djbh].ToString("yyyy-MM-dd") : "" },
                         { "days", certifyDays },
-                        { "riskLevel", riskLevel2 },
+                        { "riskLevel", itemRisk },
                         { "ytUse", ytUse }
                     });
                 }
@@ -642,12 +640,12 @@ WHERE YEAR(S.sqrq) = YEAR(CURDATE())
                     foreach (var mode in modes)
                     {
                         int days;
-                        bool certified;
-                        string riskLevel2 = CalcReceiveRisk(mode, row, receiveDateMap, highThreshold, lowThreshold, out days, out certified, out _);
+                        bool hasReceive;
+                        string itemRisk = CalcReceiveRisk(mode, row, receiveDateMap, highThreshold, lowThreshold, out days, out hasReceive, out _);
                         // A null level means the item could not be rated in this mode. It is then
                         // left out of that mode only and is still counted in total.
-                        if (riskLevel2 == null) continue;
-                        modeStat[mode][riskLevel2][yt]++;
+                        if (itemRisk == null) continue;
+                        modeStat[mode][itemRisk][yt]++;
                     }
                 }
 

@@ -98,13 +98,13 @@ WHERE YEAR(S.sqrq) = YEAR(CURDATE())
                     if (rowYt != "0" && rowYt != "1" && rowYt != "2") rowYt = "1";
                     if (!string.IsNullOrEmpty(yt) && rowYt != yt) continue;
 
-                    string status = CalcReceiveRisk(checkType, row, firstReceiveMap, highThreshold, lowThreshold, out int days, out bool isActive, out string baseField);
-                    // A null status means the line has no rating for this checkType. It is left
+                    string itemRisk = CalcReceiveRisk(checkType, row, firstReceiveMap, highThreshold, lowThreshold, out int days, out bool hasReceive, out string baseField);
+                    // A null risk means the line has no rating for this checkType. It is left
                     // out of every total, including totalOrders.
-                    if (status == null) continue;
+                    if (itemRisk == null) continue;
 
                     // 接收风险过滤
-                    if (!string.IsNullOrEmpty(riskLevel) && status != riskLevel) continue;
+                    if (!string.IsNullOrEmpty(riskLevel) && itemRisk != riskLevel) continue;
 
                     totalOrders++;
 
@@ -255,11 +255,11 @@ ORDER BY S.sqrq DESC, S.djbh DESC";
                     if (rowYt != "0" && rowYt != "1" && rowYt != "2") rowYt = "1";
                     if (!string.IsNullOrEmpty(yt) && rowYt != yt) continue;
 
-                    string status = CalcReceiveRisk(checkType, row, firstReceiveMap, highThreshold, lowThreshold, out int days, out bool isActive, out string baseField);
-                    if (status == null) continue;
+                    string itemRisk = CalcReceiveRisk(checkType, row, firstReceiveMap, highThreshold, lowThreshold, out int days, out bool hasReceive, out string baseField);
+                    if (itemRisk == null) continue;
 
                     // 接收风险过滤
-                    if (!string.IsNullOrEmpty(riskLevel) && status != riskLevel) continue;
+                    if (!string.IsNullOrEmpty(riskLevel) && itemRisk != riskLevel) continue;
 
                     // 采购员过滤
                     if (!string.IsNullOrEmpty(buyer))
@@ -280,9 +280,9 @@ ORDER BY S.sqrq DESC, S.djbh DESC";
                     string djbh = row["djbh"].ToString();
                     string firstReceiveKey = djbh + "_" + row["xh"].ToString();
                     string firstReceiveDate = "";
-                    // A first receive date is shown only for active lines. Otherwise it stays
+                    // A first receive date is shown only for lines that have a receipt. Otherwise it stays
                     // empty even when the lookup has one.
-                    if (isActive && firstReceiveMap.ContainsKey(firstReceiveKey))
+                    if (hasReceive && firstReceiveMap.ContainsKey(firstReceiveKey))
                     {
                         firstReceiveDate = firstReceiveMap[firstReceiveKey].ToString("yyyy-MM-dd");
                     }
@@ -305,8 +305,8 @@ ORDER BY S.sqrq DESC, S.djbh DESC";
                         ["baseField"] = baseField,
                         ["baseDate"] = baseDate,
                         ["firstReceiveDate"] = firstReceiveDate,
-                        ["days"] = isActive ? (int?)days : null,
-                        ["riskLevel"] = status,
+                        ["days"] = hasReceive ? (int?)days : null,
+                        ["riskLevel"] = itemRisk,
                         ["ytUse"] = rowYt
                     });
                 }

@@ -12,15 +12,6 @@ namespace NorvoRo.Controllers
     public partial class ProcurementController : ApiController
     {
         /// <summary>
-        /// Null becomes an empty string, so a missing parameter filters on an empty value instead
-        /// of failing while the SQL is built.
-        /// </summary>
-        private static string EscapeSqlValue(string value)
-        {
-            return value == null ? string.Empty : MySql.Data.MySqlClient.MySqlHelper.EscapeString(value);
-        }
-
-        /// <summary>
         /// 获取采购看板统计数据（按月份、业务状态统计）
         /// </summary>
         [HttpGet]
@@ -144,17 +135,17 @@ namespace NorvoRo.Controllers
 
                 // "0" stands for "no status" and also matches null and empty values, mirroring how
                 // the summary folds them into "0".
-                string yztWhere = ywzt == "0"
+                string ywztWhere = ywzt == "0"
                     ? "(S1.ywzt IS NULL OR S1.ywzt = '' OR S1.ywzt = '0')"
-                    : "S1.ywzt = '" + EscapeSqlValue(ywzt) + "'";
+                    : "S1.ywzt = '" + SqlEscape(ywzt) + "'";
 
                 string sql = @"
                     SELECT S4.yfxm AS yfxmmc, S1.twobj, S1.yfcgfzr, S1.id
                     FROM formtable_main_23 S
                     JOIN formtable_main_23_dt1 S1 ON S.id = S1.mainid
                     LEFT JOIN uf_gxyfxm S4 ON S.yfxm = S4.id
-                    WHERE DATE_FORMAT(S.sqrq, '%Y-%m') = '" + EscapeSqlValue(month) + @"'
-                      AND " + yztWhere + @"
+                    WHERE DATE_FORMAT(S.sqrq, '%Y-%m') = '" + SqlEscape(month) + @"'
+                      AND " + ywztWhere + @"
                     ORDER BY S4.yfxm, S1.xh";
 
                 DataTable dt = oaMysqlSer.ExecQuery(sql);
@@ -236,12 +227,12 @@ namespace NorvoRo.Controllers
                 totalRow["noPrice"] = noPrice;
                 foreach (var person in sortedPersons)
                 {
-                    int s = 0;
+                    int personTotal = 0;
                     string key = "_cg_" + person;
                     // This relies on the zero-fill above, because every item must contain every
                     // buyer key.
-                    foreach (var item in list) s += (int)item[key];
-                    totalRow[key] = s;
+                    foreach (var item in list) personTotal += (int)item[key];
+                    totalRow[key] = personTotal;
                 }
                 list.Add(totalRow);
 
@@ -280,8 +271,8 @@ namespace NorvoRo.Controllers
                     JOIN formtable_main_23_dt1 S1 ON S.id = S1.mainid
                     LEFT JOIN (SELECT requestid, MAX(operatedate) AS operatedate FROM workflow_requestlog WHERE logtype IN ('0','2') GROUP BY requestid) wrl ON wrl.requestid = S.requestId
                     LEFT JOIN uf_gxyfxm S4 ON S.yfxm = S4.id
-                    WHERE DATE_FORMAT(S.sqrq, '%Y-%m') = '" + EscapeSqlValue(month) + @"'
-                      AND S4.yfxm = '" + EscapeSqlValue(yfxm) + @"'
+                    WHERE DATE_FORMAT(S.sqrq, '%Y-%m') = '" + SqlEscape(month) + @"'
+                      AND S4.yfxm = '" + SqlEscape(yfxm) + @"'
                       AND S1.ywzt IN ('2','3')
                     ORDER BY wrl.operatedate DESC
                     LIMIT 10000";
@@ -355,8 +346,8 @@ namespace NorvoRo.Controllers
                     FROM formtable_main_23 S
                     JOIN formtable_main_23_dt1 S1 ON S.id = S1.mainid
                     LEFT JOIN uf_gxyfxm S4 ON S.yfxm = S4.id
-                    WHERE DATE_FORMAT(S.sqrq, '%Y-%m') = '" + EscapeSqlValue(month) + @"'
-                      AND S4.yfxm = '" + EscapeSqlValue(yfxm) + @"'
+                    WHERE DATE_FORMAT(S.sqrq, '%Y-%m') = '" + SqlEscape(month) + @"'
+                      AND S4.yfxm = '" + SqlEscape(yfxm) + @"'
                       AND S1.ywzt IS NOT NULL AND S1.ywzt != ''";
 
                 DataTable dt = oaMysqlSer.ExecQuery(sql);
@@ -402,9 +393,9 @@ namespace NorvoRo.Controllers
                     LEFT JOIN uf_wlbm S5 ON S1.wlbmyf = S5.id
                     LEFT JOIN uf_gxyfxm S4 ON S.yfxm = S4.id
                     LEFT JOIN (SELECT requestid, MAX(operatedate) AS operatedate FROM workflow_requestlog WHERE logtype IN ('0','2') GROUP BY requestid) wrl ON wrl.requestid = S.requestId
-                    WHERE DATE_FORMAT(S.sqrq, '%Y-%m') = '" + EscapeSqlValue(month) + @"'
-                      AND S4.yfxm = '" + EscapeSqlValue(yfxm) + @"'
-                      AND S1.ywzt = '" + EscapeSqlValue(ywzt) + @"'
+                    WHERE DATE_FORMAT(S.sqrq, '%Y-%m') = '" + SqlEscape(month) + @"'
+                      AND S4.yfxm = '" + SqlEscape(yfxm) + @"'
+                      AND S1.ywzt = '" + SqlEscape(ywzt) + @"'
                       AND " + rangeSql + @"
                     ORDER BY wrl.operatedate DESC, S.lcbh, S1.xh";
 
@@ -483,7 +474,7 @@ namespace NorvoRo.Controllers
                 DataTable dt = oaMysqlSer.ExecQuery(sql);
 
                 var result = new List<Dictionary<string, object>>();
-                int totalQty=0, totalNoOrder=0, totalNoTarget=0, totalNoPlan=0, totalInProgress=0, totalOverdue=0, totalCancelled=0;
+                int grandTotal=0, totalNoOrder=0, totalNoTarget=0, totalNoPlan=0, totalInProgress=0, totalOverdue=0, totalCancelled=0;
 
                 foreach (DataRow row in dt.Rows)
                 {
@@ -500,7 +491,7 @@ namespace NorvoRo.Controllers
                     });
                     // Totals are summed from the rows already returned. The total row therefore
                     // always equals the sum of the project rows.
-                    totalQty += Convert.ToInt32(row["total"]);
+                    grandTotal += Convert.ToInt32(row["total"]);
                     totalNoOrder += Convert.ToInt32(row["noOrder"]);
                     totalNoTarget += Convert.ToInt32(row["noTarget"]);
                     totalNoPlan += Convert.ToInt32(row["noPlan"]);
@@ -510,7 +501,7 @@ namespace NorvoRo.Controllers
                 }
 
                 result.Add(new Dictionary<string, object> {
-                    ["yfxmmc"] = "合计", ["total"] = totalQty,["noOrder"] = totalNoOrder, ["noTarget"] = totalNoTarget,
+                    ["yfxmmc"] = "合计", ["total"] = grandTotal,["noOrder"] = totalNoOrder, ["noTarget"] = totalNoTarget,
                     ["noPlan"] = totalNoPlan, ["inProgress"] = totalInProgress, ["overdue"] = totalOverdue, ["cancelled"] = totalCancelled
                 });
                 return Ok(new { success = true, data = result });
@@ -551,7 +542,7 @@ namespace NorvoRo.Controllers
                     JOIN formtable_main_23_dt1 S1 ON S.id = S1.mainid
                     LEFT JOIN uf_gxyfxm S4 ON S.yfxm = S4.id
                     WHERE YEAR(S.sqrq) = YEAR(CURDATE()) AND S.lcbh LIKE 'YFCGSQ%'
-                      AND S4.yfxm = '" + EscapeSqlValue(yfxm) + @"'
+                      AND S4.yfxm = '" + SqlEscape(yfxm) + @"'
                       AND " + condition + @"
                     GROUP BY IFNULL(S1.yfcgfzr, '')
                     ORDER BY cnt DESC";
@@ -608,7 +599,7 @@ namespace NorvoRo.Controllers
                 // matches the '' group produced by the IFNULL in GetDeliveryLevel21.
                 string personCond = string.IsNullOrEmpty(yfcgfzr)
                     ? "(S1.yfcgfzr IS NULL OR S1.yfcgfzr = '')"
-                    : "S1.yfcgfzr = '" + EscapeSqlValue(yfcgfzr) + "'";
+                    : "S1.yfcgfzr = '" + SqlEscape(yfcgfzr) + "'";
 
                 string sql = @"
                     SELECT S.lcbh, S.djbh, S1.xh, S5.wlbm AS wlbmCode, S1.wlmc, S1.sqsl,
@@ -619,7 +610,7 @@ namespace NorvoRo.Controllers
                     LEFT JOIN uf_wlbm S5 ON S1.wlbmyf = S5.id
                     LEFT JOIN uf_gxyfxm S4 ON S.yfxm = S4.id
                     WHERE YEAR(S.sqrq) = YEAR(CURDATE()) AND S.lcbh LIKE 'YFCGSQ%'
-                      AND S4.yfxm = '" + EscapeSqlValue(yfxm) + @"'
+                      AND S4.yfxm = '" + SqlEscape(yfxm) + @"'
                       AND " + condition + @"
                       AND " + personCond + @"
                     ORDER BY S.lcbh, S1.xh";

@@ -41,9 +41,9 @@ namespace NorvoRo.Controllers
             string lcbhNo = "", string sqrxm = "", string reqName = "", string yfxmmc = "", string matCode = "",
             string matName = "", string supplier = "", string yfcgfzr = "")
         {
-            // ex is only opened and disposed here; both MySQL queries run through MySqlHelper on
+            // mysql is only opened and disposed here; both MySQL queries run through MySqlHelper on
             // the connection string.
-            MySqlUtils ex = new MySqlUtils();
+            MySqlUtils mysql = new MySqlUtils();
             DBHelpe helpe = DBHelpe.GetInstance();
             try
             {
@@ -76,8 +76,8 @@ namespace NorvoRo.Controllers
                 // OA数据库：取项目经理审批时间（节点844）
                 string oaConn = System.Configuration.ConfigurationManager.ConnectionStrings["OAConnection"].ConnectionString;
                 // The OA connection string is reused for the count and the page query.
-                ex.ConnectionString = oaConn;
-                ex.GetConnection();
+                mysql.ConnectionString = oaConn;
+                mysql.GetConnection();
 
                 // 项目经理审批时间子查询（输出列）
                 string xmjlspsjExpr = @"(
@@ -288,10 +288,10 @@ namespace NorvoRo.Controllers
                     var djbhSet = new HashSet<string>(djbhList);
                     foreach (DataRow poRow in poDt.Rows)
                     {
-                        string billNo = poRow["FSRCBILLNO"].ToStringEx();
+                        string srcBillNoText = poRow["FSRCBILLNO"].ToStringEx();
                         // FSRCBILLNO 是无序逗号分隔，需在内存中分割后匹配
-                        var activeIds = billNo.Split(new[] { ',', '，', ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                        foreach (var rawId in activeIds)
+                        var srcBillNoParts = srcBillNoText.Split(new[] { ',', '，', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                        foreach (var rawId in srcBillNoParts)
                         {
                             string trimmedId = rawId.Trim();
                             // Drops pieces that the LIKE matched only as a substring, e.g. "A12"
@@ -457,17 +457,17 @@ namespace NorvoRo.Controllers
                 // total is the filtered count over all pages; rows holds only this page.
                 return Ok(new { success = true, rows = dataList, total, page, pageSize });
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                Logger.Error("获取采购看板全链路列表异常:", ex2);
+                Logger.Error("获取采购看板全链路列表异常:", ex);
                 // Errors still return HTTP 200, with success false and the exception message.
-                return Ok(new { success = false, message = ex2.Message });
+                return Ok(new { success = false, message = ex.Message });
             }
             finally
             {
                 // Runs on success and on failure, so the connection object opened above is always
                 // disposed.
-                ex.Dispose();
+                mysql.Dispose();
             }
         }
 

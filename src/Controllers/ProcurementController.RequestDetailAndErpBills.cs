@@ -143,8 +143,8 @@ namespace NorvoRo.Controllers
                     decimal.TryParse(row["sqsl"]?.ToString() ?? "0", out sqsl);
                     decimal.TryParse(row["onebj"]?.ToString() ?? "0", out onePrice);
                     decimal.TryParse(row["twobj"]?.ToString() ?? "0", out twoPrice);
-                    string calcOneE = (onePrice * sqsl).ToString("0.##");
-                    string calcTwoE = (twoPrice * sqsl).ToString("0.##");
+                    string oneAmount = (onePrice * sqsl).ToString("0.##");
+                    string twoAmount = (twoPrice * sqsl).ToString("0.##");
 
                     items.Add(new Dictionary<string, object>
                     {
@@ -162,9 +162,9 @@ namespace NorvoRo.Controllers
                         ["dhrq"] = row["dhrq"]?.ToStringEx()?.Length >= 10 ? row["dhrq"].ToStringEx().Substring(0, 10) : row["dhrq"].ToStringEx(),
                         ["wlbz"] = row["wlbz"].ToStringEx(),
                         ["onebj"] = row["onebj"].ToStringEx(),
-                        ["onezje"] = calcOneE,
+                        ["onezje"] = oneAmount,
                         ["twobj"] = row["twobj"].ToStringEx(),
-                        ["twozje"] = calcTwoE,
+                        ["twozje"] = twoAmount,
                         ["gys"] = row["gys"].ToStringEx(),
                         ["cncgfzr"] = row["cncgfzr"].ToStringEx(),
                         ["yfcgfzr"] = row["yfcgfzr"].ToStringEx(),

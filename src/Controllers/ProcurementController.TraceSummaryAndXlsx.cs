@@ -25,22 +25,22 @@ namespace NorvoRo.Controllers
                 string filterBillNo = reqBillNo.Replace("'", "''");
                 string sqlBillNo = reqBillNo.Replace("\\", "\\\\").Replace("'", "''");
 
-                MySqlUtils ora = new MySqlUtils();
+                MySqlUtils mysql = new MySqlUtils();
                 DataTable oaDetails;
                 try
                 {
                     string oaConnectionString = ConfigurationManager.ConnectionStrings["OAConnection"].ConnectionString;
-                    ora.ConnectionString = oaConnectionString;
-                    ora.GetConnection();
+                    mysql.ConnectionString = oaConnectionString;
+                    mysql.GetConnection();
 
                     string detailSql = $@"SELECT S1.xh,S5.wlbm AS wlbmCode,S1.wlmc,S1.wlgg,S1.sqsl,S1.dhrq,S1.cnjhjfrq
                         FROM formtable_main_23_dt1 S1
                         LEFT JOIN uf_wlbm S5 ON S1.wlbmyf = S5.id
                         WHERE S1.mainid = (SELECT id FROM formtable_main_23 WHERE djbh = '{sqlBillNo}' LIMIT 1)
                         ORDER BY S1.xh";
-                    oaDetails = ora.ExecQuery(detailSql);
+                    oaDetails = mysql.ExecQuery(detailSql);
                 }
-                finally { ora.Dispose(); }
+                finally { mysql.Dispose(); }
 
                 var client = GetKingdeeClient();
 
@@ -108,7 +108,6 @@ namespace NorvoRo.Controllers
                         string srcEntryId = SafeGet(row, 6);
                         string baseQty = SafeGet(row, 7);
                         if (!string.IsNullOrEmpty(poBillNo)) poBillNos.Add(poBillNo);
-                        string key = srcEntryId;
                         string qtyFinal = !string.IsNullOrEmpty(baseQty) ? baseQty : qty;
                         var poInfo = new Dictionary<string, object>
                         {
@@ -116,8 +115,8 @@ namespace NorvoRo.Controllers
                             ["srcEntryId"] = srcEntryId, ["matNumber"] = matNumber,
                             ["qty"] = qtyFinal, ["date"] = FormatDate(dateStr)
                         };
-                        if (!poByReqEntry.ContainsKey(key)) poByReqEntry[key] = new List<Dictionary<string, object>>();
-                        poByReqEntry[key].Add(poInfo);
+                        if (!poByReqEntry.ContainsKey(srcEntryId)) poByReqEntry[srcEntryId] = new List<Dictionary<string, object>>();
+                        poByReqEntry[srcEntryId].Add(poInfo);
                     }
                 }
 
@@ -223,9 +222,9 @@ namespace NorvoRo.Controllers
                         DateTime latest;
                         if (DateTime.TryParse(latestDate, out latest))
                         {
-                            string yfjhjfrq = row["cnjhjfrq"].ToStringEx();
-                            DateTime yfjhDt;
-                            if (DateTime.TryParse(yfjhjfrq, out yfjhDt)) projectDelay = (int)(yfjhDt.Date - latest.Date).TotalDays;
+                            string cnjhjfrq = row["cnjhjfrq"].ToStringEx();
+                            DateTime cnjhDt;
+                            if (DateTime.TryParse(cnjhjfrq, out cnjhDt)) projectDelay = (int)(cnjhDt.Date - latest.Date).TotalDays;
                             string dhrq = row["dhrq"].ToStringEx();
                             DateTime dhDt;
                             if (DateTime.TryParse(dhrq, out dhDt)) stdDelay = (int)(dhDt.Date - latest.Date).TotalDays;
@@ -266,7 +265,7 @@ namespace NorvoRo.Controllers
         [HttpPost]
         public IHttpActionResult ExportXlsx()
         {
-            MySqlUtils ora = new MySqlUtils();
+            MySqlUtils mysql = new MySqlUtils();
             try
             {
                 string input = Request.Content.ReadAsStringAsync().Result;
@@ -274,8 +273,8 @@ namespace NorvoRo.Controllers
                 var idsArr = jsonObj["ids"] as Newtonsoft.Json.Linq.JArray;
 
                 string oaConnectionString = ConfigurationManager.ConnectionStrings["OAConnection"].ConnectionString;
-                ora.ConnectionString = oaConnectionString;
-                ora.GetConnection();
+                mysql.ConnectionString = oaConnectionString;
+                mysql.GetConnection();
 
                 var dt = new System.Data.DataTable();
                 if (idsArr != null && idsArr.Count > 0)
@@ -299,7 +298,7 @@ namespace NorvoRo.Controllers
                             LEFT JOIN uf_wlbm S5 ON S1.wlbmyf = S5.id
                             WHERE S.id IN ({idList})
                             ORDER BY S.lcbh,S1.xh";
-                    dt = ora.ExecQuery(sql);
+                    dt = mysql.ExecQuery(sql);
                 }
 
                 var sb = new System.Text.StringBuilder();
@@ -353,7 +352,7 @@ namespace NorvoRo.Controllers
             }
             finally
             {
-                ora.Dispose();
+                mysql.Dispose();
             }
         }
         private string EscapeXml(string val){if(string.IsNullOrEmpty(val))return"";return val.Replace("&","&amp;").Replace("<","&lt;").Replace(">","&gt;").Replace("\"","&quot;").Replace("'","&apos;");}
@@ -389,13 +388,13 @@ namespace NorvoRo.Controllers
                 var jffxdjRev = new Dictionary<string,string>{{"超高","1"},{"高","2"},{"中","3"},{"低","4"},{"已完成","5"},{"取消","6"}};
                 var jfjzRev = new Dictionary<string,string>{{"整批交付","1"},{"分批交付","2"},{"取消","3"}};
 
-                MySqlUtils ora = new MySqlUtils();
+                MySqlUtils mysql = new MySqlUtils();
                 string oaConnectionString = ConfigurationManager.ConnectionStrings["OAConnection"].ConnectionString;
-                ora.ConnectionString = oaConnectionString;
-                ora.GetConnection();
+                mysql.ConnectionString = oaConnectionString;
+                mysql.GetConnection();
 
-                int success = 0;
-                int fail = 0;
+                int successCount = 0;
+                int failCount = 0;
                 var failReasons = new List<string>();
 
                 for (int i = 1; i < rows.Count; i++)
@@ -414,7 +413,7 @@ namespace NorvoRo.Controllers
                         if (string.IsNullOrEmpty(lcbh) || string.IsNullOrEmpty(xh) || string.IsNullOrEmpty(wlbmCode))
                         {
                             failReasons.Add(rowLabel + "：流程编号/行号/物料编码为空");
-                            fail++;
+                            failCount++;
                             continue;
                         }
                         // 映射值
@@ -438,14 +437,14 @@ namespace NorvoRo.Controllers
                         decimal sqslNum = 0; decimal.TryParse(sqsl, out sqslNum);
                         decimal onebjNum = 0; decimal.TryParse(onebj, out onebjNum);
                         decimal twobjNum = 0; decimal.TryParse(twobj, out twobjNum);
-                        decimal onebjCal = onebjNum * sqslNum;
-                        decimal twobjCal = twobjNum * sqslNum;
+                        decimal onezjeNum = onebjNum * sqslNum;
+                        decimal twozjeNum = twobjNum * sqslNum;
 
                         // 默认值填充
                         string onebjStr = string.IsNullOrEmpty(onebj) ? "0" : onebjNum.ToString();
-                        string onezjeStr = onebjCal.ToString("0.##");
+                        string onezjeStr = onezjeNum.ToString("0.##");
                         string twobjStr = string.IsNullOrEmpty(twobj) ? "0" : twobjNum.ToString();
-                        string twozjeStr = twobjCal.ToString("0.##");
+                        string twozjeStr = twozjeNum.ToString("0.##");
                         string ywztDb = string.IsNullOrEmpty(ywztVal) ? "0" : ywztVal;
                         string jffxdjDb = string.IsNullOrEmpty(jffxdjVal) ? "0" : jffxdjVal;
                         string jfjzDb = string.IsNullOrEmpty(jfjzVal) ? "0" : jfjzVal;
@@ -455,31 +454,31 @@ namespace NorvoRo.Controllers
                         string cnjhjfSql = string.IsNullOrEmpty(cnjhjf) ? null : "'"+esc(cnjhjf)+"'";
                         string yfjhjfSql = string.IsNullOrEmpty(yfjhjf) ? null : "'"+esc(yfjhjf)+"'";
 
-                        string sql2 = "UPDATE formtable_main_23_dt1 S1\r\n                            LEFT JOIN formtable_main_23 S ON S1.mainid = S.id\r\n                            LEFT JOIN uf_wlbm S5 ON S1.wlbmyf = S5.id\r\n                            SET S1.wlbz='"+esc(wlbz)+"',S1.onebj="+onebjStr+",S1.onezje="+onezjeStr+",S1.twobj="+twobjStr+",S1.twozje="+twozjeStr+",\r\n                                S1.gys='"+esc(gys)+"',S1.cncgfzr='"+esc(cncgfzr)+"',S1.yfcgfzr='"+esc(yfcgfzr)+"',\r\n                                S1.ywzt="+ywztDb+",S1.jffxdj="+jffxdjDb+",S1.jfjz="+jfjzDb;
-                        if(cnjhjfSql!=null) sql2 += ",S1.cnjhjfrq="+cnjhjfSql;
-                        if(yfjhjfSql!=null) sql2 += ",S1.yfjhjfrq="+yfjhjfSql;
-                        sql2 += " WHERE S.lcbh='"+esc(lcbh)+"' AND S1.xh="+xhNum+" AND S5.wlbm='"+esc(wlbmCode)+"'";
-                        int rows2 = ora.ExecNonQuery(sql2);
-                        if (rows2 > 0)
+                        string updateSql = "UPDATE formtable_main_23_dt1 S1\r\n                            LEFT JOIN formtable_main_23 S ON S1.mainid = S.id\r\n                            LEFT JOIN uf_wlbm S5 ON S1.wlbmyf = S5.id\r\n                            SET S1.wlbz='"+esc(wlbz)+"',S1.onebj="+onebjStr+",S1.onezje="+onezjeStr+",S1.twobj="+twobjStr+",S1.twozje="+twozjeStr+",\r\n                                S1.gys='"+esc(gys)+"',S1.cncgfzr='"+esc(cncgfzr)+"',S1.yfcgfzr='"+esc(yfcgfzr)+"',\r\n                                S1.ywzt="+ywztDb+",S1.jffxdj="+jffxdjDb+",S1.jfjz="+jfjzDb;
+                        if(cnjhjfSql!=null) updateSql += ",S1.cnjhjfrq="+cnjhjfSql;
+                        if(yfjhjfSql!=null) updateSql += ",S1.yfjhjfrq="+yfjhjfSql;
+                        updateSql += " WHERE S.lcbh='"+esc(lcbh)+"' AND S1.xh="+xhNum+" AND S5.wlbm='"+esc(wlbmCode)+"'";
+                        int affectedRows = mysql.ExecNonQuery(updateSql);
+                        if (affectedRows > 0)
                         {
-                            success++;
+                            successCount++;
                         }
                         else
                         {
                             failReasons.Add(rowLabel + "(" + lcbh + "/" + sqrq + "/" + xh + "/" + wlbmCode + ")：未匹配到数据");
-                            fail++;
+                            failCount++;
                         }
                     }
                     catch (Exception ex)
                     {
                         failReasons.Add(rowLabel + "：" + ex.Message);
-                        fail++;
+                        failCount++;
                     }
                 }
 
-                ora.Dispose();
-                string failDetail = fail > 0 ? "\n失败明细：\n" + string.Join("\n", failReasons) : "";
-                return Ok(new { success = true, message = $"导入完成：成功 {success} 条，失败 {fail} 条{failDetail}" });
+                mysql.Dispose();
+                string failDetail = failCount > 0 ? "\n失败明细：\n" + string.Join("\n", failReasons) : "";
+                return Ok(new { success = true, message = $"导入完成：成功 {successCount} 条，失败 {failCount} 条{failDetail}" });
             }
             catch (Exception ex)
             {

@@ -82,12 +82,12 @@ namespace NorvoRo.Controllers
                         if (firstWrapper["Result"] != null)
                         {
                             var resultObj = firstWrapper["Result"];
-                            var respStatus = resultObj["ResponseStatus"]?["Errors"];
-                            if (respStatus != null && respStatus.HasValues)
+                            var errors = resultObj["ResponseStatus"]?["Errors"];
+                            if (errors != null && errors.HasValues)
                             {
                                 // When the Errors array has entries, only the first message is
                                 // reported; if that entry has no Message a fixed text is used.
-                                string errMsg = respStatus[0]["Message"]?.ToString() ?? "金蝶查询返回错误";
+                                string errMsg = errors[0]["Message"]?.ToString() ?? "金蝶查询返回错误";
                                 // This throw is inside the try, but the catch only takes
                                 // JsonReaderException, so the error still reaches the caller.
                                 throw new Exception(errMsg);
