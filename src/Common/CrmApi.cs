@@ -35,7 +35,7 @@ namespace NorvoRo.Common
         /// 获取CRM令牌（删除用户）
         /// </summary>
         /// <returns>access_token，失败返回空字符串</returns>
-        public string GetToken1()
+        public string GetDeleteToken()
         {
             return RequestToken(ConfigurationManager.AppSettings["CrmDeleteUserName"].ToStringEx(),
                 ConfigurationManager.AppSettings["CrmDeletePassword"].ToStringEx());

@@ -95,8 +95,7 @@ namespace NorvoRo.Controllers
                         string strResult = data[0][0].ToStringEx();
                         try
                         {
-                            JToken token1 = JToken.Parse(strResult);
-                            var token = token1 as JObject;
+                            var token = JToken.Parse(strResult) as JObject;
                             if (token != null && token.TryGetValue("Result", out JToken value))
                             {
                                 throw new Exception(token["Result"]["ResponseStatus"]["Errors"][0]["Message"].ToStringEx());
@@ -109,29 +108,27 @@ namespace NorvoRo.Controllers
                         {
                             CrmApi crmApi = new CrmApi();
                             //物料内码
-                            string number = dt[0].ToStringEx();
+                            string materialId = dt[0].ToStringEx();
                             //物料编码
-                            string name = dt[1].ToStringEx();
+                            string materialCode = dt[1].ToStringEx();
                             //物料名称
-                            string specification = dt[2].ToStringEx().Replace("\0", "").Replace("\\u0000", "");
-                            //使用组织编码
-                            string uNumber = dt[3].ToStringEx();
+                            string materialName = dt[2].ToStringEx().Replace("\0", "").Replace("\\u0000", "");
                             //税率编码
                             string taxRate = dt[4].ToStringEx();
                             //规格型号
-                            string info = dt[5].ToStringEx();
+                            string specification = dt[5].ToStringEx();
                             //禁用状态
                             string forbidStatus = dt[6].ToStringEx().Equals("A") ? "1" : "2";
                             //启用状态
                             bool isActiveBom = Convert.ToBoolean(dt[7]);
-                            if (info.Length > 200)
+                            if (specification.Length > 200)
                             {
-                                info = info.Substring(0, 199);
+                                specification = specification.Substring(0, 199);
                             }
                             #region 获取产品类别
-                            string sql = "select id from productCategory where code__c ='" + SqlQuote(name) + "' ";
+                            string sql = "select id from productCategory where code__c ='" + SqlQuote(materialCode) + "' ";
 
-                            #region 获取令牌TOKEN1
+                            #region 获取令牌TOKEN
                             string Token = crmApi.GetToken();
                             if (string.IsNullOrEmpty(Token))
                             {
@@ -145,21 +142,18 @@ namespace NorvoRo.Controllers
 
                             getData = crmApi.SelectSQLApi(sql, Token);
                             SelSQLData resultData = JsonConvert.DeserializeObject<SelSQLData>(getData);
-                            int getResult1 = resultData.result.count;
                             string taxRateId = string.Empty;
-                            if (getResult1 > 0)
+                            if (resultData.result.count > 0)
                             {
-                                var List = resultData.result.records;
-                                taxRateId = List[0]["id"].ToString();
+                                taxRateId = resultData.result.records[0]["id"].ToString();
                             }
                             #endregion
 
                             #region 获取是否已经存在
-                            string MyproductCategoryId = string.Empty;
-                            sql = "select id from product where productName ='" + SqlQuote(name) + "' ";
+                            sql = "select id from product where productName ='" + SqlQuote(materialCode) + "' ";
                             getData = crmApi.SelectSQLApi(sql, Token);
                             SelSQLData resultData1 = JsonConvert.DeserializeObject<SelSQLData>(getData);
-                            int getResult = resultData1.result.count;
+                            int existingCount = resultData1.result.count;
                             #endregion
                             #region 处理JSON
 
@@ -167,10 +161,10 @@ namespace NorvoRo.Controllers
                             ProductRoot productRoot = new ProductRoot();
                             ProductData productData = new ProductData();
                             productData.entityType = "11010000400001";
-                            productData.customItem168__c = number;
-                            productData.productName = name;
-                            productData.customItem161__c = specification;
-                            productData.fscProductModel = info;
+                            productData.customItem168__c = materialId;
+                            productData.productName = materialCode;
+                            productData.customItem161__c = materialName;
+                            productData.fscProductModel = specification;
                             productData.enableStatus = forbidStatus;
                             productData.defaultTaxRate__c = taxRateId;
                             productData.baseUnitId = "4084356036024971";
@@ -180,7 +174,7 @@ namespace NorvoRo.Controllers
                             #endregion
 
 
-                            if (getResult <= 0)
+                            if (existingCount <= 0)
                             {
                                 string resultMessage = crmApi.CreateApi("product", Token, JsonConvert.SerializeObject(productRoot));
                                 CreateReturnData CReturn = JsonConvert.DeserializeObject<CreateReturnData>(resultMessage);
@@ -267,8 +261,7 @@ namespace NorvoRo.Controllers
                         string strResult = data[0][0].ToStringEx();
                         try
                         {
-                            JToken token1 = JToken.Parse(strResult);
-                            var resultObject = token1 as JObject;
+                            var resultObject = JToken.Parse(strResult) as JObject;
                             if (resultObject != null && resultObject.TryGetValue("Result", out JToken value))
                             {
                                 throw new Exception(resultObject["Result"]["ResponseStatus"]["Errors"][0]["Message"].ToStringEx());
@@ -278,8 +271,8 @@ namespace NorvoRo.Controllers
                         {
                         }
 
-                        string crmChangenumber = string.Empty;
-                        string changeNumber = string.Empty;
+                        string originalOrderId = string.Empty;
+                        string changeOrderId = string.Empty;
                         string orderNumber = string.Empty;
                         string token = string.Empty;
                         CrmApi crmApi = new CrmApi();
@@ -288,20 +281,20 @@ namespace NorvoRo.Controllers
                         foreach (var dt in data)
                         {
                             //CRM原订单内码
-                            crmChangenumber = dt[1].ToStringEx();
+                            originalOrderId = dt[1].ToStringEx();
 
                             //变更单号  
                             orderNumber = dt[0].ToStringEx();
 
                             //关闭状态：A未关闭 转换CRM状态
-                            string fmi = dt[25].ToStringEx().Equals("A") ? "1" : "2";
+                            string closeStatus = dt[25].ToStringEx().Equals("A") ? "1" : "2";
 
-                            if (crmChangenumber.IsNullOrEmpty())
+                            if (originalOrderId.IsNullOrEmpty())
                             {
                                 break;
                             }
 
-                            #region 获取令牌TOKEN1
+                            #region 获取令牌TOKEN
                             token = crmApi.GetToken();
                             if (string.IsNullOrEmpty(token))
                             {
@@ -311,18 +304,18 @@ namespace NorvoRo.Controllers
 
 
                             //原订单内码  注意 原订单ID非空
-                            string crmorderAPIId = crmApi.GetOrderInfoApi(crmChangenumber, token);
+                            string orderInfoJson = crmApi.GetOrderInfoApi(originalOrderId, token);
 
-                            JObject jobject = null;
-                            jobject = JObject.Parse(crmorderAPIId);
-                            if (jobject["data"] == null || !jobject["data"].HasValues)
+                            JObject orderInfo = null;
+                            orderInfo = JObject.Parse(orderInfoJson);
+                            if (orderInfo["data"] == null || !orderInfo["data"].HasValues)
                             {
-                                throw new Exception("获取订单头信息失败；接口订单ID值：" + crmorderAPIId);
+                                throw new Exception("获取订单头信息失败；接口订单ID值：" + orderInfoJson);
                             }
 
-                            JToken jToken1 = jobject["data"];
-                            string entityT = jToken1["entityType"].ToStringEx();
-                            if (entityT.Equals("11010003500001") || entityT.Equals("4092834627246728"))
+                            JToken originalOrder = orderInfo["data"];
+                            string entityType = originalOrder["entityType"].ToStringEx();
+                            if (entityType.Equals("11010003500001") || entityType.Equals("4092834627246728"))
                             {
                                 orderTypeId = "11010001900001";
                             }
@@ -330,35 +323,35 @@ namespace NorvoRo.Controllers
                             {
                                 orderTypeId = "11010001900004";
                             }
-                            string[] adt = { "orderCategory__c", "contractPayMethod__c", "payMethod__c", "contractAdvancePayRatio__c",
+                            string[] copiedFields = { "orderCategory__c", "contractPayMethod__c", "payMethod__c", "contractAdvancePayRatio__c",
                                 "advancePaymentRatio__c", "contractPayRatio__c", "paymentRatio__c", "contractBalanceRatio__c", "balanceRatio__c", "paymentTerms__c", "salesOrg__c", "accountId",
                                 "domeAndInternational__c", "accountEntityType__c", "customerCategory__c", "tradeTerms__c", "settlementCurrency__c", "salesContractNo__c", "salesCategory__c",
                                 "deliveryConditions__c", "comment",  "salesOwnerId__c", "salesOwner__c", "country__c", "isTax__c", "salesRegion__c", "usageScenarios__c", "attachment__c", "isSignAgreement__c", "contractId", "opportunityId", "collaboratorId__c", "collaborator__c", "demoMachineSN__c",
                                 "demoLocomotiveNum__c", "totalAmount__c", "amountCapitalLetters__c", "amount", "wholeOrderdiscountamount__c", "totalDiscount__c", "isLessThanOff__c", "orderDetailMinDiscount__c", "isProductLessThanOff__c", "totalDiscountAmount", "invoiceTaxRatio__c", "freightBearer__c", "consumablesProvider__c", "receiverName", "contactAddress", "receiverTel", "printingMethod__c", "sealOrg__c", "sealName__c", "businessType__c", "trackingBumber__c", "deliveryDate", "isPresalesConfirm__c", "shippingMethod__c", "forwarderMethod__c", "dangerousGoodsCerti__c", "parentAccount__c", "exchangeRate__c", "isPlanProd__c", "planProdDate__c", "payType__c", "syncStatus__c", "sendERPTime__c", "syncMessage__c", "jd_FNumber__c", "jd_FId__c","changeReason__c","ownerId","dimDepart"};
                             JObject model = new JObject();
-                            model["originalOrderId"] = crmChangenumber;
+                            model["originalOrderId"] = originalOrderId;
                             model["po"] = orderNumber;
                             model["co"] = orderNumber;
                             model["entityType"] = "11010003500003";
-                            model["erpCloseStatus__c"] = fmi;
-                            foreach (string dt1 in adt)
+                            model["erpCloseStatus__c"] = closeStatus;
+                            foreach (string field in copiedFields)
                             {
-                                JToken token2 = jToken1[dt1];
-                                if (token2 != null)
+                                JToken fieldValue = originalOrder[field];
+                                if (fieldValue != null)
                                 {
-                                    model[dt1] = token2;
+                                    model[field] = fieldValue;
                                 }
                                 else
                                 {
-                                    model[dt1] = null;
+                                    model[field] = null;
                                 }
                             }
                             #region 处理JSON
-                            JObject jObject3 = new JObject();
-                            jObject3["data"] = model;
-                            string resu = jObject3.ToString(Formatting.Indented);
+                            JObject requestBody = new JObject();
+                            requestBody["data"] = model;
+                            string requestJson = requestBody.ToString(Formatting.Indented);
                             #endregion
-                            string resultMessage = crmApi.CreateOrderInfoApi(resu, token);
+                            string resultMessage = crmApi.CreateOrderInfoApi(requestJson, token);
                             CreateReturnData CReturn = JsonConvert.DeserializeObject<CreateReturnData>(resultMessage);
                             if (CReturn.code.ToStringEx().Equals("200"))
                             {
@@ -366,10 +359,10 @@ namespace NorvoRo.Controllers
                             }
                             else
                             {
-                                throw new Exception("返回值：" + CReturn.code.ToStringEx() + "，创建销售订单变更单订单头失败：" + CReturn.msg.ToStringEx() + "接口传入JSON：" + resu);
+                                throw new Exception("返回值：" + CReturn.code.ToStringEx() + "，创建销售订单变更单订单头失败：" + CReturn.msg.ToStringEx() + "接口传入JSON：" + requestJson);
                             }
                             //订单内码
-                            changeNumber = CReturn.data.id.ToStringEx();
+                            changeOrderId = CReturn.data.id.ToStringEx();
 
                             break;
                         }
@@ -388,9 +381,9 @@ namespace NorvoRo.Controllers
                             string mNumber = dt[4].ToStringEx();
                             #endregion
                             //原订单明细内码
-                            string newFBillNo = dt[2].ToStringEx();
+                            string originalEntryId = dt[2].ToStringEx();
 
-                            if (crmChangenumber.IsNullOrEmpty())
+                            if (originalOrderId.IsNullOrEmpty())
                             {
                                 break;
                             }
@@ -398,7 +391,7 @@ namespace NorvoRo.Controllers
                             //变更单行类型： B“退货” ，T“换货“。其他显示”数量变更“
                             string rowType = dt[3].ToStringEx(); ;
                             #region 处理JSON
-                            if (newFBillNo.Equals(" "))
+                            if (originalEntryId.Equals(" "))
                             {
                                 rowType = "A";
                             }
@@ -415,13 +408,13 @@ namespace NorvoRo.Controllers
                             //数量
                             string qty = dt[10].ToStringEx();
                             //单价
-                            string svalue = dt[11].ToStringEx();
+                            string price = dt[11].ToStringEx();
                             //含税单价
                             string unitPrice = dt[12].ToStringEx();
                             //税率
-                            string tvalue = (dt[13].ToInt32() / 100.0).ToStringEx();
+                            string taxRate = (dt[13].ToInt32() / 100.0).ToStringEx();
                             //税额
-                            string avalue = dt[14].ToStringEx();
+                            string taxAmount = dt[14].ToStringEx();
                             //金额
                             string priceTotal = dt[15].ToStringEx();
                             //价税合计
@@ -435,40 +428,40 @@ namespace NorvoRo.Controllers
                             //价格单位转换分子数
                             string priceUnitQty = dt[20].ToStringEx();
                             //库存组织
-                            string kstoreID = dt[21].ToStringEx();
+                            string stockOrg = dt[21].ToStringEx();
                             //结算组织
-                            string sStoreID = dt[22].ToStringEx();
+                            string settleOrg = dt[22].ToStringEx();
                             //销售版本
                             string verisonInfo = dt[23].ToStringEx();
                             //变更行行号
                             string FEntryIDNumber = dt[24].ToStringEx();
                             //业务终止
-                            string fmi = dt[26].ToStringEx().Equals("A") ? "1" : "2";
+                            string businessTerminateStatus = dt[26].ToStringEx().Equals("A") ? "1" : "2";
                             //业务关闭
-                            string fmt = dt[27].ToStringEx().Equals("A") ? "1" : "2";
-                            string dxState = "";
-                            string erpChange = "";
+                            string businessCloseStatus = dt[27].ToStringEx().Equals("A") ? "1" : "2";
+                            string changeType = "";
+                            string erpChangeType = "";
                             switch (rowType)
                             {
                                 case "A":
-                                    dxState = "1";
-                                    erpChange = "1";
+                                    changeType = "1";
+                                    erpChangeType = "1";
                                     break;
                                 case "B":
-                                    dxState = "3";
-                                    erpChange = "2";
+                                    changeType = "3";
+                                    erpChangeType = "2";
                                     break;
                                 case "T":
-                                    dxState = "3";
-                                    erpChange = "4";
+                                    changeType = "3";
+                                    erpChangeType = "4";
                                     break;
                                 case "C":
-                                    dxState = "3";
-                                    erpChange = "5";
+                                    changeType = "3";
+                                    erpChangeType = "5";
                                     break;
                                 case "D":
-                                    dxState = "2";
-                                    erpChange = "3";
+                                    changeType = "2";
+                                    erpChangeType = "3";
                                     break;
                             }
 
@@ -500,11 +493,9 @@ namespace NorvoRo.Controllers
 
                             getData = crmApi.SelectSQLApi(sql, token);
                             SelSQLData resultData = JsonConvert.DeserializeObject<SelSQLData>(getData);
-                            int getResult1 = resultData.result.count;
-                            if (getResult1 > 0)
+                            if (resultData.result.count > 0)
                             {
-                                var List = resultData.result.records;
-                                uNumber = List[0]["id"].ToString();
+                                uNumber = resultData.result.records[0]["id"].ToString();
                             }
                             #endregion
 
@@ -514,58 +505,53 @@ namespace NorvoRo.Controllers
                             sql = "select id from product where productName ='" + SqlQuote(mNumber) + "' ";
                             getData = crmApi.SelectSQLApi(sql, token);
                             SelSQLData resultData1 = JsonConvert.DeserializeObject<SelSQLData>(getData);
-                            int getResult = resultData1.result.count;
-                            if (getResult > 0)
+                            if (resultData1.result.count > 0)
                             {
-                                var List = resultData1.result.records;
-                                productId = List[0]["id"].ToString();
+                                productId = resultData1.result.records[0]["id"].ToString();
                             }
                             #endregion
 
                             #region 获取订单BomID
-                            string bomnumber = string.Empty;
+                            string bomVersionId = string.Empty;
                             sql = "select id from bomVersion__c where parentProductCode__c= '" + SqlQuote(productId) + "' and name='" + SqlQuote(bomName) + "'";
                             getData = crmApi.SelectSQLApi(sql, token);
-                            SelSQLData resultData4 = JsonConvert.DeserializeObject<SelSQLData>(getData);
-                            int getResult2 = resultData4.result.count;
-                            if (getResult2 > 0)
+                            SelSQLData bomResult = JsonConvert.DeserializeObject<SelSQLData>(getData);
+                            if (bomResult.result.count > 0)
                             {
-                                var List = resultData4.result.records;
-                                bomnumber = List[0]["id"].ToString();
+                                bomVersionId = bomResult.result.records[0]["id"].ToString();
                             }
                             #endregion
 
                             #region 获取库存组织ID
-                            kstoreID = crmApi.GetCRMOrgID(kstoreID, token);
+                            stockOrg = crmApi.GetCRMOrgID(stockOrg, token);
                             #endregion
 
                             #region 获取销售组织ID
-                            sStoreID = crmApi.GetCRMOrgID(sStoreID, token);
+                            settleOrg = crmApi.GetCRMOrgID(settleOrg, token);
                             #endregion
 
                             #region 获取原订单明细信息
-                            JToken jToken2 = null;
-                            if (!newFBillNo.IsNullOrEmpty())
+                            JToken originalEntry = null;
+                            if (!originalEntryId.IsNullOrEmpty())
                             {
-                                string crmorderEntryAPIId = crmApi.GetOrderEntryInfoApi(newFBillNo, token);
-                                JObject jobject1 = null;
-                                jobject1 = JObject.Parse(crmorderEntryAPIId);
-                                if (jobject1["data"] == null || !jobject1["data"].HasValues)
+                                string orderEntryJson = crmApi.GetOrderEntryInfoApi(originalEntryId, token);
+                                JObject orderEntryInfo = null;
+                                orderEntryInfo = JObject.Parse(orderEntryJson);
+                                if (orderEntryInfo["data"] == null || !orderEntryInfo["data"].HasValues)
                                 {
-                                    throw new Exception("获取订单明细信息失败；接口订单ID值：" + crmorderEntryAPIId);
+                                    throw new Exception("获取订单明细信息失败；接口订单ID值：" + orderEntryJson);
                                 }
-                                jToken2 = jobject1["data"];
-                                orderTypeId = jToken2["entityType"].ToStringEx();
+                                originalEntry = orderEntryInfo["data"];
+                                orderTypeId = originalEntry["entityType"].ToStringEx();
                             }
 
                             #endregion
 
-                            JObject jObject2 = new JObject();
+                            JObject entryRequest = new JObject();
 
 
-                            DateTime aDate = DateTime.Now;
-                            long utimestampInMilliseconds = crmApi.ToUnixTimeMilliseconds(aDate);
-                            if (newFBillNo.IsNullOrEmpty())
+                            long utimestampInMilliseconds = crmApi.ToUnixTimeMilliseconds(DateTime.Now);
+                            if (originalEntryId.IsNullOrEmpty())
                             {
 
                                 //变更单参数
@@ -577,41 +563,41 @@ namespace NorvoRo.Controllers
 
                                 #region 处理JSON
 
-                                jObject2 = new JObject{["data"] = new JObject
+                                entryRequest = new JObject{["data"] = new JObject
                                 {
                                     ["originalOrderProductAPIId"] = null,
-                                    ["orderId"] = changeNumber,
-                                    ["originalOrderId"] = crmChangenumber,
+                                    ["orderId"] = changeOrderId,
+                                    ["originalOrderId"] = originalOrderId,
                                     ["entityType"] = orderTypeId,
-                                    ["changeType"] = dxState,
-                                    ["erpChangeType__c"] = erpChange,
+                                    ["changeType"] = changeType,
+                                    ["erpChangeType__c"] = erpChangeType,
                                     ["productId"] = productId,
                                     ["productCode__c"] = mNumber,
                                     ["productName__c"] = mName,
-                                    ["bomVersionId__c"] = bomnumber.IsNullOrEmpty() ? null : bomnumber,
+                                    ["bomVersionId__c"] = bomVersionId.IsNullOrEmpty() ? null : bomVersionId,
                                     ["bomVersion__c"] = bomName,
                                     ["bomShortName__c"] = bomSimpleName,
                                     ["processSopStandard__c"] = sopStandard,
                                     ["salesUnit__c"] = uNumber,
                                     ["quantity"] = qty,
-                                    ["taxUnitPrice__c"] = svalue,
+                                    ["taxUnitPrice__c"] = price,
                                     ["unitPrice"] = unitPrice,
-                                    ["taxRate__c"] = tvalue,
-                                    ["taxAmount__c"] = avalue,
+                                    ["taxRate__c"] = taxRate,
+                                    ["taxAmount__c"] = taxAmount,
                                     ["totalAmountIncludingTax__c"] = priceTotal,
                                     ["priceTotal"] = allAmount,
                                     ["discount"] = discount,
                                     ["totalDiscountAmount"] = discountActual,
                                     ["deliveryDate__c"] = unixTimestampInMilliseconds,
                                     ["priceUnitQty"] = priceUnitQty,
-                                    ["inventoryOrg__c"] = kstoreID,
-                                    ["settlementOrg__c"] = sStoreID,
+                                    ["inventoryOrg__c"] = stockOrg,
+                                    ["settlementOrg__c"] = settleOrg,
                                     ["softwareVersionType__c"] = verisonInfo,
                                     ["dimDepart"]="3942016152148652",
                                     ["transactionDate"] = utimestampInMilliseconds,
                                     ["jdChangeFEntryId__c"] = FEntryIDNumber ,
-                                    ["erpBusinessTerminate__c"] = fmi ,
-                                    ["erpBusinssClose__c"] = fmt,
+                                    ["erpBusinessTerminate__c"] = businessTerminateStatus ,
+                                    ["erpBusinssClose__c"] = businessCloseStatus,
                                     ["productModel__c"] = "1"
                                 }};
                                 #endregion
@@ -620,65 +606,65 @@ namespace NorvoRo.Controllers
                             {
                                 JObject entryObject = new JObject
                                 {
-                                    ["originalOrderProductAPIId"] = newFBillNo,
-                                    ["orderId"] = changeNumber,
-                                    ["originalOrderId"] = crmChangenumber,
-                                    ["changeType"] = dxState,
-                                    ["erpChangeType__c"] = erpChange,
+                                    ["originalOrderProductAPIId"] = originalEntryId,
+                                    ["orderId"] = changeOrderId,
+                                    ["originalOrderId"] = originalOrderId,
+                                    ["changeType"] = changeType,
+                                    ["erpChangeType__c"] = erpChangeType,
                                     ["productId"] = productId,
                                     ["productCode__c"] = mNumber,
                                     ["productName__c"] = mName,
-                                    ["bomVersionId__c"] = bomnumber.IsNullOrEmpty() ? null : bomnumber,
+                                    ["bomVersionId__c"] = bomVersionId.IsNullOrEmpty() ? null : bomVersionId,
                                     ["bomVersion__c"] = bomName,
                                     ["bomShortName__c"] = bomSimpleName,
                                     ["processSopStandard__c"] = sopStandard,
                                     ["salesUnit__c"] = uNumber,
                                     ["quantity"] = qty,
-                                    ["taxUnitPrice__c"] = svalue,
+                                    ["taxUnitPrice__c"] = price,
                                     ["unitPrice"] = unitPrice,
-                                    ["taxRate__c"] = tvalue,
-                                    ["taxAmount__c"] = avalue,
+                                    ["taxRate__c"] = taxRate,
+                                    ["taxAmount__c"] = taxAmount,
                                     ["totalAmountIncludingTax__c"] = priceTotal,
                                     ["priceTotal"] = allAmount,
                                     ["discount"] = discount,
                                     ["totalDiscountAmount"] = discountActual,
                                     ["deliveryDate__c"] = unixTimestampInMilliseconds,
                                     ["priceUnitQty"] = priceUnitQty,
-                                    ["inventoryOrg__c"] = kstoreID,
-                                    ["settlementOrg__c"] = sStoreID,
+                                    ["inventoryOrg__c"] = stockOrg,
+                                    ["settlementOrg__c"] = settleOrg,
                                     ["softwareVersionType__c"] = verisonInfo,
                                     ["dimDepart"]="3942016152148652",
                                     ["transactionDate"] = utimestampInMilliseconds,
                                     ["jdChangeFEntryId__c"] = FEntryIDNumber,
-                                    ["erpBusinessTerminate__c"] = fmi,
-                                    ["erpBusinssClose__c"] = fmt
+                                    ["erpBusinessTerminate__c"] = businessTerminateStatus,
+                                    ["erpBusinssClose__c"] = businessCloseStatus
                                    };
 
                                 #region 处理原数据
-                                string[] adt = { "entityType", "isJapanSoftBank__c", "certReq__c",
+                                string[] copiedFields = { "entityType", "isJapanSoftBank__c", "certReq__c",
                                 "isCustomized__c", "vesionName__c","vesionNo__c","specModel__c","standardPrice",
                                 "amountRMB__c", "advancePayRatioRMB__c", "paymentRatioRMB__c", "balanceRatioRMB__c", "discountAmountRMB__c", "productModel__c"
                                 , "planStorageDate__c", "actualStorageDate__c" };
 
-                                foreach (string dt1 in adt)
+                                foreach (string field in copiedFields)
                                 {
 
-                                    if (jToken2 != null && jToken2[dt1] != null)
+                                    if (originalEntry != null && originalEntry[field] != null)
                                     {
-                                        entryObject[dt1] = jToken2[dt1];
+                                        entryObject[field] = originalEntry[field];
                                     }
                                     else
                                     {
-                                        entryObject[dt1] = null;
+                                        entryObject[field] = null;
                                     }
 
                                 }
                                 #endregion
-                                jObject2 = new JObject { ["data"] = entryObject };
+                                entryRequest = new JObject { ["data"] = entryObject };
                             }
 
                             #endregion
-                            string resultMessage = crmApi.CreateOrderEntryInfoApi(jObject2.ToString(Formatting.Indented), token);
+                            string resultMessage = crmApi.CreateOrderEntryInfoApi(entryRequest.ToString(Formatting.Indented), token);
                             CreateReturnData CReturn = JsonConvert.DeserializeObject<CreateReturnData>(resultMessage);
                             if (CReturn.code.ToStringEx().Equals("200"))
                             {
@@ -686,26 +672,26 @@ namespace NorvoRo.Controllers
                             }
                             else
                             {
-                                throw new Exception("返回值：" + CReturn.code.ToStringEx() + "，创建销售订单变更单订单明细失败：" + CReturn.msg.ToStringEx() + "接口传入JSON：" + jObject2.ToString(Formatting.Indented));
+                                throw new Exception("返回值：" + CReturn.code.ToStringEx() + "，创建销售订单变更单订单明细失败：" + CReturn.msg.ToStringEx() + "接口传入JSON：" + entryRequest.ToString(Formatting.Indented));
                             }
 
                         }
                         #endregion
-                        if (crmChangenumber.IsNullOrEmpty())
+                        if (originalOrderId.IsNullOrEmpty())
                         {
                             throw new Exception("订单变更生效失败：获取CRM订单内码失败！");
                         }
-                        string ChangeObjectId = crmApi.OrderActivation(changeNumber, token);
+                        string activationJson = crmApi.OrderActivation(changeOrderId, token);
 
                         #region 回写商务变更单
-                        JObject mes = JObject.Parse(ChangeObjectId);
-                        if (!mes["code"].ToStringEx().Equals("200"))
+                        JObject activationResult = JObject.Parse(activationJson);
+                        if (!activationResult["code"].ToStringEx().Equals("200"))
                         {
-                            throw new Exception("返回值：" + mes["code"].ToStringEx() + "，订单生效失败：" + mes["msg"].ToStringEx() + "接口传入变更单内码：" + changeNumber);
+                            throw new Exception("返回值：" + activationResult["code"].ToStringEx() + "，订单生效失败：" + activationResult["msg"].ToStringEx() + "接口传入变更单内码：" + changeOrderId);
                         }
                         foreach (Dictionary<string, string> returnData in returnList)
                         {
-                            JObject jObject1 = new JObject
+                            JObject saleOrderQuery = new JObject
                             {
                                 ["FormId"] = "SAL_SaleOrder",
                                 ["FieldKeys"] = "",
@@ -716,28 +702,26 @@ namespace NorvoRo.Controllers
                                 ["Limit"] = 5000
                             };
 
-                            string otherFilterString = string.Empty;
+                            string filterString = string.Empty;
                             if (returnData["FBomId"].ToStringEx().IsNullOrEmpty())
                             {
-                                otherFilterString = "FBILLNO = '" + SqlQuote(orderNumber.Split('_')[0]) + "' and FMaterialId.FNUMBER = '" + SqlQuote(returnData["FMaterialNumber"].ToStringEx()) + "' and FBOMID.FNUMBER is null and FQTY = '" + SqlQuote(returnData["FQty"].ToStringEx()) + "'";
+                                filterString = "FBILLNO = '" + SqlQuote(orderNumber.Split('_')[0]) + "' and FMaterialId.FNUMBER = '" + SqlQuote(returnData["FMaterialNumber"].ToStringEx()) + "' and FBOMID.FNUMBER is null and FQTY = '" + SqlQuote(returnData["FQty"].ToStringEx()) + "'";
                             }
                             else
                             {
-                                otherFilterString = "FBILLNO = '" + SqlQuote(orderNumber.Split('_')[0]) + "' and FMaterialId.FNUMBER = '" + SqlQuote(returnData["FMaterialNumber"].ToStringEx()) + "' and FBOMID.FNUMBER = '" + SqlQuote(returnData["FBomId"].ToStringEx()) + "' and FQTY = '" + SqlQuote(returnData["FQty"].ToStringEx()) + "'";
+                                filterString = "FBILLNO = '" + SqlQuote(orderNumber.Split('_')[0]) + "' and FMaterialId.FNUMBER = '" + SqlQuote(returnData["FMaterialNumber"].ToStringEx()) + "' and FBOMID.FNUMBER = '" + SqlQuote(returnData["FBomId"].ToStringEx()) + "' and FQTY = '" + SqlQuote(returnData["FQty"].ToStringEx()) + "'";
                             }
-                            jObject1["FieldKeys"] = "FID,FSaleOrderEntry_FEntryID";
-                            jObject1["OrderString"] = "FID";
-                            jObject1["FilterString"] = otherFilterString;
-                            var saleOrderData = client.ExecuteBillQuery(jObject1.ToString());
+                            saleOrderQuery["FieldKeys"] = "FID,FSaleOrderEntry_FEntryID";
+                            saleOrderQuery["OrderString"] = "FID";
+                            saleOrderQuery["FilterString"] = filterString;
+                            var saleOrderData = client.ExecuteBillQuery(saleOrderQuery.ToString());
                             string id = string.Empty;
-                            string sql = "select id, jd_FEntryId__c, jdChangeFEntryId__c from orderProduct where orderId = '" + SqlQuote(crmChangenumber) + "'" + "and jdChangeFEntryId__c = '" + SqlQuote(returnData["FChangeEntryID"].ToStringEx()) + "'";
+                            string sql = "select id, jd_FEntryId__c, jdChangeFEntryId__c from orderProduct where orderId = '" + SqlQuote(originalOrderId) + "'" + "and jdChangeFEntryId__c = '" + SqlQuote(returnData["FChangeEntryID"].ToStringEx()) + "'";
                             string getData = crmApi.SelectSQLApi(sql, token);
                             SelSQLData resultData1 = JsonConvert.DeserializeObject<SelSQLData>(getData);
-                            int getResult = resultData1.result.count;
-                            if (getResult > 0)
+                            if (resultData1.result.count > 0)
                             {
-                                var List = resultData1.result.records;
-                                id = List[0]["id"].ToString();
+                                id = resultData1.result.records[0]["id"].ToString();
                             }
                             if (saleOrderData != null && saleOrderData.Count > 0)
                             {
@@ -747,8 +731,8 @@ namespace NorvoRo.Controllers
                                     int entryId = dt[1].ToInt32();
 
                                     #region 处理JSON
-                                    JObject jObject2 = new JObject();
-                                    jObject2.Add("IsDeleteEntry", "false");
+                                    JObject saveRequest = new JObject();
+                                    saveRequest.Add("IsDeleteEntry", "false");
 
                                     JObject saleOrderObject = new JObject();
                                     saleOrderObject.Add("FID", finterId);
@@ -757,10 +741,10 @@ namespace NorvoRo.Controllers
                                     FSaleOrderEntry.Add("F_PATC_Text_qtr", id);
                                     FSaleOrderEntryList.Add(FSaleOrderEntry);
                                     saleOrderObject.Add("FSaleOrderEntry", FSaleOrderEntryList);
-                                    jObject2.Add("Model", saleOrderObject);
+                                    saveRequest.Add("Model", saleOrderObject);
                                     #endregion
 
-                                    string message = jObject2.ToStringEx();
+                                    string message = saveRequest.ToStringEx();
                                     string resultValue = client.Save("SAL_SaleOrder", message);
                                     K3Response result = WmsCommonFunction.GetBodyData<K3Response>(resultValue);
                                     if (result.Result.ResponseStatus.IsSuccess == false)
@@ -803,8 +787,8 @@ namespace NorvoRo.Controllers
             string RequestID = string.Empty;
             MySqlUtils mySQLUtils = new MySqlUtils();
             string sql = string.Empty;
-            DataTable dataTable1 = new DataTable();
-            DataTable dataTable2 = new DataTable();
+            DataTable expenseTable = new DataTable();
+            DataTable deptMapTable = new DataTable();
             K3CloudApiClient client = null;
             string Fid = string.Empty;
             try
@@ -828,8 +812,7 @@ namespace NorvoRo.Controllers
                 string ip = "https://erp.example/k3cloud/";
                 int lang = 2052;
 
-                string myConn = ConfigurationManager.ConnectionStrings["OAConnection"].ConnectionString;
-                mySQLUtils.ConnectionString = myConn;
+                mySQLUtils.ConnectionString = ConfigurationManager.ConnectionStrings["OAConnection"].ConnectionString;
                 mySQLUtils.GetConnection();
                 #endregion
 
@@ -845,8 +828,8 @@ namespace NorvoRo.Controllers
                         LEFT JOIN hrmdepartment parentDept ON S1.supdepid = parentDept.id 
                         left join uf_cgsqzz S2 on S.sqzz = S2.id 
                         where S.requestId ='" + MySqlHelper.EscapeString(RequestID) + "'";
-                dataTable1 = mySQLUtils.ExecQuery(sql);
-                if (dataTable1 == null || dataTable1.Rows.Count == 0)
+                expenseTable = mySQLUtils.ExecQuery(sql);
+                if (expenseTable == null || expenseTable.Rows.Count == 0)
                 {
                     throw new Exception("【" + RequestID + "】查询费用报销数据为空！");
                 }
@@ -854,11 +837,11 @@ namespace NorvoRo.Controllers
 
                 #region 获取OA部门金碟部门映射表
                 sql = @"select jdbmbh ,jdbmmc  from uf_oa_kingdee_dept
-                        where  zzmc ='" + MySqlHelper.EscapeString(dataTable1.Rows[0]["sqzz"].ToString()) + @"' and oabm = '" + MySqlHelper.EscapeString(dataTable1.Rows[0]["DEPARTMENTNAME"].ToString()) + @"' and sjbm = '" + MySqlHelper.EscapeString(dataTable1.Rows[0]["parent_dept_name"].ToString()) + @"'";
-                dataTable2 = mySQLUtils.ExecQuery(sql);
-                if (dataTable2 == null || dataTable2.Rows.Count == 0)
+                        where  zzmc ='" + MySqlHelper.EscapeString(expenseTable.Rows[0]["sqzz"].ToString()) + @"' and oabm = '" + MySqlHelper.EscapeString(expenseTable.Rows[0]["DEPARTMENTNAME"].ToString()) + @"' and sjbm = '" + MySqlHelper.EscapeString(expenseTable.Rows[0]["parent_dept_name"].ToString()) + @"'";
+                deptMapTable = mySQLUtils.ExecQuery(sql);
+                if (deptMapTable == null || deptMapTable.Rows.Count == 0)
                 {
-                    throw new Exception("【" + RequestID + "】，【" + dataTable1.Rows[0]["sqzz"].ToString() + "】，【" + dataTable1.Rows[0]["DEPARTMENTNAME"].ToString() + "】，【" + dataTable1.Rows[0]["parent_dept_name"].ToString() + "】查询部门映射关系为空！");
+                    throw new Exception("【" + RequestID + "】，【" + expenseTable.Rows[0]["sqzz"].ToString() + "】，【" + expenseTable.Rows[0]["DEPARTMENTNAME"].ToString() + "】，【" + expenseTable.Rows[0]["parent_dept_name"].ToString() + "】查询部门映射关系为空！");
                 }
                 #endregion
 
@@ -873,7 +856,7 @@ namespace NorvoRo.Controllers
                     jObject["FormId"] = "CN_PAYAPPLY";
                     jObject["FieldKeys"] = "FID";
                     jObject["OrderString"] = "FID";
-                    jObject["FilterString"] = "FBILLNO = '" + SqlQuote(dataTable1.Rows[0]["djbh"].ToString()) + "'";
+                    jObject["FilterString"] = "FBILLNO = '" + SqlQuote(expenseTable.Rows[0]["djbh"].ToString()) + "'";
                     jObject["StartRow"] = 0;
                     var data = client.ExecuteBillQuery(jObject.ToString());
                     if (data != null && data.Count > 0)
@@ -882,23 +865,23 @@ namespace NorvoRo.Controllers
                     }
                     #endregion
                     #region 修改部门字段
-                    JArray FhistoryMyOrgs = new JArray();
-                    FhistoryMyOrgs.Add("FDEPARTMENT");
-                    JObject FhistoryMyOrg11 = new JObject();
-                    FhistoryMyOrg11.Add("NeedUpDateFields", FhistoryMyOrgs);
-                    FhistoryMyOrg11.Add("IsDeleteEntry", "false");
-                    JObject FhistoryMyOrg12 = new JObject();
-                    FhistoryMyOrg12.Add("FID", Fid);
-                    FhistoryMyOrg12.Add("FDEPARTMENT", new JObject { ["FNUMBER"] = dataTable2.Rows[0]["jdbmbh"].ToString() });
-                    FhistoryMyOrg11.Add("Model", FhistoryMyOrg12);
-                    string FhistoryMyOrg = FhistoryMyOrg11.ToStringEx();
-                    string resultValue = client.Save("CN_PAYAPPLY", FhistoryMyOrg);
+                    JArray needUpdateFields = new JArray();
+                    needUpdateFields.Add("FDEPARTMENT");
+                    JObject saveRequest = new JObject();
+                    saveRequest.Add("NeedUpDateFields", needUpdateFields);
+                    saveRequest.Add("IsDeleteEntry", "false");
+                    JObject model = new JObject();
+                    model.Add("FID", Fid);
+                    model.Add("FDEPARTMENT", new JObject { ["FNUMBER"] = deptMapTable.Rows[0]["jdbmbh"].ToString() });
+                    saveRequest.Add("Model", model);
+                    string saveJson = saveRequest.ToStringEx();
+                    string resultValue = client.Save("CN_PAYAPPLY", saveJson);
                     K3Response result = WmsCommonFunction.GetBodyData<K3Response>(resultValue);
                     if (result.Result.ResponseStatus.IsSuccess == false)
                     {
                         foreach (K3Error error in result.Result.ResponseStatus.Errors)
                         {
-                            throw new Exception(error.FieldName + ":" + error.Message + ",修改付款申请单部门Json:" + FhistoryMyOrg);
+                            throw new Exception(error.FieldName + ":" + error.Message + ",修改付款申请单部门Json:" + saveJson);
                         }
                     }
                     #endregion
@@ -974,39 +957,35 @@ namespace NorvoRo.Controllers
 
             CrmApi crmApi = new CrmApi();
             string token = crmApi.GetToken(); //CRM请求token
-            string token1 = crmApi.GetToken1(); //CRM删除token
+            string deleteToken = crmApi.GetDeleteToken(); //CRM删除token
             try
             {
 
                 List<string> fbillNos = FBillNO.Select(x => x.ToString()).ToList();
-                foreach (var NO in fbillNos)
+                foreach (var billNo in fbillNos)
                 {
                     //按单号查找
-                    string sql = "select id from shippingAdvice__c where name= '" + SqlQuote(NO) + "'";
+                    string sql = "select id from shippingAdvice__c where name= '" + SqlQuote(billNo) + "'";
                     string getData = crmApi.SelectSQLApi(sql, token);
                     SelSQLData resultData = JsonConvert.DeserializeObject<SelSQLData>(getData);
-                    int getResult = resultData.result.count;
-                    if (getResult > 0)
+                    if (resultData.result.count > 0)
                     {
-                        var List = resultData.result.records;
-                        foreach (var list in List)
+                        foreach (var advice in resultData.result.records)
                         {
-                            string id = list["id"].ToString();
+                            string id = advice["id"].ToString();
                             sql = "select id from shippingAdviceDetail__c where shippingAdvice__c = '" + SqlQuote(id) + "'";
                             string getData1 = crmApi.SelectSQLApi(sql, token);
                             SelSQLData resultData1 = JsonConvert.DeserializeObject<SelSQLData>(getData1);
-                            int getResult1 = resultData1.result.count;
-                            if (getResult1 > 0)
+                            if (resultData1.result.count > 0)
                             {
-                                var List1 = resultData1.result.records;
-                                foreach (var list1 in List1)
+                                foreach (var detail in resultData1.result.records)
                                 {
-                                    string id1 = list1["id"].ToString();
-                                    DeleteCrm(crmApi, "shippingAdviceDetail__c", id1, token1);
+                                    string detailId = detail["id"].ToString();
+                                    DeleteCrm(crmApi, "shippingAdviceDetail__c", detailId, deleteToken);
                                 }
                             }
 
-                            DeleteCrm(crmApi, "shippingAdvice__c", id, token1);
+                            DeleteCrm(crmApi, "shippingAdvice__c", id, deleteToken);
                         }
                     }
 
@@ -1034,37 +1013,33 @@ namespace NorvoRo.Controllers
 
             CrmApi crmApi = new CrmApi();
             string token = crmApi.GetToken(); //CRM请求token
-            string token1 = crmApi.GetToken1(); //CRM删除token
+            string deleteToken = crmApi.GetDeleteToken(); //CRM删除token
             try
             {
 
                 List<string> fbillNos = FBillNO.Select(x => x.ToString()).ToList();
-                foreach (var NO in fbillNos)
+                foreach (var billNo in fbillNos)
                 {
                     //按单号查找
-                    string sql = "select id from salesDelivery__c where name= '" + SqlQuote(NO) + "'";
+                    string sql = "select id from salesDelivery__c where name= '" + SqlQuote(billNo) + "'";
                     string getData = crmApi.SelectSQLApi(sql, token);
                     SelSQLData resultData = JsonConvert.DeserializeObject<SelSQLData>(getData);
-                    int getResult = resultData.result.count;
-                    if (getResult > 0)
+                    if (resultData.result.count > 0)
                     {
-                        var List = resultData.result.records;
-                        foreach (var list in List)
+                        foreach (var delivery in resultData.result.records)
                         {
-                            string id = list["id"].ToString();
+                            string id = delivery["id"].ToString();
 
                             //删除销售出库单序列号明细
                             sql = "select id from salesDeliveryDetailSN__c where salesDelivery__c = '" + SqlQuote(id) + "'";
                             string getData1 = crmApi.SelectSQLApi(sql, token);
                             SelSQLData resultData1 = JsonConvert.DeserializeObject<SelSQLData>(getData1);
-                            int getResult1 = resultData1.result.count;
-                            if (getResult1 > 0)
+                            if (resultData1.result.count > 0)
                             {
-                                var List1 = resultData1.result.records;
-                                foreach (var list2 in List1)
+                                foreach (var serial in resultData1.result.records)
                                 {
-                                    string id2 = list2["id"].ToString();
-                                    DeleteCrm(crmApi, "salesDeliveryDetailSN__c", id2, token1);
+                                    string serialId = serial["id"].ToString();
+                                    DeleteCrm(crmApi, "salesDeliveryDetailSN__c", serialId, deleteToken);
                                 }
                             }
 
@@ -1073,19 +1048,17 @@ namespace NorvoRo.Controllers
                             sql = "select id from salesDeliveryDetail__c where salesDelivery__c = '" + SqlQuote(id) + "'";
                             string getData2 = crmApi.SelectSQLApi(sql, token);
                             SelSQLData resultData2 = JsonConvert.DeserializeObject<SelSQLData>(getData2);
-                            int getResult2 = resultData2.result.count;
-                            if (getResult2 > 0)
+                            if (resultData2.result.count > 0)
                             {
-                                var List2 = resultData2.result.records;
-                                foreach (var list2 in List2)
+                                foreach (var detail in resultData2.result.records)
                                 {
-                                    string id2 = list2["id"].ToString();
-                                    DeleteCrm(crmApi, "salesDeliveryDetail__c", id2, token1);
+                                    string detailId = detail["id"].ToString();
+                                    DeleteCrm(crmApi, "salesDeliveryDetail__c", detailId, deleteToken);
                                 }
                             }
 
                             //删除销售出库单
-                            DeleteCrm(crmApi, "salesDelivery__c", id, token1);
+                            DeleteCrm(crmApi, "salesDelivery__c", id, deleteToken);
                         }
                     }
 
