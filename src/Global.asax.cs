@@ -34,8 +34,8 @@ namespace NorvoRo
                 // 尝试从 bin 目录加载
                 try
                 {
-                    string binPath = AppDomain.CurrentDomain.BaseDirectory;
-                    string assemblyPath = System.IO.Path.Combine(binPath, "bin", "Newtonsoft.Json.dll");
+                    string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
+                    string assemblyPath = System.IO.Path.Combine(baseDirectory, "bin", "Newtonsoft.Json.dll");
                     if (System.IO.File.Exists(assemblyPath))
                     {
                         return System.Reflection.Assembly.LoadFrom(assemblyPath);

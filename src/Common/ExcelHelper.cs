@@ -181,7 +181,7 @@ namespace NorvoRo.Common
                 return l.ToString();
 
             if (val is decimal dec)
-                return Convert.ToDecimal(val).ToString(System.Globalization.CultureInfo.InvariantCulture);
+                return dec.ToString(System.Globalization.CultureInfo.InvariantCulture);
 
             if (val is bool b)
                 return b ? "TRUE" : "FALSE";

@@ -37,13 +37,13 @@ namespace NorvoRo.Common
         /// <summary>
         /// 转换成 int 类型，转换失败返回 0（兼容 bool 类型）
         /// </summary>
-        public static int ToInt32(this object pf)
+        public static int ToInt32(this object obj)
         {
-            if (Convert.IsDBNull(pf) || pf == null)
+            if (Convert.IsDBNull(obj) || obj == null)
             {
                 return 0;
             }
-            else if (pf.ToString() == "")
+            else if (obj.ToString() == "")
             {
                 return 0;
             }
@@ -51,16 +51,16 @@ namespace NorvoRo.Common
             {
                 try
                 {
-                    if (pf is bool)
+                    if (obj is bool)
                     {
-                        if ((bool)pf)
+                        if ((bool)obj)
                         {
                             return 1;
                         }
                         return 0;
                     }
 
-                    return (int)Convert.ToDecimal(pf);
+                    return (int)Convert.ToDecimal(obj);
                 }
                 catch
                 {
@@ -89,26 +89,26 @@ namespace NorvoRo.Common
         /// <summary>
         /// 判断是否为空
         /// </summary>
-        /// <param name="pf"></param>
+        /// <param name="obj"></param>
         /// <returns></returns>
-        public static bool IsNullOrEmpty(this object pf)
+        public static bool IsNullOrEmpty(this object obj)
         {
-            if (Convert.IsDBNull(pf) || pf == null)
+            if (Convert.IsDBNull(obj) || obj == null)
             {
                 return true;
             }
-            Type t = pf.GetType();
+            Type t = obj.GetType();
             if (t == typeof(string))
             {
-                return ToStringEx(pf).Trim() == "";
+                return ToStringEx(obj).Trim() == "";
             }
-            else if (t == typeof(int) || t == typeof(short) || t == typeof(int) || t == typeof(long))
+            else if (t == typeof(int) || t == typeof(short) || t == typeof(long))
             {
-                return ToInt(pf) == 0;
+                return ToInt(obj) == 0;
             }
             else if (t == typeof(decimal) || t == typeof(double) || t == typeof(float))
             {
-                return ToDecimal(pf) == (decimal)0;
+                return ToDecimal(obj) == 0m;
             }
 
             return false;
@@ -119,15 +119,15 @@ namespace NorvoRo.Common
         /// <summary>
         /// 转换成decimal数据类型
         /// </summary>
-        /// <param name="pf"></param>
+        /// <param name="obj"></param>
         /// <returns></returns>
-        public static decimal ToDecimal(this object pf)
+        public static decimal ToDecimal(this object obj)
         {
-            if (Convert.IsDBNull(pf) || pf == null)
+            if (Convert.IsDBNull(obj) || obj == null)
             {
                 return 0;
             }
-            else if (pf.ToString() == "")
+            else if (obj.ToString() == "")
             {
                 return 0;
             }
@@ -135,7 +135,7 @@ namespace NorvoRo.Common
             {
                 try
                 {
-                    return Convert.ToDecimal(pf);
+                    return Convert.ToDecimal(obj);
                 }
                 catch
                 {

@@ -12,8 +12,7 @@ namespace NorvoRo.Common
         /// <param name="jsonData">整体数据</param>
         public static T GetBodyData<T>(string jsonData)
         {
-            T obj = JsonConvert.DeserializeObject<T>(jsonData);
-            return obj;
+            return JsonConvert.DeserializeObject<T>(jsonData);
         }
 
         /// <summary>

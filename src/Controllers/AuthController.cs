@@ -45,13 +45,13 @@ namespace NorvoRo.Controllers
                     LEFT JOIN SYS_USERROLE S2 ON S1.FROLEID = S2.FROLENUMBER
                     WHERE S1.USER_ID = '" + userId.Replace("'", "''") + "'");
 
-                var roles = new List<string>();
+                var roleNumbers = new List<string>();
                 var roleList = new List<Dictionary<string, object>>();
-                foreach (DataRow rr in roleDt.Rows)
+                foreach (DataRow roleRow in roleDt.Rows)
                 {
-                    var roleNumber = rr["FROLENUMBER"].ToStringEx();
-                    var roleName = rr["FROLENAME"].ToStringEx();
-                    roles.Add(roleNumber);
+                    var roleNumber = roleRow["FROLENUMBER"].ToStringEx();
+                    var roleName = roleRow["FROLENAME"].ToStringEx();
+                    roleNumbers.Add(roleNumber);
                     roleList.Add(new Dictionary<string, object>
                     {
                         ["roleNumber"] = roleNumber,
@@ -68,7 +68,7 @@ namespace NorvoRo.Controllers
                         userId = userId,
                         userName = userName,
                         roles = roleList,
-                        roleNumbers = roles
+                        roleNumbers = roleNumbers
                     }
                 });
             }
