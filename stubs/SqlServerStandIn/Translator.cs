@@ -292,10 +292,8 @@ static class Translator
         if (k.Is("SET")) return !(first.Is("UPDATE") || first.Is("MERGE")) && !prev.Is("UPDATE");
         if (k.Is("UPDATE") || k.Is("DELETE")) return !(prev.Is("ON") || first.Is("MERGE") || prev.Is("THEN") || prev.Is("FOR"));
         if (k.Is("WITH")) return false;
-        if (k.Is("SET")) return true;
         if (k.Is("INSERT")) return !(first.Is("MERGE") || prev.Is("THEN"));
         if (k.Is("EXEC") || k.Is("EXECUTE")) return !(first.Is("INSERT") && prev.IsOp(")"));
-        if (k.Is("BEGIN") || k.Is("COMMIT") || k.Is("ROLLBACK")) return true;
         return true;
     }
 
@@ -341,7 +339,6 @@ static class Translator
                 i = Close(st, i + 1);
                 continue;
             }
-            if (st[i].Is("NOLOCK") && i > 0 && st[i - 1].IsOp("(") ) { }
             t.Add(st[i]);
         }
         if (t.Count == 0) return null;
@@ -630,7 +627,7 @@ static class Translator
             string alias = t[1].T;
             int where = IndexTop(t, 3, "WHERE");
             var from = t.GetRange(3, (where < 0 ? t.Count : where) - 3);
-            int ai = FindAlias(from, alias, out string table);
+            FindAlias(from, alias, out string table);
             var r = new List<Tok> { new(TK.Raw, "DELETE FROM"), new(TK.Raw, table), new(TK.Raw, "AS __del USING") };
             r.AddRange(from);
             r.Add(new Tok(TK.Raw, $"WHERE __del.ctid = {alias}.ctid"));

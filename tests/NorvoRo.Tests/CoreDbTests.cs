@@ -21,19 +21,19 @@ namespace NorvoRo.Tests
         [Fact]
         public void LoginGivesNameAndRolesOrTheReason()
         {
-            User("T3-U1", "pw1");
-            TestData.Sql(@"DELETE FROM SYS_USERROLE WHERE FROLENUMBER IN ('T3-R1', 'T3-R2');
-                INSERT INTO SYS_USERROLE (FROLENUMBER, FROLENAME) VALUES ('T3-R1', N'计划员'), ('T3-R2', N'仓管');
-                INSERT INTO SYS_USERROLERELATION (USER_ID, FROLEID) VALUES ('T3-U1', 'T3-R1'), ('T3-U1', 'T3-R2')");
+            User("CORE-U1", "pw1");
+            TestData.Sql(@"DELETE FROM SYS_USERROLE WHERE FROLENUMBER IN ('CORE-R1', 'CORE-R2');
+                INSERT INTO SYS_USERROLE (FROLENUMBER, FROLENAME) VALUES ('CORE-R1', N'计划员'), ('CORE-R2', N'仓管');
+                INSERT INTO SYS_USERROLERELATION (USER_ID, FROLEID) VALUES ('CORE-U1', 'CORE-R1'), ('CORE-U1', 'CORE-R2')");
 
-            var ok = Login("T3-U1", "pw1");
+            var ok = Login("CORE-U1", "pw1");
             Assert.True((bool)ok["success"]);
             Assert.Equal("测试用户", (string)ok["data"]["userName"]);
-            Assert.Equal(new[] { "T3-R1", "T3-R2" }, ok["data"]["roleNumbers"].Select(r => (string)r).OrderBy(r => r));
-            Assert.Contains(ok["data"]["roles"], r => (string)r["roleNumber"] == "T3-R2" && (string)r["roleName"] == "仓管");
+            Assert.Equal(new[] { "CORE-R1", "CORE-R2" }, ok["data"]["roleNumbers"].Select(r => (string)r).OrderBy(r => r));
+            Assert.Contains(ok["data"]["roles"], r => (string)r["roleNumber"] == "CORE-R2" && (string)r["roleName"] == "仓管");
 
-            Assert.Equal("密码错误", (string)Login("T3-U1", "PW1")["message"]);
-            Assert.Equal("用户不存在", (string)Login("T3-NOBODY", "pw1")["message"]);
+            Assert.Equal("密码错误", (string)Login("CORE-U1", "PW1")["message"]);
+            Assert.Equal("用户不存在", (string)Login("CORE-NOBODY", "pw1")["message"]);
             var empty = Login("", "pw1");
             Assert.False((bool)empty["success"]);
             Assert.Equal("用户名不能为空", (string)empty["message"]);
@@ -42,14 +42,14 @@ namespace NorvoRo.Tests
         [Fact]
         public void ChangePasswordNeedsTheOldOne()
         {
-            User("T3-U2", "old'1");
-            var wrong = Api.Post("Auth/ChangePassword", new { userId = "T3-U2", oldPassword = "x", newPassword = "new1" });
+            User("CORE-U2", "old'1");
+            var wrong = Api.Post("Auth/ChangePassword", new { userId = "CORE-U2", oldPassword = "x", newPassword = "new1" });
             Assert.Equal("原密码错误", (string)wrong["message"]);
 
-            var changed = Api.Post("Auth/ChangePassword", new { userId = "T3-U2", oldPassword = "old'1", newPassword = "new'2" });
+            var changed = Api.Post("Auth/ChangePassword", new { userId = "CORE-U2", oldPassword = "old'1", newPassword = "new'2" });
             Assert.True((bool)changed["success"]);
-            Assert.True((bool)Login("T3-U2", "new'2")["success"]);
-            Assert.Equal("密码错误", (string)Login("T3-U2", "old'1")["message"]);
+            Assert.True((bool)Login("CORE-U2", "new'2")["success"]);
+            Assert.Equal("密码错误", (string)Login("CORE-U2", "old'1")["message"]);
         }
 
         /// <summary>Scan rows of one machine type: (id, need, reality, days ago, process entries "P10:1,P20:0").</summary>
@@ -77,7 +77,7 @@ namespace NorvoRo.Tests
         [Fact]
         public void DashboardCountsTodaysProductsAndUsageAgainstTheLargestProcess()
         {
-            Scans("T3-DASH", 3100000,
+            Scans("CORE-DASH", 3100000,
                 (2, 3, 0, "P10:1,P20:1,P30:1"),  // more than needed: normal
                 (2, 2, 0, "P10:1,P20:1"),        // normal
                 (4, 1, 0, "P10:1,P20:0"),        // abnormal
@@ -85,7 +85,7 @@ namespace NorvoRo.Tests
                 (5, 5, 1, "P10:9,P40:9"));       // yesterday: left out
 
             var data = Api.Get("Mes/GetDashboardData")["data"];
-            var m = data["machines"].Single(x => (string)x["machineType"] == "T3-DASH");
+            var m = data["machines"].Single(x => (string)x["machineType"] == "CORE-DASH");
             Assert.Equal(4, (int)m["productCount"]);
             Assert.Equal(10, (int)m["totalNeedQty"]);
             Assert.Equal(6, (int)m["totalRealityQty"]);
@@ -103,14 +103,14 @@ namespace NorvoRo.Tests
         [Fact]
         public void MachineDetailListsProductsMissingProcessesAndSevenDayTrend()
         {
-            Scans("T3-DETAIL", 3100100,
+            Scans("CORE-DETAIL", 3100100,
                 (2, 2, 0, "P10:1,P20:1"),
                 (2, 1, 0, "P10:1,P20:0,P30:0"),
                 (3, 0, 0, "P10:0"),
                 (4, 3, 2, "P10:3"));             // in the trend only
             int before = UsageCount();
 
-            var d = Api.Get("Mes/GetMachineDetail?fType=T3-DETAIL")["data"];
+            var d = Api.Get("Mes/GetMachineDetail?fType=CORE-DETAIL")["data"];
             Assert.Equal(before + 1, UsageCount());
             Assert.Equal(3, (int)d["productCount"]);
             Assert.Equal(new[] { 1, 1, 1 }, new[] { "normal", "abnormal", "notStart" }.Select(k => (int)d["statusCount"][k]));
@@ -135,11 +135,11 @@ namespace NorvoRo.Tests
         [Fact]
         public void ProductDetailListsProcessEntries()
         {
-            Scans("T3-PROD", 3100200, (3, 1, 0, "P20:0,P10:1"));
+            Scans("CORE-PROD", 3100200, (3, 1, 0, "P20:0,P10:1"));
             TestData.Sql("DELETE FROM ODK_ScanCodeIntercept WHERE FINTERID = 3100299");
 
             var d = Api.Get("Mes/GetProductDetail?fInterID=3100200")["data"];
-            Assert.Equal("T3-PROD|SN3100200|3|1|abnormal", $"{d["fType"]}|{d["fSN"]}|{d["fNeedQty"]}|{d["fRealityQty"]}|{d["fStatus"]}");
+            Assert.Equal("CORE-PROD|SN3100200|3|1|abnormal", $"{d["fType"]}|{d["fSN"]}|{d["fNeedQty"]}|{d["fRealityQty"]}|{d["fStatus"]}");
             Assert.Equal(new[] { "P10:1:True", "P20:0:False" },
                 d["entries"].Select(e => $"{e["processNo"]}:{e["qty"]}:{(bool)e["scanned"]}"));
 
@@ -155,31 +155,31 @@ namespace NorvoRo.Tests
         [Fact]
         public void BomMasterIsSavedListedAndDeletedWithItsDetail()
         {
-            TestData.Sql(@"DELETE FROM Product_BOM_Master WHERE ProductCode LIKE 'T3-BOM-%';
-                DELETE FROM Product_BOM_Detail WHERE ProductCode LIKE 'T3-BOM-%'");
-            Assert.True((bool)SaveBom(new { ProductCode = "T3-BOM-A", BOMVersion = "V1", ProductName = "整机甲", Status = 1 })["success"]);
-            Assert.True((bool)SaveBom(new { ProductCode = "T3-BOM-B", BOMVersion = "V1", ProductName = "整机乙", Status = 0 })["success"]);
-            Assert.True((bool)SaveBom(new { ProductCode = "T3-BOM-C", BOMVersion = "V1" })["success"]);   // no Status: enabled
-            Assert.Equal("该产品编码+BOM版本已存在", (string)SaveBom(new { ProductCode = "T3-BOM-A", BOMVersion = "V1" })["msg"]);
+            TestData.Sql(@"DELETE FROM Product_BOM_Master WHERE ProductCode LIKE 'CORE-BOM-%';
+                DELETE FROM Product_BOM_Detail WHERE ProductCode LIKE 'CORE-BOM-%'");
+            Assert.True((bool)SaveBom(new { ProductCode = "CORE-BOM-A", BOMVersion = "V1", ProductName = "整机甲", Status = 1 })["success"]);
+            Assert.True((bool)SaveBom(new { ProductCode = "CORE-BOM-B", BOMVersion = "V1", ProductName = "整机乙", Status = 0 })["success"]);
+            Assert.True((bool)SaveBom(new { ProductCode = "CORE-BOM-C", BOMVersion = "V1" })["success"]);   // no Status: enabled
+            Assert.Equal("该产品编码+BOM版本已存在", (string)SaveBom(new { ProductCode = "CORE-BOM-A", BOMVersion = "V1" })["msg"]);
             Assert.Equal("产品编码和BOM版本不能为空", (string)SaveBom(new { ProductCode = "", BOMVersion = "V1" })["msg"]);
 
-            Assert.Equal(new[] { "T3-BOM-A", "T3-BOM-C" }, BomList("keyword=t3-bom-&status=1").Select(r => (string)r["ProductCode"]));
-            Assert.Equal("T3-BOM-B|整机乙|0", string.Join("|", BomList("keyword=" + Uri.EscapeDataString("机乙")).Select(r => $"{r["ProductCode"]}|{r["ProductName"]}|{r["Status"]}")));
-            var page2 = Api.Get("Deliver/GetBomMasterList?keyword=T3-BOM-&page=2&pageSize=2");
+            Assert.Equal(new[] { "CORE-BOM-A", "CORE-BOM-C" }, BomList("keyword=core-bom-&status=1").Select(r => (string)r["ProductCode"]));
+            Assert.Equal("CORE-BOM-B|整机乙|0", string.Join("|", BomList("keyword=" + Uri.EscapeDataString("机乙")).Select(r => $"{r["ProductCode"]}|{r["ProductName"]}|{r["Status"]}")));
+            var page2 = Api.Get("Deliver/GetBomMasterList?keyword=CORE-BOM-&page=2&pageSize=2");
             Assert.Equal(3, (int)page2["total"]);
-            Assert.Equal("T3-BOM-C", (string)page2["data"].Single()["ProductCode"]);
+            Assert.Equal("CORE-BOM-C", (string)page2["data"].Single()["ProductCode"]);
 
-            string id = (string)BomList("keyword=T3-BOM-B").Single()["Id"];
-            TestData.Sql("INSERT INTO Product_BOM_Detail (ProductCode, BOMVersion, ChildMaterialId) VALUES ('T3-BOM-B', 'V1', 'T3-C0')"); // goes with the change to V2
-            Assert.True((bool)SaveBom(new { Id = id, ProductCode = "T3-BOM-B", BOMVersion = "V2", ProductName = "整机乙改", Status = 1 })["success"]);
-            Assert.Equal($"{id}|V2|整机乙改|1", string.Join("|", BomList("keyword=T3-BOM-B").Select(r => $"{r["Id"]}|{r["BOMVersion"]}|{r["ProductName"]}|{r["Status"]}")));
-            Assert.Equal("该产品编码+BOM版本已存在", (string)SaveBom(new { Id = id, ProductCode = "T3-BOM-A", BOMVersion = "V1" })["msg"]);
+            string id = (string)BomList("keyword=CORE-BOM-B").Single()["Id"];
+            TestData.Sql("INSERT INTO Product_BOM_Detail (ProductCode, BOMVersion, ChildMaterialId) VALUES ('CORE-BOM-B', 'V1', 'CORE-C0')"); // goes with the change to V2
+            Assert.True((bool)SaveBom(new { Id = id, ProductCode = "CORE-BOM-B", BOMVersion = "V2", ProductName = "整机乙改", Status = 1 })["success"]);
+            Assert.Equal($"{id}|V2|整机乙改|1", string.Join("|", BomList("keyword=CORE-BOM-B").Select(r => $"{r["Id"]}|{r["BOMVersion"]}|{r["ProductName"]}|{r["Status"]}")));
+            Assert.Equal("该产品编码+BOM版本已存在", (string)SaveBom(new { Id = id, ProductCode = "CORE-BOM-A", BOMVersion = "V1" })["msg"]);
 
             TestData.Sql(@"INSERT INTO Product_BOM_Detail (ProductCode, BOMVersion, ChildMaterialId) VALUES
-                ('T3-BOM-B', 'V2', 'T3-C1'), ('T3-BOM-B', 'V2', 'T3-C2'), ('T3-BOM-B', 'V1', 'T3-C3')");
+                ('CORE-BOM-B', 'V2', 'CORE-C1'), ('CORE-BOM-B', 'V2', 'CORE-C2'), ('CORE-BOM-B', 'V1', 'CORE-C3')");
             Assert.True((bool)Api.Post("Deliver/DeleteBomMaster", new { Id = id })["success"]);
-            Assert.Empty(BomList("keyword=T3-BOM-B"));
-            Assert.Equal("T3-C3", (string)TestData.Sql("SELECT ChildMaterialId FROM Product_BOM_Detail WHERE ProductCode = 'T3-BOM-B'").Rows.Cast<System.Data.DataRow>().Single()[0]);
+            Assert.Empty(BomList("keyword=CORE-BOM-B"));
+            Assert.Equal("CORE-C3", (string)TestData.Sql("SELECT ChildMaterialId FROM Product_BOM_Detail WHERE ProductCode = 'CORE-BOM-B'").Rows.Cast<System.Data.DataRow>().Single()[0]);
             Assert.Equal("记录不存在", (string)Api.Post("Deliver/DeleteBomMaster", new { Id = id })["msg"]);
         }
 
@@ -189,11 +189,11 @@ namespace NorvoRo.Tests
             const string tables = "T_PRD_MO,T_PRD_MOENTRY,T_PRD_MOENTRY1";
             foreach (var t in tables.Split(','))
                 TestData.Sql($"DELETE FROM {t} WHERE FINTERID IN (3100301, 3100302)");
-            TestData.Sql(@"INSERT INTO T_PRD_MO (FINTERID, FBILLNO) VALUES (3100301, 'T3-MO-1'), (3100302, 'T3-MO-2');
+            TestData.Sql(@"INSERT INTO T_PRD_MO (FINTERID, FBILLNO) VALUES (3100301, 'CORE-MO-1'), (3100302, 'CORE-MO-2');
                 INSERT INTO T_PRD_MOENTRY (FINTERID) VALUES (3100301), (3100301), (3100302);
                 INSERT INTO T_PRD_MOENTRY1 (FINTERID) VALUES (3100301), (3100302)");
 
-            Api.Post("Differential/RestoreMOInfo", new { FMOBillNO = "T3-MO-1" });
+            Api.Post("Differential/RestoreMOInfo", new { FMOBillNO = "CORE-MO-1" });
 
             foreach (var t in tables.Split(','))
                 Assert.Equal("3100302", string.Join(",", TestData.Sql($"SELECT FINTERID FROM {t} WHERE FINTERID IN (3100301, 3100302)")

@@ -8,7 +8,7 @@ using Xunit;
 namespace NorvoRo.Tests
 {
     /// <summary>J15-J21: deliveries, arrival plans, line-side stock and the site/feeding boards, on rows made in the
-    /// database stand-in. Each test owns the ids b..b+99 and the codes starting with its prefix p ("T4B-n-").
+    /// database stand-in. Each test owns the ids b..b+99 and the codes starting with its prefix p ("BRD-n-").
     /// Rows are written with the stop date and risk that the program's global recalculation would give them.</summary>
     public class DeliveryBoardTests
     {
@@ -62,7 +62,7 @@ namespace NorvoRo.Tests
         [Fact]
         public void J15_DeliveryListDetailAndSave()
         {
-            const int b = 4200100; const string p = "T4B-15-";
+            const int b = 4200100; const string p = "BRD-15-";
             Reset(b, p);
             Schedule(b, p + "P");
             Delivery(b + 1, b, p + "A", $"ProductTypes=N'{p}TY', Supplier=N'S1', AvailableStock=100, ZhenZeStock=10, JinJiangStock=20, ZiYangStock=5, MassInTransit=3, ResearchInTransit=2, ReceivedQty=5, DeliveryRisk=N'安全'");
@@ -97,7 +97,7 @@ namespace NorvoRo.Tests
         [Fact]
         public void J16_ArrivalPlanSaveAndDeleteRecalculateDates()
         {
-            const int b = 4200200; const string p = "T4B-16-";
+            const int b = 4200200; const string p = "BRD-16-";
             Reset(b, p);
             Schedule(b, p + "P");
             Delivery(b + 1, b, p + "A", $"AvailableStock=10, ExpectedStopDate='{Day(3)}', DeliveryRisk=N'断线'");
@@ -117,7 +117,7 @@ namespace NorvoRo.Tests
         [Fact]
         public void RiskFollowsArrivalPlanChanges()
         {
-            const int b = 4200300; const string p = "T4B-RK-";
+            const int b = 4200300; const string p = "BRD-RK-";
             Reset(b, p);
             Schedule(b, p + "P");
             Delivery(b + 1, b, p + "A", $"AvailableStock=10, ExpectedStopDate='{Day(3)}', DeliveryRisk=N'断线'");
@@ -144,7 +144,7 @@ namespace NorvoRo.Tests
         [Fact]
         public void J17_BatchArrivalImportReplacesBatches()
         {
-            const int b = 4200400; const string p = "T4B-17-";
+            const int b = 4200400; const string p = "BRD-17-";
             Reset(b, p);
             Schedule(b, p + "P");
             Delivery(b + 1, b, p + "A", "DeliveryRisk=N'安全'");
@@ -175,7 +175,7 @@ namespace NorvoRo.Tests
         [Fact]
         public void J18_LineSideStockListSaveDelete()
         {
-            const int b = 4200500; const string p = "T4B-18-";
+            const int b = 4200500; const string p = "BRD-18-";
             Reset(b, p);
             Assert.Equal("新增成功", (string)Api.Post("Deliver/SaveProductionDelivery", new { MaterialCode = p + "A", MaterialName = "甲", LineSideStock = 5, StockDate = Day(0) })["message"]);
             Assert.True((bool)Api.Post("Deliver/SaveProductionDelivery", new { MaterialCode = p + "A", MaterialName = "甲", LineSideStock = 8.5, StockDate = Day(-1) })["success"]);
@@ -199,7 +199,7 @@ namespace NorvoRo.Tests
         [Fact]
         public void J19_LineSideImportFromTemplateAndExport()
         {
-            const int b = 4200600; const string p = "T4B-19-";
+            const int b = 4200600; const string p = "BRD-19-";
             Reset(b, p);
             TestData.Sql($"INSERT INTO Production_Delivery (MaterialCode, MaterialName, LineSideStock) VALUES ('{p}A', N'旧', 1)");
             var header = Download("Deliver/DownloadProductionDeliveryTemplate")[0];
@@ -219,7 +219,7 @@ namespace NorvoRo.Tests
         [Fact]
         public void J20_SiteBoard()
         {
-            const int b = 4200700; const string p = "T4B-20-";
+            const int b = 4200700; const string p = "BRD-20-";
             Reset(b, p);
             Schedule(b, p + "P");
             Delivery(b + 1, b, p + "A", $"ProductTypes=N'{p}X', AvailableStock=0, ExpectedStopDate='{Day(1)}', DeliveryRisk=N'断线'");
@@ -272,7 +272,7 @@ namespace NorvoRo.Tests
         [Fact]
         public void J21_FeedingBoard()
         {
-            const int b = 4200800; const string p = "T4B-21-";
+            const int b = 4200800; const string p = "BRD-21-";
             FeedingBoard(b, p);
             TestData.Sql($@"INSERT INTO T_BD_MATERIAL (FINTERID, FNUMBER, FCOMPANYID) VALUES ({b}, '{p}M', 986610), ({b + 1}, '{p}N', 986610);
                 INSERT INTO T_STK_INVENTORY (FMATERIALID, FSTOCKID, FQTY) VALUES ({b + 1}, 1, 30), ({b + 1}, 2, 12)");
@@ -302,7 +302,7 @@ namespace NorvoRo.Tests
         [Fact]
         public void RiskListMergesDeliveriesAcrossProducts()
         {
-            const int b = 4200900; const string p = "T4B-MG-";
+            const int b = 4200900; const string p = "BRD-MG-";
             FeedingBoard(b, p);
             // ERP: an audited mass requisition (4) and one not audited; mass PO lines 6 and 50 (research project GSSH, left out); research PO 1
             TestData.Sql($@"INSERT INTO T_BD_MATERIAL (FINTERID, FNUMBER, FCOMPANYID) VALUES ({b}, '{p}M', 986610);

@@ -10,10 +10,10 @@ using Xunit;
 namespace NorvoRo.Tests
 {
     /// <summary>J25, J31, J33, J34, J38, J39: ERP bills (data file and ERP tables) joined with OA purchase requests.
-    /// Each test owns the ids b..b+99 (OA rows, ERP table FINTERIDs) and the numbers "T6-..{b}".</summary>
+    /// Each test owns the ids b..b+99 (OA rows, ERP table FINTERIDs) and the numbers "ERP-..{b}".</summary>
     public class ErpProcurementTests
     {
-        /// <summary>Deletes the OA and ERP-table rows of ids b..b+99, then adds project b and material codes b+1..b+3 ("T6-M{b+n}").</summary>
+        /// <summary>Deletes the OA and ERP-table rows of ids b..b+99, then adds project b and material codes b+1..b+3 ("ERP-M{b+n}").</summary>
         static void Reset(int b)
         {
             string r = $"BETWEEN {b} AND {b + 99}";
@@ -21,8 +21,8 @@ namespace NorvoRo.Tests
                 DELETE FROM workflow_requestlog WHERE requestid {r}; DELETE FROM uf_gxyfxm WHERE id {r}; DELETE FROM uf_wlbm WHERE id {r};
                 DELETE FROM formtable_main_24 WHERE id {r}; DELETE FROM hrmdepartment WHERE id {r}; DELETE FROM uf_cgsqzz WHERE id {r};
                 DELETE FROM uf_oa_kingdee_dept WHERE id {r};
-                INSERT INTO uf_gxyfxm (id, yfxm) VALUES ({b}, 'T6-P{b}');
-                INSERT INTO uf_wlbm (id, wlbm) VALUES ({b + 1}, 'T6-M{b + 1}'), ({b + 2}, 'T6-M{b + 2}'), ({b + 3}, 'T6-M{b + 3}')");
+                INSERT INTO uf_gxyfxm (id, yfxm) VALUES ({b}, 'ERP-P{b}');
+                INSERT INTO uf_wlbm (id, wlbm) VALUES ({b + 1}, 'ERP-M{b + 1}'), ({b + 2}, 'ERP-M{b + 2}'), ({b + 3}, 'ERP-M{b + 3}')");
             TestData.Sql($@"DELETE FROM T_PUR_POORDER WHERE FINTERID {r}; DELETE FROM T_PUR_POORDERENTRY WHERE FINTERID {r};
                 DELETE FROM T_PUR_RECEIVE WHERE FINTERID {r}; DELETE FROM T_PUR_RECEIVEENTRY WHERE FINTERID {r}");
         }
@@ -43,13 +43,13 @@ namespace NorvoRo.Tests
 
         /// <summary>ERP table order id, entry xh, from the request numbers src; status 40 = audited.</summary>
         static void DbOrder(int id, string date, string src, int xh = 1, int status = 40) => TestData.Sql(
-            $@"INSERT INTO T_PUR_POORDER (FINTERID, FBILLNO, FDATE, FSTATUS, FDELETED) VALUES ({id}, 'T6-PO{id}', '{date}', {status}, 0);
+            $@"INSERT INTO T_PUR_POORDER (FINTERID, FBILLNO, FDATE, FSTATUS, FDELETED) VALUES ({id}, 'ERP-PO{id}', '{date}', {status}, 0);
                INSERT INTO T_PUR_POORDERENTRY (FENTRYID, FINTERID, FMATERIALID, FQTY, FSRCBILLNO, FDELETED) VALUES ({xh}, {id}, 0, 10, N'{src}', 0)");
 
-        /// <summary>ERP table receipt id of order T6-PO{order}, entry xh (the OA line number).</summary>
+        /// <summary>ERP table receipt id of order ERP-PO{order}, entry xh (the OA line number).</summary>
         static void DbReceipt(int id, string date, int order, int xh, int qty = 4, int status = 40) => TestData.Sql(
-            $@"INSERT INTO T_PUR_RECEIVE (FINTERID, FBILLNO, FDATE, FSTATUS, FDELETED) VALUES ({id}, 'T6-RN{id}', '{date}', {status}, 0);
-               INSERT INTO T_PUR_RECEIVEENTRY (FENTRYID, FINTERID, FMATERIALID, FORDERBILLNO, FBASEUNITQTY, FDELETED) VALUES ({xh}, {id}, 0, 'T6-PO{order}', {qty}, 0)");
+            $@"INSERT INTO T_PUR_RECEIVE (FINTERID, FBILLNO, FDATE, FSTATUS, FDELETED) VALUES ({id}, 'ERP-RN{id}', '{date}', {status}, 0);
+               INSERT INTO T_PUR_RECEIVEENTRY (FENTRYID, FINTERID, FMATERIALID, FORDERBILLNO, FBASEUNITQTY, FDELETED) VALUES ({xh}, {id}, 0, 'ERP-PO{order}', {qty}, 0)");
 
         /// <summary>PUR_PurchaseOrder line (FID = entry / 10) from request src; link: the requisition entry it came from.</summary>
         static JObject ErpOrder(string no, string status, string src, int entry, string mat, int qty, int link = 0) => new JObject
@@ -77,24 +77,24 @@ namespace NorvoRo.Tests
         {
             TestData.WriteErp(new JObject
             {
-                ["PUR_PurchaseOrder"] = new JArray(ErpOrder("T6-PO1", "C", "T6-R33", 61000012, "T6-MB", 3),
-                    ErpOrder("T6-PO1", "C", "T6-R33", 61000011, "T6-MA", 10), ErpOrder("T6-PO2", "A", "T6-R33", 61000021, "T6-MA", 1)),
-                ["PUR_ReceiveBill"] = new JArray(ErpReceipt("T6-RN1", "2026-03-12 00:00:00", "T6-PO1", 61000111, 61000011, "T6-MA", 4))
+                ["PUR_PurchaseOrder"] = new JArray(ErpOrder("ERP-PO1", "C", "ERP-R33", 61000012, "ERP-MB", 3),
+                    ErpOrder("ERP-PO1", "C", "ERP-R33", 61000011, "ERP-MA", 10), ErpOrder("ERP-PO2", "A", "ERP-R33", 61000021, "ERP-MA", 1)),
+                ["PUR_ReceiveBill"] = new JArray(ErpReceipt("ERP-RN1", "2026-03-12 00:00:00", "ERP-PO1", 61000111, 61000011, "ERP-MA", 4))
             });
-            var orders = Api.Get("Procurement/GetPurchaseOrders?reqBillNo=T6-R33&pmAuditTime=2026-03-01 10:00");
+            var orders = Api.Get("Procurement/GetPurchaseOrders?reqBillNo=ERP-R33&pmAuditTime=2026-03-01 10:00");
             Assert.True((bool)orders["success"], orders.ToString());
-            var order = orders["list"].Single(); // the draft T6-PO2 is left out
-            Assert.Equal(("6100001", "T6-PO1", "2026-03-05", "C", 4), ((string)order["FID"], (string)order["FBILLNO"],
+            var order = orders["list"].Single(); // the draft ERP-PO2 is left out
+            Assert.Equal(("6100001", "ERP-PO1", "2026-03-05", "C", 4), ((string)order["FID"], (string)order["FBILLNO"],
                 (string)order["FDATE"], (string)order["FDocumentStatus"], (int)order["transferDays"]));
 
-            var lines = Api.Get("Procurement/GetPurchaseOrderEntry?poBillNo=T6-PO1")["list"];
-            Assert.Equal(new[] { "61000011:T6-MA:NT6-MA:ST6-MA:10:2026-03-05:T6-R33", "61000012:T6-MB:NT6-MB:ST6-MB:3:2026-03-05:T6-R33" },
+            var lines = Api.Get("Procurement/GetPurchaseOrderEntry?poBillNo=ERP-PO1")["list"];
+            Assert.Equal(new[] { "61000011:ERP-MA:NERP-MA:SERP-MA:10:2026-03-05:ERP-R33", "61000012:ERP-MB:NERP-MB:SERP-MB:3:2026-03-05:ERP-R33" },
                 lines.Select(l => $"{l["FENTRYID"]}:{l["MATERIAL_NUMBER"]}:{l["MATERIAL_NAME"]}:{l["SPECIFICATION"]}:{l["Qty"]}:{l["FDate"]}:{l["FSrcBillNo"]}"));
 
-            var notice = Api.Get("Procurement/GetReceiveNotices?poBillNo=T6-PO1")["list"].Single();
-            Assert.Equal(("T6-RN1", "2026-03-12"), ((string)notice["FBILLNO"], (string)notice["FDATE"]));
-            var noticeLine = Api.Get("Procurement/GetReceiveNoticeEntry?rnBillNo=T6-RN1")["list"].Single();
-            Assert.Equal(("61000111", "T6-MA", "4", "T6-PO1", "61000011"), ((string)noticeLine["FENTRYID"], (string)noticeLine["MATERIAL_NUMBER"],
+            var notice = Api.Get("Procurement/GetReceiveNotices?poBillNo=ERP-PO1")["list"].Single();
+            Assert.Equal(("ERP-RN1", "2026-03-12"), ((string)notice["FBILLNO"], (string)notice["FDATE"]));
+            var noticeLine = Api.Get("Procurement/GetReceiveNoticeEntry?rnBillNo=ERP-RN1")["list"].Single();
+            Assert.Equal(("61000111", "ERP-MA", "4", "ERP-PO1", "61000011"), ((string)noticeLine["FENTRYID"], (string)noticeLine["MATERIAL_NUMBER"],
                 (string)noticeLine["Qty"], (string)noticeLine["FSrcBillNo"], (string)noticeLine["FSrcEntryId"]));
         }
 
@@ -108,10 +108,10 @@ namespace NorvoRo.Tests
                 Assert.Equal((false, $"参数 {name} 不能为空"), ((bool)refused["success"], (string)refused["Message"]));
             }
 
-            var order = ErpOrder("T6-PO3", "C", "T6-R33", 61000031, "T6-MA", 1);
+            var order = ErpOrder("ERP-PO3", "C", "ERP-R33", 61000031, "ERP-MA", 1);
             order.Remove("FMaterialId.FSPECIFICATION"); // a field key this ERP form does not have
             TestData.WriteErp(new JObject { ["PUR_PurchaseOrder"] = new JArray(order) });
-            var failed = Api.Get("Procurement/GetPurchaseOrderEntry?poBillNo=T6-PO3");
+            var failed = Api.Get("Procurement/GetPurchaseOrderEntry?poBillNo=ERP-PO3");
             Assert.False((bool)failed["success"]);
             Assert.Equal("Field key 'FMaterialId.FSPECIFICATION' does not exist on form 'PUR_PurchaseOrder'.", (string)failed["Message"]);
         }
@@ -121,26 +121,26 @@ namespace NorvoRo.Tests
         {
             const int b = 6100100;
             Reset(b);
-            Request(b + 1, "T6-R" + b, b);
+            Request(b + 1, "ERP-R" + b, b);
             Line(b + 11, b + 1, "1", $"wlbmyf={b + 1}, sqsl=10, dhrq='2026-03-10', cnjhjfrq='2026-03-15'");
             Line(b + 12, b + 1, "2", $"wlbmyf={b + 2}, sqsl=5, dhrq='2026-03-10'");
             var req = new JArray(new[] { (11, b + 1), (12, b + 2) }.Select(e => new JObject
             {
-                ["FID"] = b, ["FBILLNO"] = "T6-R" + b, ["FDocumentStatus"] = "C", ["FEntity_FEntryID"] = e.Item1,
-                ["FMaterialId.FNumber"] = "T6-M" + e.Item2, ["FEntity_FSeq"] = e.Item1 - 10
+                ["FID"] = b, ["FBILLNO"] = "ERP-R" + b, ["FDocumentStatus"] = "C", ["FEntity_FEntryID"] = e.Item1,
+                ["FMaterialId.FNumber"] = "ERP-M" + e.Item2, ["FEntity_FSeq"] = e.Item1 - 10
             }));
             TestData.WriteErp(new JObject
             {
                 ["PUR_Requisition"] = req,
-                ["PUR_PurchaseOrder"] = new JArray(ErpOrder("T6-PO" + b, "C", "T6-R" + b, 1111, $"T6-M{b + 1}", 10, link: 11)),
-                ["PUR_ReceiveBill"] = new JArray(ErpReceipt("T6-RNA" + b, "2026-03-12 00:00:00", "T6-PO" + b, 2111, 1111, $"T6-M{b + 1}", 4),
-                    ErpReceipt("T6-RNB" + b, "2026-03-14 00:00:00", "T6-PO" + b, 2121, 1111, $"T6-M{b + 1}", 6))
+                ["PUR_PurchaseOrder"] = new JArray(ErpOrder("ERP-PO" + b, "C", "ERP-R" + b, 1111, $"ERP-M{b + 1}", 10, link: 11)),
+                ["PUR_ReceiveBill"] = new JArray(ErpReceipt("ERP-RNA" + b, "2026-03-12 00:00:00", "ERP-PO" + b, 2111, 1111, $"ERP-M{b + 1}", 4),
+                    ErpReceipt("ERP-RNB" + b, "2026-03-14 00:00:00", "ERP-PO" + b, 2121, 1111, $"ERP-M{b + 1}", 6))
             });
 
-            var trace = Api.Get("Procurement/GetTraceSummary?reqBillNo=T6-R" + b);
+            var trace = Api.Get("Procurement/GetTraceSummary?reqBillNo=ERP-R" + b);
             Assert.True((bool)trace["success"], trace.ToString());
-            Assert.Equal(new[] { "T6-PO" + b }, trace["poBillNos"].Values<string>());
-            Assert.Equal(new[] { $"T6-RNA{b}:2026-03-12", $"T6-RNB{b}:2026-03-14" }, trace["rnHeaders"].Select(h => $"{h["rnBillNo"]}:{h["rnDate"]}"));
+            Assert.Equal(new[] { "ERP-PO" + b }, trace["poBillNos"].Values<string>());
+            Assert.Equal(new[] { $"ERP-RNA{b}:2026-03-12", $"ERP-RNB{b}:2026-03-14" }, trace["rnHeaders"].Select(h => $"{h["rnBillNo"]}:{h["rnDate"]}"));
             Assert.Equal(2, trace["poDetails"].Count());
             var done = Api.Row(trace["summaryList"], "xh", "1");
             Assert.Equal(("已完成", 10m, 0m, "2026-03-14", 1, -4), ((string)done["status"], (decimal)done["yssl"], (decimal)done["syst"],
@@ -166,23 +166,23 @@ namespace NorvoRo.Tests
         {
             const int b = 6100500;
             Reset(b);
-            TestData.Oa($@"INSERT INTO hrmdepartment (id, departmentname, supdepid) VALUES ({b}, 'T6-Parent', NULL), ({b + 1}, 'T6-Dept', {b});
-                INSERT INTO uf_cgsqzz (id, sqzz) VALUES ({b}, 'T6-Org');
-                INSERT INTO formtable_main_24 (id, requestId, djbh, szbm, sqzz) VALUES ({b}, {b}, 'T6-PAY{b}', {b + 1}, {b});
+            TestData.Oa($@"INSERT INTO hrmdepartment (id, departmentname, supdepid) VALUES ({b}, 'ERP-Parent', NULL), ({b + 1}, 'ERP-Dept', {b});
+                INSERT INTO uf_cgsqzz (id, sqzz) VALUES ({b}, 'ERP-Org');
+                INSERT INTO formtable_main_24 (id, requestId, djbh, szbm, sqzz) VALUES ({b}, {b}, 'ERP-PAY{b}', {b + 1}, {b});
                 INSERT INTO uf_oa_kingdee_dept (id, zzmc, oabm, sjbm, jdbmbh, jdbmmc) VALUES
-                    ({b}, 'T6-Org', 'T6-Dept', 'T6-Parent', 'T6-BM1', 'D1'), ({b + 1}, 'T6-Org', 'T6-Dept', 'T6-Other', 'T6-BM2', 'D2')");
-            TestData.WriteErp(JObject.Parse($"{{'CN_PAYAPPLY':[{{'FID':{b},'FBILLNO':'T6-PAY{b}','FDEPARTMENT.FNUMBER':'OLD'}}," +
-                $"{{'FID':{b + 1},'FBILLNO':'T6-PAYX','FDEPARTMENT.FNUMBER':'OLD'}}]}}"));
+                    ({b}, 'ERP-Org', 'ERP-Dept', 'ERP-Parent', 'ERP-BM1', 'D1'), ({b + 1}, 'ERP-Org', 'ERP-Dept', 'ERP-Other', 'ERP-BM2', 'D2')");
+            TestData.WriteErp(JObject.Parse($"{{'CN_PAYAPPLY':[{{'FID':{b},'FBILLNO':'ERP-PAY{b}','FDEPARTMENT.FNUMBER':'OLD'}}," +
+                $"{{'FID':{b + 1},'FBILLNO':'ERP-PAYX','FDEPARTMENT.FNUMBER':'OLD'}}]}}"));
 
             Assert.Equal(HttpStatusCode.OK, UpKingdeeDept($"{{\"RequestID\":\"{b}\"}}"));
             var bills = TestData.ReadErp()["CN_PAYAPPLY"];
-            Assert.Equal(new[] { "T6-BM1", "OLD" }, bills.Select(r => (string)r["FDEPARTMENT.FNUMBER"]));
+            Assert.Equal(new[] { "ERP-BM1", "OLD" }, bills.Select(r => (string)r["FDEPARTMENT.FNUMBER"]));
         }
 
         [Fact]
         public void J25_MissingRequestIdIsReportedAndNothingSaved()
         {
-            TestData.WriteErp(JObject.Parse("{'CN_PAYAPPLY':[{'FID':6100599,'FBILLNO':'T6-PAY9','FDEPARTMENT.FNUMBER':'OLD'}]}"));
+            TestData.WriteErp(JObject.Parse("{'CN_PAYAPPLY':[{'FID':6100599,'FBILLNO':'ERP-PAY9','FDEPARTMENT.FNUMBER':'OLD'}]}"));
             long logLength = new FileInfo(LogFile).Length;
             Assert.Equal(HttpStatusCode.InternalServerError, UpKingdeeDept("{}"));
             Assert.Contains("更新金蝶付款申请单部门字段异常：请检查是否传参 RequestID！", ReadFrom(LogFile, logLength));
@@ -194,11 +194,11 @@ namespace NorvoRo.Tests
         {
             const int b = 6100200;
             Reset(b);
-            string djbh = "T6-B" + b;
+            string djbh = "ERP-B" + b;
             Request(b + 1, djbh, b, "2026-03-01 10:00:00");
             Line(b + 11, b + 1, "1", $"wlbmyf={b + 1}, sqsl=10, ywzt='1'");
             Line(b + 12, b + 1, "2", $"wlbmyf={b + 2}, sqsl=5, ywzt='3'");
-            DbOrder(b + 1, "2026-03-04", "T6-X1 " + djbh);      // audited order of line 1, numbers separated by ' '
+            DbOrder(b + 1, "2026-03-04", "ERP-X1 " + djbh);      // audited order of line 1, numbers separated by ' '
             DbOrder(b + 2, "2026-03-02", djbh + "1");           // another request whose number starts with ours
             DbReceipt(b + 1, "2026-03-10", b + 1, 1);
 
@@ -206,9 +206,9 @@ namespace NorvoRo.Tests
             Assert.True((bool)page1["success"], page1.ToString());
             Assert.Equal(2, (int)page1["total"]);
             var line = page1["rows"].Single();
-            Assert.Equal(("1", "T6-M" + (b + 1), "采购订单-转单追踪", "2026-03-01 10:00:00"),
+            Assert.Equal(("1", "ERP-M" + (b + 1), "采购订单-转单追踪", "2026-03-01 10:00:00"),
                 ((string)line["xh"], (string)line["wlbmCode"], (string)line["ywztName"], (string)line["xmjlspsj"]));
-            Assert.Equal(($"T6-PO{b + 1}", "2026-03-04", 10m, $"T6-RN{b + 1}", "2026-03-10", 4m, "3"),
+            Assert.Equal(($"ERP-PO{b + 1}", "2026-03-04", 10m, $"ERP-RN{b + 1}", "2026-03-10", 4m, "3"),
                 ((string)line["poBillNos"], (string)line["poDates"], (decimal)line["poTotalQty"], (string)line["rnBillNos"],
                  (string)line["rnDates"], (decimal)line["rnTotalQty"], (string)line["zdcq"]));
 
@@ -231,35 +231,35 @@ namespace NorvoRo.Tests
             Reset(b);
             var before = Api.Get("Procurement/GetAuditLeadtimeLevel1");
             string today = DateTime.Today.ToString("yyyy-MM-dd");
-            Request(b + 1, "T6-L1", b, "2026-03-01 10:00:00"); Line(b + 11, b + 1, "1", "yfcgfzr='T6-Buyer'");
-            Request(b + 2, "T6-L2", b, "2026-03-01 10:00:00"); Line(b + 12, b + 2, "1", "yfcgfzr='T6-Buyer'");
-            Request(b + 3, "T6-L3", b, "2026-03-01 10:00:00"); Line(b + 13, b + 3, "1");
-            Request(b + 4, "T6-L4", b, "2026-03-01 10:00:00"); Line(b + 14, b + 4, "1");
-            Request(b + 5, "T6-L5", b, today + " 00:00:00"); Line(b + 15, b + 5, "1");
-            Request(b + 6, "T6-L6", b); Line(b + 16, b + 6, "1"); // never approved: not rated
-            DbOrder(b + 1, "2026-03-09", "T6-L1"); DbOrder(b + 2, "2026-03-20", "T6-L1");
-            DbOrder(b + 3, "2026-03-02", "T6-L1", status: 10);  // not audited: ignored
-            DbOrder(b + 4, "2026-03-05", "T6-L2"); DbOrder(b + 5, "2026-03-02", "T6-L3");
+            Request(b + 1, "ERP-L1", b, "2026-03-01 10:00:00"); Line(b + 11, b + 1, "1", "yfcgfzr='ERP-Buyer'");
+            Request(b + 2, "ERP-L2", b, "2026-03-01 10:00:00"); Line(b + 12, b + 2, "1", "yfcgfzr='ERP-Buyer'");
+            Request(b + 3, "ERP-L3", b, "2026-03-01 10:00:00"); Line(b + 13, b + 3, "1");
+            Request(b + 4, "ERP-L4", b, "2026-03-01 10:00:00"); Line(b + 14, b + 4, "1");
+            Request(b + 5, "ERP-L5", b, today + " 00:00:00"); Line(b + 15, b + 5, "1");
+            Request(b + 6, "ERP-L6", b); Line(b + 16, b + 6, "1"); // never approved: not rated
+            DbOrder(b + 1, "2026-03-09", "ERP-L1"); DbOrder(b + 2, "2026-03-20", "ERP-L1");
+            DbOrder(b + 3, "2026-03-02", "ERP-L1", status: 10);  // not audited: ignored
+            DbOrder(b + 4, "2026-03-05", "ERP-L2"); DbOrder(b + 5, "2026-03-02", "ERP-L3");
 
             var level3 = Api.Get($"Procurement/GetAuditLeadtimeLevel3?yfxmId={b}");
             Assert.True((bool)level3["code"], level3.ToString());
             var list = level3["list"];
-            Assert.Equal($"T6-L1:高:7 T6-L2:中:3 T6-L3:低:0 T6-L4:超高:{(DateTime.Now - new DateTime(2026, 3, 1, 10, 0, 0)).Days} T6-L5:低:0",
+            Assert.Equal($"ERP-L1:高:7 ERP-L2:中:3 ERP-L3:低:0 ERP-L4:超高:{(DateTime.Now - new DateTime(2026, 3, 1, 10, 0, 0)).Days} ERP-L5:低:0",
                 Levels(list, "djbh"));
-            Assert.Equal("2026-03-09", (string)Api.Row(list, "djbh", "T6-L1")["firstPoDate"]);
-            Assert.Equal(new[] { "T6-L1" }, Api.Get($"Procurement/GetAuditLeadtimeLevel3?yfxmId={b}&riskLevel=高&buyer=T6-Buyer")["list"]
+            Assert.Equal("2026-03-09", (string)Api.Row(list, "djbh", "ERP-L1")["firstPoDate"]);
+            Assert.Equal(new[] { "ERP-L1" }, Api.Get($"Procurement/GetAuditLeadtimeLevel3?yfxmId={b}&riskLevel=高&buyer=ERP-Buyer")["list"]
                 .Select(x => (string)x["djbh"]));
 
             var project = Api.Row(Api.Get("Procurement/GetAuditLeadtimeLevel2?yt=2")["list"], "yfxmId", b.ToString());
-            Assert.Equal(("T6-P" + b, 5, 2, 3), ((string)project["yfxmName"], (int)project["total"], (int)project["T6-Buyer"], (int)project["未分配"]));
+            Assert.Equal(("ERP-P" + b, 5, 2, 3), ((string)project["yfxmName"], (int)project["total"], (int)project["ERP-Buyer"], (int)project["未分配"]));
 
             var after = Api.Get("Procurement/GetAuditLeadtimeLevel1");
             Assert.Equal((5, 2), ((int)after["highThreshold"], (int)after["lowThreshold"]));
             Assert.Equal(new[] { 1, 1, 1, 2 }, new[] { "超高", "高", "中", "低" }.Select(l => Cell(after["ytStat"], l) - Cell(before["ytStat"], l)));
 
             // a header whose project id has no project row is listed under "未指定"
-            Request(b + 7, "T6-U" + b, b + 99, "2026-03-01 10:00:00"); Line(b + 17, b + 7, "1");
-            Assert.Contains("T6-U" + b, Api.Get("Procurement/GetAuditLeadtimeLevel3?yfxmId=未指定&pageSize=100000")["list"].Select(x => (string)x["djbh"]));
+            Request(b + 7, "ERP-U" + b, b + 99, "2026-03-01 10:00:00"); Line(b + 17, b + 7, "1");
+            Assert.Contains("ERP-U" + b, Api.Get("Procurement/GetAuditLeadtimeLevel3?yfxmId=未指定&pageSize=100000")["list"].Select(x => (string)x["djbh"]));
         }
 
         [Fact]
@@ -268,10 +268,10 @@ namespace NorvoRo.Tests
             const int b = 6100400;
             Reset(b);
             var before = Api.Get("Procurement/GetAuditReceiveLevel1");
-            Request(b + 1, "T6-V" + b, b);
-            Line(b + 11, b + 1, "1", "dhrq='2026-03-01', yfcgfzr='T6-Buyer'");
+            Request(b + 1, "ERP-V" + b, b);
+            Line(b + 11, b + 1, "1", "dhrq='2026-03-01', yfcgfzr='ERP-Buyer'");
             Line(b + 12, b + 1, "2", "dhrq='2026-03-01'");
-            DbOrder(b + 1, "2026-02-20", "T6-V" + b);
+            DbOrder(b + 1, "2026-02-20", "ERP-V" + b);
             DbReceipt(b + 1, "2026-03-08", b + 1, 1);
 
             var level3 = Api.Get($"Procurement/GetAuditReceiveLevel3?yfxmId={b}");
@@ -281,7 +281,7 @@ namespace NorvoRo.Tests
             Assert.Equal(("2026-03-01", "2026-03-08"), ((string)received["baseDate"], (string)received["firstReceiveDate"]));
 
             var project = Api.Row(Api.Get("Procurement/GetAuditReceiveLevel2?yt=2")["data"], "yfxmId", b.ToString());
-            Assert.Equal(("T6-P" + b, 2, 1, 1), ((string)project["yfxmName"], (int)project["total"], (int)project["T6-Buyer"], (int)project["未分配"]));
+            Assert.Equal(("ERP-P" + b, 2, 1, 1), ((string)project["yfxmName"], (int)project["total"], (int)project["ERP-Buyer"], (int)project["未分配"]));
 
             var after = Api.Get("Procurement/GetAuditReceiveLevel1");
             Assert.Equal((4, 2), ((int)after["highThreshold"], (int)after["lowThreshold"]));
@@ -289,9 +289,9 @@ namespace NorvoRo.Tests
                 Assert.Equal(expected, new[] { "超高", "高", "中", "低" }.Select(l => Cell(after["modeStat"][mode], l) - Cell(before["modeStat"][mode], l)));
 
             // a header whose project id has no project row counts under "未指定", and that drill-down lists it
-            Request(b + 2, "T6-U" + b, b + 99); Line(b + 13, b + 2, "1", "dhrq='2026-03-01'");
+            Request(b + 2, "ERP-U" + b, b + 99); Line(b + 13, b + 2, "1", "dhrq='2026-03-01'");
             var unassigned = Api.Get("Procurement/GetAuditReceiveLevel3?yfxmId=未指定&yt=2&pageSize=100000");
-            Assert.Contains("T6-U" + b, unassigned["data"].Select(x => (string)x["djbh"]));
+            Assert.Contains("ERP-U" + b, unassigned["data"].Select(x => (string)x["djbh"]));
             Assert.Equal((int)Api.Row(Api.Get("Procurement/GetAuditReceiveLevel2?yt=2")["data"], "yfxmId", "未指定")["total"], (int)unassigned["total"]);
         }
 
@@ -300,9 +300,9 @@ namespace NorvoRo.Tests
         {
             const int b = 6100600;
             Reset(b);
-            Request(b + 1, "T6-E" + b, b);
+            Request(b + 1, "ERP-E" + b, b);
             foreach (var xh in new[] { 1, 2, 3, 4, 5, 6 }) Line(b + 10 + xh, b + 1, xh.ToString(), "dhrq='2026-03-01'");
-            DbOrder(b + 1, "2026-02-20", "T6-E" + b);
+            DbOrder(b + 1, "2026-02-20", "ERP-E" + b);
             DbReceipt(b + 1, "2026-03-06", b + 1, 1);      // 5 days late: above the high limit 4
             DbReceipt(b + 2, "2026-03-05", b + 1, 2);      // 4: at the high limit
             DbReceipt(b + 3, "2026-03-04", b + 1, 3);      // 3: above the low limit 2
@@ -319,10 +319,10 @@ namespace NorvoRo.Tests
         {
             const int b = 6100700;
             Reset(b);
-            Request(b + 1, "T6-D" + b, b);
+            Request(b + 1, "ERP-D" + b, b);
             Line(b + 11, b + 1, "1", "dhrq='2026-03-01', wlbz='3', yfjhjfrq='2026-03-06'");
             Line(b + 12, b + 1, "2", "dhrq='2026-03-01', wlbz='abc', yfjhjfrq=''");
-            DbOrder(b + 1, "2026-02-20", "T6-D" + b);
+            DbOrder(b + 1, "2026-02-20", "ERP-D" + b);
             DbReceipt(b + 1, "2026-03-07", b + 1, 1);
 
             string Rated(string checkType) => string.Join(" ", Api.Get($"Procurement/GetAuditReceiveLevel3?yfxmId={b}&checkType={checkType}")["data"]

@@ -211,7 +211,7 @@ namespace NorvoRo.Tests
             Assert.Equal(new[] { $"M{b + 6}" }, Materials(Api.Get($"Procurement/GetProcurementDashboardLevel4?month={Month}&yfxm=P{b}&ywzt=2&rangeType=7天以上")["data"]));
         }
 
-        static int[] R(JToken row, params string[] keys) => keys.Select(k => (int)row[k]).ToArray();
+        static int[] Counts(JToken row, params string[] keys) => keys.Select(k => (int)row[k]).ToArray();
 
         static string[] Materials(JToken data) => data.Select(x => (string)x["wlbmCode"]).OrderBy(x => x).ToArray();
 
@@ -229,7 +229,7 @@ namespace NorvoRo.Tests
 
             var top = Api.Get("Procurement/GetDeliveryDashboard");
             Ok(top);
-            Assert.Equal(new[] { 4, 3, 2, 1, 2, 1, 1 }, R(Api.Row(top["data"], "yfxmmc", $"P{b}"),
+            Assert.Equal(new[] { 4, 3, 2, 1, 2, 1, 1 }, Counts(Api.Row(top["data"], "yfxmmc", $"P{b}"),
                 "total", "noOrder", "noTarget", "noPlan", "inProgress", "overdue", "cancelled"));
 
             var l21 = Api.Get($"Procurement/GetDeliveryLevel21?yfxm=P{b}&type=noTarget")["data"];
@@ -239,12 +239,12 @@ namespace NorvoRo.Tests
 
             var l22 = Api.Get($"Procurement/GetDeliveryLevel22?yfxm=P{b}&type=inProgress");
             Ok(l22);
-            Assert.Equal(new[] { 1, 1, 0, 0 }, R(Api.Row(l22["data"], "gys", "G1"), "r1", "r2", "r3", "r4"));
-            Assert.Equal(new[] { 1, 0, 0, 0 }, R(Api.Row(Api.Get($"Procurement/GetDeliveryLevel22?yfxm=P{b}&type=overdue")["data"], "gys", "G2"), "r1", "r2", "r3", "r4"));
+            Assert.Equal(new[] { 1, 1, 0, 0 }, Counts(Api.Row(l22["data"], "gys", "G1"), "r1", "r2", "r3", "r4"));
+            Assert.Equal(new[] { 1, 0, 0, 0 }, Counts(Api.Row(Api.Get($"Procurement/GetDeliveryLevel22?yfxm=P{b}&type=overdue")["data"], "gys", "G2"), "r1", "r2", "r3", "r4"));
             Assert.Equal(new[] { $"M{b + 2}" }, Materials(Api.Get($"Procurement/GetDeliveryLevel32?yfxm=P{b}&type=inProgress&gys=G1&range=d7")["data"]));
 
             var no2 = Api.Get($"Procurement/GetDeliveryNoOrder2?yfxm=P{b}")["data"];
-            Assert.Equal(new[] { 1, 0, 2 }, R(Api.Row(no2, "yfxmmc", "合计"), "r1", "r2", "r3"));
+            Assert.Equal(new[] { 1, 0, 2 }, Counts(Api.Row(no2, "yfxmmc", "合计"), "r1", "r2", "r3"));
             var no3 = Api.Get($"Procurement/GetDeliveryNoOrder3?yfxm=P{b}&range=d9")["data"];
             Assert.Equal(new[] { "=1", "B1=1", "合计=2" }, no3.Select(x => $"{x["yfcgfzr"]}={x["cnt"]}").OrderBy(x => x, StringComparer.Ordinal));
             Assert.Equal(new[] { $"M{b + 3}" }, Materials(Api.Get($"Procurement/GetDeliveryNoOrder4?yfxm=P{b}&range=d1&yfcgfzr=B2")["data"]));
@@ -260,12 +260,12 @@ namespace NorvoRo.Tests
             for (int i = 0; i < days.Length; i++) Line(b + 11 + i, b + 1, 1, $"{i + 1}", $"yfjhjfrq={Day(days[i])}, gys='G'");
 
             var top = Api.Row(Api.Get("Procurement/GetDeliveryDashboard")["data"], "yfxmmc", $"P{b}");
-            Assert.Equal(new[] { 7, 2 }, R(top, "inProgress", "overdue"));
-            var inProgress = R(Api.Row(Api.Get($"Procurement/GetDeliveryLevel22?yfxm=P{b}&type=inProgress")["data"], "gys", "合计"), "r1", "r2", "r3", "r4");
+            Assert.Equal(new[] { 7, 2 }, Counts(top, "inProgress", "overdue"));
+            var inProgress = Counts(Api.Row(Api.Get($"Procurement/GetDeliveryLevel22?yfxm=P{b}&type=inProgress")["data"], "gys", "合计"), "r1", "r2", "r3", "r4");
             Assert.Equal(new[] { 2, 2, 2, 1 }, inProgress);
             Assert.Equal(inProgress, new[] { "d3", "d7", "d14", "d15" }.Select(range =>
                 Api.Get($"Procurement/GetDeliveryLevel32?yfxm=P{b}&type=inProgress&gys=G&range={range}")["data"].Count()));
-            Assert.Equal(new[] { 2, 0, 0, 0 }, R(Api.Row(Api.Get($"Procurement/GetDeliveryLevel22?yfxm=P{b}&type=overdue")["data"], "gys", "合计"), "r1", "r2", "r3", "r4"));
+            Assert.Equal(new[] { 2, 0, 0, 0 }, Counts(Api.Row(Api.Get($"Procurement/GetDeliveryLevel22?yfxm=P{b}&type=overdue")["data"], "gys", "合计"), "r1", "r2", "r3", "r4"));
             Assert.Equal(2, Api.Get($"Procurement/GetDeliveryLevel32?yfxm=P{b}&type=overdue&gys=G&range=d3")["data"].Count());
         }
 
@@ -279,7 +279,7 @@ namespace NorvoRo.Tests
             for (int i = 0; i < dates.Length; i++) Line(b + 11 + i, b + 1, i + 1, $"{i + 1}", $"yfjhjfrq={dates[i]}, yfcgfzr='B{i % 2}'");
             TestData.Oa($"INSERT INTO formtable_main_39_dt1 (id, cgsqdjbh, wlbm) VALUES ({b + 1}, 'DJ{b + 1}', 'M{b + 9}')"); // the Day(0) line is ordered
 
-            var buckets = R(Api.Row(Api.Get($"Procurement/GetDeliveryNoOrder2?yfxm=P{b}")["data"], "yfxmmc", $"P{b}"), "r1", "r2", "r3");
+            var buckets = Counts(Api.Row(Api.Get($"Procurement/GetDeliveryNoOrder2?yfxm=P{b}")["data"], "yfxmmc", $"P{b}"), "r1", "r2", "r3");
             Assert.Equal(new[] { 2, 2, 4 }, buckets);
             Assert.Equal(buckets, new[] { "d1", "d3", "d4" }.Select(range =>
                 (int)Api.Row(Api.Get($"Procurement/GetDeliveryNoOrder3?yfxm=P{b}&range={range}")["data"], "yfcgfzr", "合计")["cnt"]));
